@@ -372,7 +372,7 @@ namespace DallaTor.Common.Protocol
             return payload;
         }
 
-        public static JsonValue Envelope(string type, JsonValue payload, string id, string replyTo)
+        public static JsonValue Envelope(string type, JsonValue payload, string id, string replyTo = null)
         {
             var obj = JsonValue.NewObject();
             // Every envelope carries the protocol version under "v".

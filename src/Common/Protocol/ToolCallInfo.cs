@@ -9,6 +9,8 @@ namespace DallaTor.Common.Protocol {
         public int TimeoutMs { get; private set; }
         /// <summary>T_TOOL_CALL 的 internal 字段。</summary>
         public bool Internal { get; private set; }
+        /// <summary>T_TOOL_CALL 的 conversationId 字段（可为空）。</summary>
+        public string ConversationId { get; private set; }
 
         /// <summary>
         /// 解析 T_TOOL_CALL 载荷为 <see cref="ToolCallInfo"/>。
@@ -52,7 +54,8 @@ namespace DallaTor.Common.Protocol {
                 Args = args,
                 Risk = payload["risk"].AsInt(0),
                 TimeoutMs = timeoutMs,
-                Internal = payload["internal"].AsBool(false)
+                Internal = payload["internal"].AsBool(false),
+                ConversationId = payload["conversationId"].AsString()
             };
         }
     }

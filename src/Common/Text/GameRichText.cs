@@ -990,6 +990,31 @@ namespace DallaTor.Common.Text
             return TryParseGameKey(url, "achievement:", "dsp:achievement/", "dsp://achievement/", out achievementKey);
         }
 
+        /// <summary>
+        /// Validates <c>dsp://entity/planet/pid</c>, <c>dsp://entity/building/pid/eid</c> and
+        /// <c>dsp://entity/vein/pid/vid</c> (positive ids) and returns the normalised URL.
+        /// </summary>
+        public static bool TryParseEntityUrl(string url, out string path)
+        {
+            path = null;
+            const string prefix = "dsp://entity/";
+            if (string.IsNullOrEmpty(url)) return false;
+            string value = url.Trim();
+            if (!value.StartsWith(prefix, StringComparison.OrdinalIgnoreCase)) return false;
+            string[] parts = value.Substring(prefix.Length).TrimEnd('/').Split('/');
+            string kind = parts[0].ToLowerInvariant();
+            int expected = kind == "planet" ? 2 : kind == "building" || kind == "vein" ? 3 : 0;
+            if (expected == 0 || parts.Length != expected) return false;
+            StringBuilder sb = new StringBuilder(prefix).Append(kind);
+            for (int i = 1; i < parts.Length; i++)
+            {
+                if (!int.TryParse(parts[i], System.Globalization.NumberStyles.None, System.Globalization.CultureInfo.InvariantCulture, out int id) || id <= 0) return false;
+                sb.Append('/').Append(id);
+            }
+            path = sb.ToString();
+            return true;
+        }
+
         private static bool TryParseGameKey(string url, string plainPrefix, string dspPrefix, string dspUrlPrefix, out string key)
         {
             key = null;
@@ -1062,7 +1087,7 @@ namespace DallaTor.Common.Text
         /// <summary>A tech, recipe or achievement key url.</summary>
         private static bool IsGameKeyUrl(string url)
         {
-            return TryParseTechUrl(url, out _) || TryParseRecipeUrl(url, out _) || TryParseAchievementUrl(url, out _);
+            return TryParseTechUrl(url, out _) || TryParseRecipeUrl(url, out _) || TryParseAchievementUrl(url, out _) || TryParseEntityUrl(url, out _);
         }
 
         private static int ResolveTechId(string techKey, Func<string, int> techTagResolver)
@@ -1155,6 +1180,18 @@ namespace DallaTor.Common.Text
                     ctx.HasAchievementLinks = true;
                 }
                 else style.LinkId = 0;
+                return true;
+            }
+            if (TryParseEntityUrl(url, out string entityPath))
+            {
+                // Entity links keep their URL; the click handler reads it back by id.
+                style.LinkId = ctx.LinkAllocator.AllocateEntity(entityPath);
+                if (style.LinkId > 0)
+                {
+                    ctx.Links.Add(new RichTextLink { Id = style.LinkId, Url = entityPath, Text = string.Empty });
+                    ctx.HasLinks = true;
+                    ctx.HasEntityLinks = true;
+                }
                 return true;
             }
             return false;
@@ -1460,6 +1497,7 @@ namespace DallaTor.Common.Text
             public bool HasTechLinks;
             public bool HasRecipeLinks;
             public bool HasAchievementLinks;
+            public bool HasEntityLinks;
             public bool HasCheckBoxes;
             public bool Truncated;
             public int NextRawLinkId = 21001;
@@ -1522,6 +1560,7 @@ namespace DallaTor.Common.Text
                     HasTechLinks = HasTechLinks,
                     HasRecipeLinks = HasRecipeLinks,
                     HasAchievementLinks = HasAchievementLinks,
+                    HasEntityLinks = HasEntityLinks,
                     HasCheckBoxes = HasCheckBoxes,
                     Truncated = Truncated,
                     Rich = Rich.ToString(),
