@@ -109,11 +109,52 @@ public partial class UIRoot : MonoBehaviour
     public UIMainMenu uiMainMenu;
 }
 
+/// <summary>A game window: opened and closed by the game, its state readable back.</summary>
 public partial class ManualBehaviour : MonoBehaviour
 {
-    public bool active { get { return gameObject.activeSelf; } }
+    public bool inited = true;
+
+    public bool active { get { return gameObject != null && gameObject.activeSelf; } }
+
+    public void _Open() { if (!active) { gameObject.SetActive(true); _OnOpen(); } }
+    public void _Close() { if (active) { _OnClose(); gameObject.SetActive(false); } }
+    public void CloseImmediate() { _Close(); }
+
+    protected virtual void _OnOpen() { }
+    protected virtual void _OnClose() { }
 }
 
 public partial class UIMainMenu : ManualBehaviour
 {
+}
+
+public partial class Configs
+{
+    public static Configs builtin = new Configs();
+    public UnityEngine.UI.Youthcat.TextIconMapping generalIconMapping;
+}
+
+public partial class GameMain
+{
+    public static long gameTick;
+    public static bool isPaused;
+    public static double gameTime { get { return gameTick / 60.0; } }
+    public static GalaxyData galaxy { get { return data != null ? data.galaxy : null; } }
+    public static PlanetData localPlanet { get { return data != null ? data.localPlanet : null; } }
+    public static StarData localStar { get { return data != null ? data.localStar : null; } }
+}
+
+public static partial class Maths
+{
+    /// <summary>Latitude and longitude of a planet-surface position in degrees and minutes.</summary>
+    public static void GetLatitudeLongitude(UnityEngine.Vector3 pos, out int latd, out int latf, out int logd, out int logf, out bool north, out bool south, out bool west, out bool east)
+    {
+        UnityEngine.Vector3 dir = pos.normalized;
+        double lat = Math.Asin(Math.Max(-1.0, Math.Min(1.0, dir.y))) * 180.0 / Math.PI;
+        double lon = Math.Atan2(dir.x, -dir.z) * 180.0 / Math.PI;
+        north = lat > 0; south = lat < 0; east = lon > 0; west = lon < 0;
+        lat = Math.Abs(lat); lon = Math.Abs(lon);
+        latd = (int)lat; latf = (int)((lat - latd) * 60.0);
+        logd = (int)lon; logf = (int)((lon - logd) * 60.0);
+    }
 }

@@ -89,10 +89,12 @@ namespace UnityEngine
         }
 
         /// <summary>Active components (or live assets) of the type.</summary>
-        public static T[] FindObjectsOfType<T>() where T : Object
+        public static T[] FindObjectsOfType<T>() where T : Object { return FindObjectsOfType<T>(false); }
+
+        public static T[] FindObjectsOfType<T>(bool includeInactive) where T : Object
         {
             List<T> list = new List<T>();
-            foreach (Object o in Engine.AllObjects<T>(false)) list.Add((T)o);
+            foreach (Object o in Engine.AllObjects<T>(includeInactive)) list.Add((T)o);
             return list.ToArray();
         }
 
@@ -841,7 +843,39 @@ namespace UnityEngine
 
 namespace UnityEngine
 {
+    /// <summary>A UI transform: size and pivot; no layout engine (rect comes from sizeDelta).</summary>
     public partial class RectTransform : Transform
     {
+        public Vector2 anchorMin { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 anchorMax { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 pivot { get; set; } = new Vector2(0.5f, 0.5f);
+        public Vector2 sizeDelta { get; set; } = new Vector2(100f, 100f);
+
+        public Vector2 anchoredPosition
+        {
+            get { return localPosition; }
+            set { localPosition = new Vector3(value.x, value.y, localPosition.z); }
+        }
+
+        public Rect rect { get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); } }
+    }
+
+    public static class RectTransformUtility
+    {
+        /// <summary>Overlay canvases (no camera) map world to screen one to one.</summary>
+        public static Vector2 WorldToScreenPoint(Camera cam, Vector3 worldPoint)
+        {
+            if (cam == null) return new Vector2(worldPoint.x, worldPoint.y);
+            Vector3 vp = cam.WorldToViewportPoint(worldPoint);
+            return new Vector2(vp.x * cam.pixelWidth, vp.y * cam.pixelHeight);
+        }
+    }
+}
+
+namespace UnityEngine
+{
+    public class ScriptableObject : Object
+    {
+        public static T CreateInstance<T>() where T : ScriptableObject, new() { return new T(); }
     }
 }

@@ -288,3 +288,11 @@ namespace UnityEngine
         }
     }
 }
+
+namespace UnityEngine
+{
+    public partial struct Vector3
+    {
+        public void Normalize() { this = normalized; }
+    }
+}

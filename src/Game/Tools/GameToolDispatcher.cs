@@ -6,33 +6,6 @@ using DallaTor.Common.Protocol;
 
 namespace DallaTor.Game.Tools;
 
-/// <summary>单次工具调用的结果，成功/失败见 Ok。</summary>
-internal sealed class GameToolOutcome
-{
-    public string CallId;
-    public string Name;
-    public bool Ok;
-    public JsonValue Data;
-    public string ErrorCode;
-    public string ErrorMessage;
-    /// <summary>公共元数据：tool/gameTick/saveKey/tickAtStart/tickAtEnd/truncated/elapsedMs，按需附 nextOffset/cached。</summary>
-    public JsonValue Meta;
-    public string Summary;
-    public long ElapsedMs;
-    /// <summary>随结果送回的截图；多数工具无此字段。</summary>
-    public JsonValue Image;
-}
-
-/// <summary>工具执行的产出：Data 为结果；Truncated/NextOffset 供续读。</summary>
-internal sealed class GameToolJobResult
-{
-    public JsonValue Data;
-    public bool Truncated;
-    public int NextOffset = -1;
-    /// <summary>随回合送回的截图；无则 null。</summary>
-    public JsonValue Image;
-}
-
 internal sealed class GameToolDispatcher
 {
     /// <summary>只读结果缓存有效期。</summary>

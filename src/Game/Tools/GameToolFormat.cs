@@ -76,7 +76,7 @@ namespace DallaTor.Game.Tools
         }
 
         // 客户端游戏图标风格：只用官方 GeneralIconMapping 中实际存在的 <icon=tag> 图集标签
-        private static UI.Youthcat.TextIconMapping _iconMapSource;
+        private static UnityEngine.UI.Youthcat.TextIconMapping _iconMapSource;
         private static HashSet<string> _renderableIconTags;
 
         /// <summary>只有客户端自己 TextIconMapping 中登记的 tag 才可作为 uGUI 行内图标。</summary>
@@ -88,7 +88,7 @@ namespace DallaTor.Game.Tools
             }
             try
             {
-                UI.Youthcat.TextIconMapping mapping =
+                UnityEngine.UI.Youthcat.TextIconMapping mapping =
                     Configs.builtin != null ? Configs.builtin.generalIconMapping : null;
                 if (mapping == null || mapping.iconMappings == null || mapping.iconMappings.Length == 0)
                 {
@@ -100,7 +100,7 @@ namespace DallaTor.Game.Tools
                 {
                     // Tags match regardless of case, so "Iron" and "iron" count as the same tag.
                     HashSet<string> tags = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                    foreach (UI.Youthcat.TextIconMapping.IconConfig config in mapping.iconMappings)
+                    foreach (UnityEngine.UI.Youthcat.TextIconMapping.IconConfig config in mapping.iconMappings)
                     {
                         if (config != null && !string.IsNullOrEmpty(config.tag))
                         {

@@ -1,0 +1,144 @@
+// Stand-in for the game's own UI windows (UIRoot, UIGame and the windows it opens), which cannot
+// be had here. Opening a window sets state that can be read back; nothing is drawn.
+using System;
+using System.Collections.Generic;
+using UnityEngine;
+
+public enum EViewMode { Normal, Globe, Starmap, DysonEditor }
+
+public partial class UIRoot
+{
+    public UIGame uiGame;
+}
+
+public partial class UIGame : ManualBehaviour
+{
+    public static EViewMode viewMode = EViewMode.Normal;
+
+    public UIGlobemap globemap;
+    public UIStarmap starmap;
+    public UIBlueprintBrowser blueprintBrowser;
+    public UIWarningWindow warningWindow;
+    public ManualBehaviour inventoryWindow;
+    public UITechTree techTree;
+    public ManualBehaviour starmapWindow;
+    public ManualBehaviour markerWindow;
+    public ManualBehaviour mechaWindow;
+    public UIReplicatorWindow replicator;
+    public UIStatisticsWindow statWindow;
+
+    public void OpenPlayerInventory() { Open(inventoryWindow); }
+    public void OpenTechTree() { Open(techTree); }
+    public void OpenMarkerWindow() { Open(markerWindow); }
+    public void OpenMechaWindow() { Open(mechaWindow); }
+    public void OpenReplicatorWindow() { Open(replicator); }
+    public void OpenProductionWindow() { Open(statWindow); }
+
+    private static void Open(ManualBehaviour window) { if (window != null) window._Open(); }
+
+    public void OpenGlobemap() { if (globemap != null) { globemap._Open(); viewMode = EViewMode.Globe; } }
+    public void ShutGlobemap() { if (globemap != null) { globemap._Close(); viewMode = EViewMode.Normal; } }
+    public void OpenStarmap() { if (starmap != null) { starmap._Open(); viewMode = EViewMode.Starmap; } }
+    public void OpenBlueprintBrowser() { if (blueprintBrowser != null) blueprintBrowser._Open(); }
+}
+
+public partial class UIGlobemap : ManualBehaviour
+{
+    public Vector3 viewTarget;
+    public float viewHeight;
+    /// <summary>Location-tracking markers set by SetLocationTracking (planet id → positions).</summary>
+    public readonly List<KeyValuePair<int, Vector3>> trackedLocations = new List<KeyValuePair<int, Vector3>>();
+
+    public void MoveToViewTargetTwoStep(Vector3 target, float height)
+    {
+        viewTarget = target;
+        viewHeight = height;
+    }
+
+    /// <summary>Adds a location-tracking warning (signal) at a position of a planet.</summary>
+    public void SetLocationTracking(int astroId, Vector3 position, int signalId)
+    {
+        trackedLocations.Add(new KeyValuePair<int, Vector3>(astroId, position));
+        WarningSystem ws = GameMain.data != null ? GameMain.data.warningSystem : null;
+        if (ws == null) return;
+        ref WarningData w = ref ws.NewWarningData(0, 0, signalId);
+        w.astroId = astroId;
+        w.localPos = position;
+    }
+}
+
+public partial class StarmapCamera : MonoBehaviour
+{
+    public PlanetData viewPlanet;
+    public StarData viewStar;
+    public double viewDistance;
+
+    public void SetViewTarget(PlanetData planet, StarData star, object hive, object other, VectorLF3 offset, double distance, double minDistance, bool immediate, bool keepRotation)
+    {
+        viewPlanet = planet;
+        if (star != null) viewStar = star;
+        viewDistance = distance;
+    }
+}
+
+public partial class UIStarmap : ManualBehaviour
+{
+    public StarmapCamera screenCameraController;
+    public StarData viewStar;
+
+    public void SetViewStar(StarData star, bool immediate)
+    {
+        viewStar = star;
+        if (screenCameraController != null) screenCameraController.viewStar = star;
+    }
+}
+
+public partial class UIBlueprintInspector : ManualBehaviour
+{
+    public BlueprintData blueprint;
+    public string blueprintPath;
+
+    public void SetBlueprint(BlueprintData data, string path)
+    {
+        blueprint = data;
+        blueprintPath = path;
+    }
+}
+
+public partial class UIBlueprintBrowser : ManualBehaviour
+{
+    public UIBlueprintInspector inspector;
+    public UIBlueprintInspector boolInspector;
+    public string currentDirectory;
+
+    public void SetCurrentDirectory(string fullPath) { currentDirectory = fullPath; }
+}
+
+public partial class UIWarningWindow : ManualBehaviour
+{
+    public int hoverSignalId;
+}
+
+public partial class UIGoalPanel : ManualBehaviour
+{
+    /// <summary>Whether the game shows the goal panel: not in sandbox saves, only for story goals.</summary>
+    public static bool DetermineVisible()
+    {
+        GameDesc desc = GameMain.data != null ? GameMain.data.gameDesc : null;
+        return desc != null && !desc.isSandboxMode && desc.goalLevel == EGoalLevel.Story;
+    }
+}
+
+public partial class UITechTree : ManualBehaviour
+{
+    public int selectedTechId;
+}
+
+public partial class UIReplicatorWindow : ManualBehaviour
+{
+    public int focusedRecipeId;
+}
+
+public partial class UIStatisticsWindow : ManualBehaviour
+{
+}
