@@ -55,6 +55,7 @@ namespace Sidecar
 
             Directory.CreateDirectory(o.DataDir);
             var listener = new TcpListener(ip, o.Port);
+            listener.Server.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
             listener.Start();
             int port = ((IPEndPoint)listener.LocalEndpoint).Port;
             string runtimePath = Path.Combine(o.DataDir, "runtime.json");
