@@ -4,6 +4,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Net.WebSockets;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json.Nodes;
@@ -61,7 +62,10 @@ static class Program
         string runtimePath = Path.Combine(o.DataDir, "runtime.json");
         var runtime = new JsonObject { ["host"] = o.Host, ["port"] = port, ["token"] = o.Token, ["pid"] = Environment.ProcessId, ["version"] = Options.Version };
         Store.WriteAtomic(runtimePath, runtime.ToJsonString());
-        AppDomain.CurrentDomain.ProcessExit += (_, _) => { try { File.Delete(runtimePath); } catch { } };
+        // Ctrl+C / SIGTERM：删掉 runtime.json 再退出，免得 connectOnly 读到死端口。
+        void Quit(PosixSignalContext _) { File.Delete(runtimePath); Environment.Exit(0); }
+        using var onInt = PosixSignalRegistration.Create(PosixSignal.SIGINT, Quit);
+        using var onTerm = PosixSignalRegistration.Create(PosixSignal.SIGTERM, Quit);
         Console.WriteLine($"dallator-sidecar {Options.Version} listening on ws://{o.Host}:{port}/ data={o.DataDir}");
 
         var store = new Store(o.DataDir);
