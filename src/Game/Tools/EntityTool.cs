@@ -181,9 +181,9 @@ namespace DallaTor.Game.Tools {
                 // speed is scaled by 10000, so a speed of 15000 reports 1.5.
                 box.Set("speedMultiplier", GameToolFormat.Round(asm.speed / 10000.0, 2));
                 double seconds = EntityToolUtil.RecipeSeconds(asm.recipeId);
-                // As arithmetic, RecipeSeconds 60 at speed 20000 gives 3600 / 60 * 2 = 120. A
+                // As arithmetic, RecipeSeconds 2 at speed 20000 gives 60 / 2 * 2 = 60. A
                 // recipe of zero or unknown seconds yields 0 instead of dividing by zero.
-                box.Set("craftsPerMin", seconds > 0 ? GameToolFormat.Round(3600.0 / seconds * (asm.speed / 10000.0), 2) : 0.0);
+                box.Set("craftsPerMin", seconds > 0 ? GameToolFormat.Round(60.0 / seconds * (asm.speed / 10000.0), 2) : 0.0);
                 box.Set("cycleCount", asm.cycleCount);
                 box.Set("extraCycleCount", asm.extraCycleCount);
                 box.Set("working", asm.time > 0);
@@ -192,7 +192,7 @@ namespace DallaTor.Game.Tools {
                 // The bonus applies only when speedOverride > 0. For example, extraSpeed 5 and
                 // speedOverride 10 give 1 + 5 * 0.1 / 10 = 1.05.
                 double bonus = asm.speedOverride > 0 ? 1 + (double)asm.extraSpeed * 0.1 / asm.speedOverride : 1;
-                double cpm = seconds > 0 ? 3600.0 / seconds * (asm.speed / 10000.0) : 0;
+                double cpm = seconds > 0 ? 60.0 / seconds * (asm.speed / 10000.0) : 0;
                 // productPerMin stays 0 unless the assembler is replicating, even when
                 // craftsPerMin is non-zero.
                 box.Set("productPerMin", asm.replicating ? GameToolFormat.Round(cpm * bonus, 2) : 0.0);
@@ -438,7 +438,7 @@ namespace DallaTor.Game.Tools {
                 item.Set("name", EntityToolUtil.ProtoName(store.itemId));
                 item.Set("iconTag", GameToolFormat.ItemIconTag(store.itemId));
                 item.Set("count", store.count);
-                item.Set("inTransit", store.inc);
+                item.Set("inTransit", store.localOrder + store.remoteOrder);
                 item.Set("max", store.max);
                 item.Set("localOrder", store.localOrder);
                 item.Set("remoteOrder", store.remoteOrder);

@@ -162,7 +162,7 @@ namespace DallaTor.Game.Tools
                 row.Set("iconTag", GameToolFormat.ItemIconTag(store.itemId));
                 row.Set("count", store.count);
                 row.Set("max", store.max);
-                row.Set("inTransit", store.inc);
+                row.Set("inTransit", store.localOrder + store.remoteOrder);
                 row.Set("localLogic", store.localLogic.ToString());
                 row.Set("remoteLogic", store.remoteLogic.ToString());
                 values.Add(row);
