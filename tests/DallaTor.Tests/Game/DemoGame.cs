@@ -16,6 +16,7 @@ namespace DallaTor.Tests.Game
     internal static class Demo
     {
         public static readonly string Dir = Path.Combine(AppContext.BaseDirectory, "demo");
+        private static int _calls;
 
         /// <summary>A fresh copy of the demo prototypes and save, so no test sees another's changes.</summary>
         public static void Load()
@@ -30,11 +31,12 @@ namespace DallaTor.Tests.Game
         /// <summary>Begin, then one dispatcher Tick per frame until the outcome arrives.</summary>
         public static GameToolOutcome Run(GameToolDispatcher tools, string name, string args = "{}", int timeoutMs = 0)
         {
-            GameToolOutcome outcome = tools.Begin("c-" + name, name, JsonValue.Parse(args), timeoutMs);
+            string callId = "run-" + (++_calls);
+            GameToolOutcome outcome = tools.Begin(callId, name, JsonValue.Parse(args), timeoutMs);
             for (int frame = 0; outcome == null && frame < 200; frame++)
             {
                 Engine.Tick(1f / 60f);
-                tools.Tick(2, done => outcome = done);
+                tools.Tick(2, done => { if (done.CallId == callId) outcome = done; });
             }
             Assert.NotNull(outcome);
             return outcome;
