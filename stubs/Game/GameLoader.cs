@@ -31,8 +31,9 @@ public static partial class GameLoader
     /// Reads a prototype file: one array per LDB table (items, recipes, techs, models, veins,
     /// themes, signals, goals, tutorial, milestones, achievements, prompts, advisorTips,
     /// journalPatterns), "locale" (key → text) and "lcid". Translated fields left out (name,
-    /// description, text, ...) are the locale's text for their key (Name, Description, Text, ...). The game root (Application.dataPath's parent) becomes the file's
-    /// folder, where Wiki/ and Locale/ lie.
+    /// description, text, ...) are the locale's text for their key (Name, Description, Text,
+    /// ...). The game root (Application.dataPath's parent) becomes the file's folder, where Wiki/
+    /// and Locale/ lie.
     /// </summary>
     public static void LoadPrototypes(string path)
     {
@@ -121,8 +122,8 @@ public static partial class GameLoader
                 foreach (PlanetData planet in star.planets) planet.star = star;
             }
             data.galaxy = _galaxy;
-            Fill(data, root, new HashSet<string> { "galaxy" });
-            _galaxy = null;
+            try { Fill(data, root, new HashSet<string> { "galaxy" }); }
+            finally { _galaxy = null; }
         }
         for (int i = 0; i < data.factories.Length; i++)
         {

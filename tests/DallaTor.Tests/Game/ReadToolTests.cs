@@ -110,6 +110,8 @@ namespace DallaTor.Tests.Game
             Assert.Equal(47.9, d["items"][0]["minutesOfStock"].AsDouble());
             Assert.Equal("1 4", d["shortageCount"].AsInt() + " " + d["surplusCount"].AsInt());
             Assert.Equal("1104,1002", Column(Data("game_get_production", "{\"itemFilter\":\"铜\"}")["items"], "id"));
+            GameToolOutcome page = Run(new GameToolDispatcher(Plugin.Log), "game_get_production", "{\"offset\":2,\"limit\":2}");
+            Assert.Equal("1002,1201 4", Column(page.Data["items"], "id") + " " + page.Meta["nextOffset"].AsInt());
             JsonValue remote = Data("game_get_production", "{\"planetId\":201}");
             Assert.Equal("1004", Column(remote["items"], "id"));
             Assert.Equal(275, remote["items"][0]["stored"].AsInt());
@@ -137,6 +139,7 @@ namespace DallaTor.Tests.Game
             JsonValue ti = Data("game_get_logistics", "{\"itemFilter\":\"钛\"}");
             Assert.Equal("2 1", ti["totalStations"].AsInt() + " " + ti["matchedStations"].AsInt());
             Assert.Equal("201 12 3", ti["stations"][0]["planetId"].AsInt() + " " + ti["stations"][0]["warperCount"].AsInt() + " " + ti["stations"][0]["idleShipCount"].AsInt());
+            Assert.Equal("201", Column(Data("game_get_logistics", "{\"offset\":1,\"limit\":1}")["stations"], "planetId"));
             JsonValue local = Data("game_get_logistics", "{\"planetId\":102}")["stations"];
             Assert.Equal(1, local.Count);
             Assert.Equal("1200:-40,300:100,0:0", string.Join(",", Array.ConvertAll(new[] { 0, 1, 2 }, i => local[0]["items"][i]["count"].AsInt() + ":" + local[0]["items"][i]["inTransit"].AsInt())));
