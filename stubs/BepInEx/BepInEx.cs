@@ -1,6 +1,7 @@
 // Stand-in for BepInEx (the mod loader that hosts the plug-in inside the game), which cannot be
 // had here. Only the members the plug-in calls: plug-in attributes and base class, paths, the
-// chainloader's plug-in list, and log sources that print to standard output.
+// chainloader's plug-in list (with a host-side LoadPlugin that loads a plug-in type as the
+// chainloader does), and log sources that print to standard output.
 using System;
 using System.Collections.Generic;
 using BepInEx.Configuration;
@@ -52,8 +53,12 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             string guid = meta != null ? meta.GUID : GetType().FullName;
+            // As BepInEx does: a plug-in the chainloader is loading takes the PluginInfo it registered.
+            PluginInfo info;
+            Info = Bootstrap.Chainloader.PluginInfos.TryGetValue(guid, out info)
+                ? info
+                : new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = BepInEx.Logging.Logger.CreateLogSource(meta != null ? meta.Name : GetType().Name);
             Config = new ConfigFile(System.IO.Path.Combine(Paths.ConfigPath, guid + ".cfg"), true);
         }
@@ -70,6 +75,39 @@ namespace BepInEx.Bootstrap
     {
         /// <summary>Loaded plug-ins by GUID; the host adds each plug-in it loads.</summary>
         public static Dictionary<string, PluginInfo> PluginInfos { get; } = new Dictionary<string, PluginInfo>();
+
+        /// <summary>The object every plug-in is added to (created on first load, kept across scenes).</summary>
+        public static GameObject ManagerObject { get; private set; }
+
+        /// <summary>
+        /// Host side: loads a plug-in type as the chainloader does. Its PluginInfo (metadata from
+        /// [BepInPlugin], Location = its DLL) is registered first, then the plug-in is added to the
+        /// manager object (constructor, Awake, OnEnable) and becomes the Instance. A plug-in whose
+        /// constructor throws stays listed with a null Instance, as a failed load does (an
+        /// exception in Awake is only logged, as Unity does).
+        /// </summary>
+        public static PluginInfo LoadPlugin(Type pluginType)
+        {
+            BepInPlugin meta = (BepInPlugin)Attribute.GetCustomAttribute(pluginType, typeof(BepInPlugin));
+            if (meta == null || !typeof(BaseUnityPlugin).IsAssignableFrom(pluginType))
+                throw new ArgumentException(pluginType + " is not a BepInEx plug-in");
+            PluginInfo info = new PluginInfo { Metadata = meta, Location = pluginType.Assembly.Location };
+            PluginInfos[meta.GUID] = info;
+            if (ManagerObject == null)
+            {
+                ManagerObject = new GameObject("BepInEx_Manager");
+                UnityEngine.Object.DontDestroyOnLoad(ManagerObject);
+            }
+            try
+            {
+                info.Instance = (BaseUnityPlugin)ManagerObject.AddComponent(pluginType);
+            }
+            catch (Exception e)
+            {
+                Logging.Logger.CreateLogSource("BepInEx").LogError("Error loading [" + meta.Name + " " + meta.Version + "]: " + (e.InnerException ?? e));
+            }
+            return info;
+        }
     }
 }
 

@@ -215,7 +215,7 @@ namespace DallaTor.Game.Tools
             {
                 var manifest = ReadManifest(external, info, out var error);
                 if (manifest == null) loaded.Failure = AdapterStatus.Of(AdapterKind.Invalid, 0, error);
-                else { loaded.Manifest = manifest; loaded.Kind = string.Equals(manifest.Source, "ai", StringComparison.OrdinalIgnoreCase) ? AdapterKind.ExternalAi : AdapterKind.External; }
+                else { loaded.Manifest = manifest; loaded.Kind = string.Equals(manifest.Source, "ai", StringComparison.OrdinalIgnoreCase) ? AdapterKind.Ai : AdapterKind.External; }
                 return loaded;
             }
             if (bundled != null && File.Exists(bundled))
