@@ -1,5 +1,8 @@
 using System.IO;
+using System;
 using System.Linq;
+using System.Reflection;
+using System.Reflection.Emit;
 using BepInEx;
 using DallaTor.Common.Json;
 using DallaTor.Common.Protocol;
@@ -96,6 +99,39 @@ namespace DallaTor.Tests.Mods
             Assert.Equal(new[] { "mod_example_stockpile_risky", "mod_example_stockpile_ok" }, ModManifest.ToolsFor(Guid).Select(t => t.Name));
             Assert.All(ModManifest.ToolsFor(Guid), t => Assert.Equal(2, t.Risk));
             Assert.Equal(AdapterKind.Ai, ModManifest.StatusFor(Guid).Kind);
+        }
+
+        /// <summary>A plug-in in an assembly named BulletTime (no DLL, so no bundled file), as a built-in reference adapter knows it.</summary>
+        private static Type BulletTimePlugin()
+        {
+            ModuleBuilder module = AssemblyBuilder.DefineDynamicAssembly(new AssemblyName("BulletTime"), AssemblyBuilderAccess.Run).DefineDynamicModule("BulletTime");
+            TypeBuilder state = module.DefineType("BulletTime.GameStateManager", TypeAttributes.Public | TypeAttributes.Abstract | TypeAttributes.Sealed);
+            FieldBuilder ratio = state.DefineField("Ratio", typeof(double), FieldAttributes.Public | FieldAttributes.Static);
+            ILGenerator il = state.DefineMethod("SetSpeedRatio", MethodAttributes.Public | MethodAttributes.Static, typeof(void), new[] { typeof(double) }).GetILGenerator();
+            il.Emit(OpCodes.Ldarg_0);
+            il.Emit(OpCodes.Stsfld, ratio);
+            il.Emit(OpCodes.Ret);
+            state.CreateType();
+            TypeBuilder plugin = module.DefineType("BulletTime.Plugin", TypeAttributes.Public, typeof(BaseUnityPlugin));
+            plugin.SetCustomAttribute(new CustomAttributeBuilder(typeof(BepInPlugin).GetConstructors()[0], new object[] { "com.bullettime", "BulletTime", "1.5.0" }));
+            plugin.DefineDefaultConstructor(MethodAttributes.Public);
+            return plugin.CreateType();
+        }
+
+        [Fact]
+        public void ABuiltInReferenceAdapterServesAKnownModWithoutDeclarationFiles()
+        {
+            Type plugin = BulletTimePlugin();
+            _host.Fresh(plugin);
+            _host.Enable("com.bullettime");
+            Assert.Equal(AdapterKind.Builtin, ModManifest.StatusFor("com.bullettime").Kind);
+            Assert.Equal(new[] { "mod_com_bullettime_set_speed_ratio", "mod_com_bullettime_set_pause_mode" }, ModManifest.ToolsFor("com.bullettime").Select(t => t.Name));
+            Assert.True(Protocol.IsWriteTool("mod_com_bullettime_set_speed_ratio"));
+
+            Assert.True(_host.Run("mod_com_bullettime_set_speed_ratio", "{'ratio':0.5}").Ok);
+            Assert.Equal(0.5, plugin.Assembly.GetType("BulletTime.GameStateManager").GetField("Ratio").GetValue(null));
+            // Without an undo declaration the write is recorded as not undoable.
+            Assert.Equal("最近一次写操作不可撤销：设置游戏速度", _host.Run("game_undo_last_write").ErrorMessage);
         }
 
         [Fact]
