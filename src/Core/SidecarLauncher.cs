@@ -37,6 +37,8 @@ namespace DallaTor.Core
         private readonly object _gate = new object();
         private Process _process;
         private string _lastError;
+        // Shutdown 之后不再拉起进程；它不取 _gate，免得主线程等正在启动的 TryPrepare。
+        private volatile bool _stopped;
 
         public SidecarLauncher(PluginConfig config, ManualLogSource log, string pluginDir)
         {
@@ -131,13 +133,11 @@ namespace DallaTor.Core
             }
         }
 
-        /// <summary>插件卸载时回收本启动器拉起的子进程（整棵进程树）。</summary>
+        /// <summary>插件卸载时回收本启动器拉起的子进程（整棵进程树）；正在等待的 TryPrepare 随之失败。</summary>
         public void Shutdown()
         {
-            lock (_gate)
-            {
-                StopProcess();
-            }
+            _stopped = true;
+            StopProcess();
         }
 
         /// <summary>hello / extensions 里声明的能力包（PROTOCOL §A7）。</summary>
@@ -178,6 +178,7 @@ namespace DallaTor.Core
         {
             error = null;
             StopProcess();
+            if (_stopped) { error = "sidecar 启动已取消（插件正在卸载）"; return false; }
             string program;
             var args = new StringBuilder();
             if (node)
@@ -232,6 +233,7 @@ namespace DallaTor.Core
             process.BeginOutputReadLine();
             process.BeginErrorReadLine();
             _process = process;
+            if (_stopped) { StopProcess(); error = "sidecar 启动已取消（插件正在卸载）"; return false; }
             Info("已启动 sidecar（pid " + process.Id + "）：" + program + " " + args);
             return true;
         }
@@ -265,11 +267,17 @@ namespace DallaTor.Core
                     error = null;
                     return true;
                 }
-                if (_process != null && _process.HasExited)
+                Process process = _process;
+                if (_stopped || process == null)
+                {
+                    error = "sidecar 启动已取消（插件正在卸载）";
+                    return false;
+                }
+                if (process.HasExited)
                 {
                     // 等输出读完，拿到最后一行错误。
-                    _process.WaitForExit();
-                    error = string.Format("sidecar 进程已退出（退出码 {0}）{1}", _process.ExitCode,
+                    process.WaitForExit();
+                    error = string.Format("sidecar 进程已退出（退出码 {0}）{1}", process.ExitCode,
                         string.IsNullOrEmpty(_lastError) ? string.Empty : "：" + _lastError);
                     return false;
                 }
@@ -284,8 +292,7 @@ namespace DallaTor.Core
 
         private void StopProcess()
         {
-            Process process = _process;
-            _process = null;
+            Process process = Interlocked.Exchange(ref _process, null);
             if (process == null) return;
             try
             {
