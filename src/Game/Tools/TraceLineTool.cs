@@ -77,11 +77,10 @@ namespace DallaTor.Game.Tools
                     int self = b.entityId;
                     // Inputs are linked from this belt to its feeders, so edges point both
                     // downstream and upstream from the seed side only.
-                    // outputId and the input ids are belt ids; the graph holds entity ids.
-                    Link(adj, self, BeltEntity(ct, b.outputId), "belt");
-                    Link(adj, self, BeltEntity(ct, b.backInputId), "belt");
-                    Link(adj, self, BeltEntity(ct, b.leftInputId), "belt");
-                    Link(adj, self, BeltEntity(ct, b.rightInputId), "belt");
+                    Link(adj, self, b.outputId, "belt");
+                    Link(adj, self, b.backInputId, "belt");
+                    Link(adj, self, b.leftInputId, "belt");
+                    Link(adj, self, b.rightInputId, "belt");
                 }
             }
 
@@ -171,11 +170,6 @@ namespace DallaTor.Game.Tools
             List<Edge> list;
             if (!map.TryGetValue(from, out list)) { list = new List<Edge>(); map[from] = list; }
             list.Add(new Edge { From = from, To = to, Kind = kind });
-        }
-
-        static int BeltEntity(CargoTraffic ct, int beltId)
-        {
-            return beltId > 0 && beltId < ct.beltPool.Length ? ct.beltPool[beltId].entityId : 0;
         }
 
         /// <summary>
