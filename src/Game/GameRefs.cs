@@ -2,6 +2,7 @@ using System;
 using System.Globalization;
 using System.Text;
 using UnityEngine;
+using UnityEngine.UI;
 
 namespace DallaTor.Game
 {
@@ -176,6 +177,48 @@ namespace DallaTor.Game
         public static UIRoot UiRoot
         {
             get { return UIRoot.instance; }
+        }
+
+        /// <summary>游戏菜单（ESC）的根节点；不在游戏内或读取出错时为 null。</summary>
+        public static Transform GameMenuRoot
+        {
+            get
+            {
+                try
+                {
+                    UIGame game = UIRoot.instance != null ? UIRoot.instance.uiGame : null;
+                    return game != null && game.gameMenu != null ? game.gameMenu.transform : null;
+                }
+                catch { return null; }
+            }
+        }
+
+        /// <summary>游戏菜单里的「截图」按钮；聊天入口按钮排在它上方。</summary>
+        public static Button GameMenuScreenshotButton
+        {
+            get
+            {
+                try
+                {
+                    UIGame game = UIRoot.instance != null ? UIRoot.instance.uiGame : null;
+                    return game != null && game.gameMenu != null ? game.gameMenu.screenshotButton : null;
+                }
+                catch { return null; }
+            }
+        }
+
+        /// <summary>当前存档是否为沙盒模式（沙盒工具只在沙盒存档里放行）。读取出错时按否处理。</summary>
+        public static bool SandboxToolsEnabled
+        {
+            get
+            {
+                try
+                {
+                    GameDesc desc = GameMain.data != null ? GameMain.data.gameDesc : null;
+                    return desc != null && desc.isSandboxMode;
+                }
+                catch { return false; }
+            }
         }
 
         /// <summary>

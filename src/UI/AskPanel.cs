@@ -944,12 +944,12 @@ namespace DallaTor.UI {
         }
 
         private static bool EnterDown() {
-            return Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+            return UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter);
         }
 
         private static bool DigitDown(int digit) {
             // Relies on Alpha0..Alpha9 and Keypad0..Keypad9 being consecutive KeyCode values.
-            return Input.GetKeyDown(KeyCode.Alpha0 + digit) || Input.GetKeyDown(KeyCode.Keypad0 + digit);
+            return UnityEngine.Input.GetKeyDown(KeyCode.Alpha0 + digit) || UnityEngine.Input.GetKeyDown(KeyCode.Keypad0 + digit);
         }
 
         private static Text FindText(Transform root, string path) {

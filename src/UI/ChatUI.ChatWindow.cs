@@ -303,7 +303,7 @@ namespace DallaTor.UI
             var first = _lines[0];
             if (first.Block != null) ForgetBlock(first.Block);
             // 属于这条回复的后代行一并移除。
-            if (first.Kind == LineKind.Reply && first.Go != null)
+            if (first.Kind == LineKind.Assistant && first.Go != null)
             {
                 var pref = first.Go.transform;
                 // The walk runs backwards down to index 1, so RemoveAt keeps the unvisited indices

@@ -9,37 +9,6 @@ namespace DallaTor.UI
 {
     internal sealed partial class ChatWindow
     {
-        private Canvas _hostCanvas;
-        private RectTransform _panel;
-        private RectTransform _chatIndex;
-        private RectTransform _chatIndexContent;
-        private RectTransform _conversationTemplate;
-        private RectTransform _recordTemplate;
-        private RectTransform _expandMoreTemplate;
-        private ScrollRect _chatIndexScroll;
-        private Text _chatIndexEmpty;
-        private Button _newConversationButton;
-        private InputField _conversationTitleInput;
-        private string _activeConversationId;
-        private string _pendingFocusConversationId;
-        private string _pendingFocusText;
-        private long _pendingFocusTimestamp;
-        private string _pendingScrollBottomConversationId;
-        private bool _timeMarkerDiagnosticLogged;
-        private Color _accent;
-        private readonly List<Line> _lines = new List<Line>();
-        private readonly List<ConversationInfo> _conversations = new List<ConversationInfo>();
-        private readonly List<ConversationView> _conversationViews = new List<ConversationView>();
-        private readonly Dictionary<string, bool> _conversationExpanded = new Dictionary<string, bool>();
-        private readonly Dictionary<string, int> _conversationVisible = new Dictionary<string, int>();
-        private readonly Dictionary<string, ConversationStatus> _conversationStatus =
-            new Dictionary<string, ConversationStatus>();
-        private int _suppressHeaderClickFrame;
-        private readonly List<TurnEntry> _turns = new List<TurnEntry>();
-        private static readonly Color ConversationDeleteHoverColor = new Color(
-            207f / 255f, 45f / 255f, 45f / 255f, 1f);
-        private static readonly Color ConversationPinHoverColor = new Color(
-            230f / 255f, 226f / 255f, 213f / 255f, 1f);
 
         private void EnsureChatIndex()
         {
@@ -598,7 +567,7 @@ namespace DallaTor.UI
                 : null;
             if (view.TimeText != null)
             {
-                GameTextStyle.Apply(view.TimeText, bold: false);
+                GameTextStyle.Apply(view.TimeText, thick: false);
                 ApplyBodyFont(view.TimeText);
             }
             Button timeButton = timeWrapper != null ? timeWrapper.GetComponent<Button>() : null;

@@ -92,7 +92,7 @@ namespace DallaTor.UI
                 // Spin components are added once per icon and reused. immediate avoids animating
                 // the chevron on every rebuild.
                 view.StatusChevronSpin ??= view.StatusChevron.gameObject.AddComponent<ChevronSpin>();
-                view.StatusChevronSpin.SetAngle(view.Expanded ? -90f : 0f, immediate: true);
+                view.StatusChevronSpin.SetAngle(view.Expanded ? -90f : 0f, animate: false);
             }
             // 运行中时 loading 图标转动
             if (view.StatusLoading != null)

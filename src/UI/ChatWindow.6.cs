@@ -7,7 +7,7 @@ using UnityEngine.UI.Youthcat;
 
 namespace DallaTor.UI
 {
-    internal sealed partial class ChatWindow : MonoBehaviour
+    internal sealed partial class ChatWindow
     {
         /// <summary>
         /// Flattens newlines to spaces and cuts to 24 characters plus an ellipsis. A 30-character
@@ -167,7 +167,7 @@ namespace DallaTor.UI
             ReplyView reply = null;
             if (template != null && _content != null)
             {
-                go = Instantiate(template.gameObject, _content, false);
+                go = UnityEngine.Object.Instantiate(template.gameObject, _content, false);
                 // The running counter gives each clone a unique "msg-N" name: the first is
                 // "msg-1".
                 go.name = "msg-" + (++_itemSeq);
@@ -497,7 +497,7 @@ namespace DallaTor.UI
                     }
                     if (line.Go != null)
                     {
-                        Destroy(line.Go);
+                        UnityEngine.Object.Destroy(line.Go);
                     }
                     _lines.RemoveAt(i);
                 }
@@ -509,7 +509,7 @@ namespace DallaTor.UI
                 {
                     if (item.Go != null)
                     {
-                        Destroy(item.Go);
+                        UnityEngine.Object.Destroy(item.Go);
                     }
                     _items.RemoveAt(i);
                 }

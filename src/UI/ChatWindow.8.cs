@@ -3,13 +3,9 @@ using UnityEngine.UI;
 using UnityEngine.UI.Youthcat;
 using UnityEngine.EventSystems;
 using DallaTor.Common.Text;
-using DallaTor.Comm.Api;
-using DallaTor.Comm.EngineerApi;
 using DallaTor.Common;
 using DallaTor.Game.Tools;
 using DallaTor.I18n;
-using DallaTor.Icarus;
-using DallaTor.Icarus.Annual;
 
 namespace DallaTor.UI;
 
@@ -431,7 +427,7 @@ internal sealed partial class ChatWindow
             return;
         }
         // EndEdit 涵盖一切退出方式（Enter / 失焦 / 切窗口），只根据本帧真实按键区分
-        var enterPressed = Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter);
+        var enterPressed = UnityEngine.Input.GetKeyDown(KeyCode.Return) || UnityEngine.Input.GetKeyDown(KeyCode.KeypadEnter);
         if (!enterPressed)
         {
             return;
@@ -924,7 +920,7 @@ internal sealed partial class ChatWindow
                     // renders.
                     continue;
                 }
-                AssignIconMapping(table, tableIconMapping, twoSided: true);
+                AssignIconMapping(table, tableIconMapping);
                 // insertAt advances after each insert, so the siblings keep segment order.
                 table.transform.SetSiblingIndex(insertAt++);
                 reply.BodyExtras.Add(table.gameObject);
@@ -950,7 +946,7 @@ internal sealed partial class ChatWindow
                     continue;
                 }
                 // 克隆体同样套用图标映射
-                AssignIconMapping(textTarget, tableIconMapping, twoSided: true);
+                AssignIconMapping(textTarget, tableIconMapping);
                 textTarget.transform.SetSiblingIndex(insertAt++);
                 reply.BodyExtras.Add(textTarget.gameObject);
             }

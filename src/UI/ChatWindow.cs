@@ -4,7 +4,6 @@ using HarmonyLib;
 using DallaTor.Common.Protocol;
 using DallaTor.Config;
 using DallaTor.Game;
-using DallaTor.Game.Controllers;
 using DallaTor.Game.Tools;
 using DallaTor.I18n;
 using DallaTor.Input;

@@ -2573,12 +2573,10 @@ namespace DallaTor.UI
                 model: null,
                 apiKey: null,
                 baseUrl: null,
-                transportMode: null,
-                providers: providers,
+                providerConfig: providers,
                 removeProviders: removed,
                 activeProvider: _activeProvider,
-                activeModel: _activeModel,
-                cwd: null);
+                activeModel: _activeModel);
             // An empty id means the client did not send. The drafts and typed keys are kept, so
             // the user can apply again.
             if (string.IsNullOrEmpty(requestId))

@@ -523,7 +523,7 @@ namespace DallaTor.UI
             bool connected = ServerVersion != null;
             if (VersionPlugin != null)
             {
-                VersionPlugin.text = "DallaTor " + BuildInfo.Version;
+                VersionPlugin.text = "DallaTor " + Plugin.PluginVersion;
             }
             if (VersionBepInEx != null)
             {
@@ -537,7 +537,7 @@ namespace DallaTor.UI
             }
             if (VersionProtocol != null)
             {
-                VersionProtocol.text = Strings.Get("settings.version.protocol", BuildInfo.ProtocolVersion);
+                VersionProtocol.text = Strings.Get("settings.version.protocol", Common.Protocol.Protocol.Version);
             }
             if (VersionGame != null)
             {
@@ -568,10 +568,10 @@ namespace DallaTor.UI
             lines.AppendLine("DallaTor 设置页 - 诊断信息");
             // This uses local time, not UTC.
             lines.AppendLine("时间：" + System.DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
-            lines.AppendLine("插件：" + BuildInfo.Version);
+            lines.AppendLine("插件：" + Plugin.PluginVersion);
             lines.AppendLine("BepInEx：" + BepInExVersion());
             lines.AppendLine("sidecar：" + (ServerVersion ?? "未连接"));
-            lines.AppendLine(string.Format("协议：v{0}", BuildInfo.ProtocolVersion));
+            lines.AppendLine(string.Format("协议：v{0}", Common.Protocol.Protocol.Version));
             lines.AppendLine("游戏：" + (DallaTor.Game.GameRefs.GameVersion ?? "—") + " / Unity " + Application.unityVersion);
             lines.AppendLine("系统：" + SystemInfo.operatingSystem);
             // Each line falls back to "—" when the plugin instance or a value is absent, so

@@ -140,7 +140,7 @@ namespace DallaTor.UI
                     4f);
             }
 
-            if (_renaming != null && Input.GetKeyDown(KeyCode.Escape))
+            if (_renaming != null && UnityEngine.Input.GetKeyDown(KeyCode.Escape))
             {
                 VFInput.UseEscape();
                 CancelRename();

@@ -40,6 +40,15 @@ public partial class UIGame : ManualBehaviour
     public void ShutGlobemap() { if (globemap != null) { globemap._Close(); viewMode = EViewMode.Normal; } }
     public void OpenStarmap() { if (starmap != null) { starmap._Open(); viewMode = EViewMode.Starmap; } }
     public void OpenBlueprintBrowser() { if (blueprintBrowser != null) blueprintBrowser._Open(); }
+
+    /// <summary>Opens the replicator at the item's main recipe.</summary>
+    public void FocusOnReplicate(int itemId)
+    {
+        if (replicator == null) return;
+        ItemProto item = LDB.items != null ? LDB.items.Select(itemId) : null;
+        replicator._Open();
+        replicator.focusedRecipeId = item != null && item.maincraft != null ? item.maincraft.ID : 0;
+    }
 }
 
 public partial class UIGlobemap : ManualBehaviour
@@ -132,6 +141,8 @@ public partial class UIGoalPanel : ManualBehaviour
 public partial class UITechTree : ManualBehaviour
 {
     public int selectedTechId;
+
+    public void SelectTech(int techId) { selectedTechId = techId; }
 }
 
 public partial class UIReplicatorWindow : ManualBehaviour
@@ -140,5 +151,19 @@ public partial class UIReplicatorWindow : ManualBehaviour
 }
 
 public partial class UIStatisticsWindow : ManualBehaviour
+{
+    public UIAchievementPanel achievementPanelUI;
+}
+
+/// <summary>The achievement list of the statistics window: its entries and the highlighted one.</summary>
+public partial class UIAchievementPanel : ManualBehaviour
+{
+    public Dictionary<int, UIAchievementEntry> uiEntries = new Dictionary<int, UIAchievementEntry>();
+    public int highlightedId;
+
+    public void HighlightAchievement(int id) { highlightedId = id; }
+}
+
+public partial class UIAchievementEntry : MonoBehaviour
 {
 }

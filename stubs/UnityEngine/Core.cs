@@ -9,6 +9,8 @@ using System.Reflection;
 
 namespace UnityEngine
 {
+    public enum Space { World, Self }
+
     [Flags]
     public enum HideFlags { None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8, DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61 }
 
@@ -108,6 +110,8 @@ namespace UnityEngine
         internal readonly List<Component> Components = new List<Component>();
         private bool _activeSelf = true;
         internal bool KeepOnLoad;
+        /// <summary>The root of a prefab asset (loaded from a bundle): never in the scene, only copied.</summary>
+        internal bool PrefabAsset;
 
         public GameObject() : this("New Game Object") { }
 
@@ -140,7 +144,7 @@ namespace UnityEngine
             get
             {
                 for (Transform t = transform; t != null; t = t.parent)
-                    if (!t.gameObject._activeSelf) return false;
+                    if (!t.gameObject._activeSelf || t.gameObject.PrefabAsset) return false;
                 return !Destroyed;
             }
         }
@@ -333,6 +337,12 @@ namespace UnityEngine
 
         public void Rotate(float x, float y, float z) { Rotate(new Vector3(x, y, z)); }
 
+        public void Rotate(float x, float y, float z, Space relativeTo)
+        {
+            if (relativeTo == Space.Self) Rotate(x, y, z);
+            else rotation = Quaternion.Euler(x, y, z) * rotation;
+        }
+
         public void SetParent(Transform p) { SetParent(p, true); }
 
         public void SetParent(Transform p, bool worldPositionStays)
@@ -511,6 +521,13 @@ namespace UnityEngine
         public static void RegisterAsset(Object asset) { if (!Assets.Contains(asset)) Assets.Add(asset); }
 
         internal static void Register(GameObject go) { if (!_cloning) Objects.Add(go); }
+
+        /// <summary>Takes a built hierarchy out of the scene: it becomes a prefab asset.</summary>
+        internal static void MakePrefabAsset(GameObject root)
+        {
+            root.PrefabAsset = true;
+            foreach (Transform t in root.transform.GetComponentsInChildren<Transform>(true)) Objects.Remove(t.gameObject);
+        }
 
         internal static IEnumerable<GameObject> AllGameObjects() { return Objects.ToArray(); }
 
@@ -722,6 +739,7 @@ namespace UnityEngine
             GameObject go = (GameObject)source.ShallowCopy();
             SetField(go, "Components", new List<Component>());
             go.Destroyed = false;
+            go.PrefabAsset = false;
             map[source] = go;
             created.Add(go);
             foreach (Component c in source.Components)
@@ -757,7 +775,9 @@ namespace UnityEngine
 
         /// <summary>
         /// Points references to objects inside the copied hierarchy at their copies, and gives the
-        /// copy fresh event and list holders so listeners added later stay with one copy.
+        /// copy its own event, list, array and serializable-class holders (as Unity copies the
+        /// serialized data), so changes made later stay with one copy. Delegates (C# events) are
+        /// not serialized by Unity, so the copy starts without subscribers.
         /// </summary>
         private static void FixReferences(Component c, Dictionary<Object, Object> map)
         {
@@ -768,18 +788,51 @@ namespace UnityEngine
                 {
                     object v = f.GetValue(c);
                     if (v == null) continue;
-                    if (v is Object o)
-                    {
-                        Object mapped;
-                        if (map.TryGetValue(o, out mapped)) f.SetValue(c, mapped);
-                    }
-                    else if (v is ICloneOnInstantiate cl)
-                    {
-                        f.SetValue(c, cl.CloneForInstantiate());
-                    }
+                    if (v is Delegate) { f.SetValue(c, null); continue; }
+                    object copy = CopyValue(v, map, 0);
+                    if (!ReferenceEquals(copy, v)) f.SetValue(c, copy);
                 }
             }
         }
+
+        private static object CopyValue(object v, Dictionary<Object, Object> map, int depth)
+        {
+            if (v == null || depth > 8) return v;
+            if (v is Object o)
+            {
+                Object mapped;
+                return map.TryGetValue(o, out mapped) ? mapped : o;
+            }
+            if (v is ICloneOnInstantiate cl) return cl.CloneForInstantiate();
+            if (v is Delegate || v is string) return v;
+            Type type = v.GetType();
+            if (v is Array array)
+            {
+                Array copy = (Array)array.Clone();
+                for (int i = 0; i < copy.Length; i++) copy.SetValue(CopyValue(array.GetValue(i), map, depth + 1), i);
+                return copy;
+            }
+            if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
+            {
+                IList list = (IList)Activator.CreateInstance(type);
+                foreach (object item in (IList)v) list.Add(CopyValue(item, map, depth + 1));
+                return list;
+            }
+            if (type.IsClass && type.IsSerializable)
+            {
+                object copy = MemberwiseCloneMethod.Invoke(v, null);
+                foreach (FieldInfo f in type.GetFields(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic))
+                {
+                    object fv = f.GetValue(copy);
+                    object fc = fv is Delegate ? null : CopyValue(fv, map, depth + 1);
+                    if (!ReferenceEquals(fc, fv)) f.SetValue(copy, fc);
+                }
+                return copy;
+            }
+            return v;
+        }
+
+        private static readonly MethodInfo MemberwiseCloneMethod = typeof(object).GetMethod("MemberwiseClone", BindingFlags.Instance | BindingFlags.NonPublic);
     }
 
     /// <summary>Stand-in helper: a field holder that a copied component must not share with its source.</summary>
@@ -858,6 +911,41 @@ namespace UnityEngine
         }
 
         public Rect rect { get { return new Rect(-pivot.x * sizeDelta.x, -pivot.y * sizeDelta.y, sizeDelta.x, sizeDelta.y); } }
+
+        /// <summary>Lower-left corner offset from the lower-left anchor (sizeDelta and anchoredPosition kept in step).</summary>
+        public Vector2 offsetMin
+        {
+            get { return anchoredPosition - new Vector2(sizeDelta.x * pivot.x, sizeDelta.y * pivot.y); }
+            set
+            {
+                Vector2 offset = value - offsetMin;
+                sizeDelta = sizeDelta - offset;
+                anchoredPosition = anchoredPosition + new Vector2(offset.x * (1f - pivot.x), offset.y * (1f - pivot.y));
+            }
+        }
+
+        /// <summary>Upper-right corner offset from the upper-right anchor.</summary>
+        public Vector2 offsetMax
+        {
+            get { return anchoredPosition + new Vector2(sizeDelta.x * (1f - pivot.x), sizeDelta.y * (1f - pivot.y)); }
+            set
+            {
+                Vector2 offset = value - offsetMax;
+                sizeDelta = sizeDelta + offset;
+                anchoredPosition = anchoredPosition + new Vector2(offset.x * pivot.x, offset.y * pivot.y);
+            }
+        }
+
+        /// <summary>The rect's corners in world space, clockwise from the lower left.</summary>
+        public void GetWorldCorners(Vector3[] fourCornersArray)
+        {
+            if (fourCornersArray == null || fourCornersArray.Length < 4) return;
+            Rect r = rect;
+            fourCornersArray[0] = TransformPoint(new Vector3(r.x, r.y, 0f));
+            fourCornersArray[1] = TransformPoint(new Vector3(r.x, r.yMax, 0f));
+            fourCornersArray[2] = TransformPoint(new Vector3(r.xMax, r.yMax, 0f));
+            fourCornersArray[3] = TransformPoint(new Vector3(r.xMax, r.y, 0f));
+        }
     }
 
     public static class RectTransformUtility

@@ -1,6 +1,6 @@
 // Stand-in for Unity's event system (UnityEngine.Events, UnityEngine.EventSystems), which cannot
 // be had here: UnityEvent listeners, and pointer events delivered to the handler components of an
-// object.
+// object, and the selection and pointer clicks an input module makes.
 using System;
 using System.Collections.Generic;
 
@@ -45,6 +45,8 @@ namespace UnityEngine.EventSystems
     public interface IPointerExitHandler : IEventSystemHandler { void OnPointerExit(PointerEventData eventData); }
     public interface IPointerDownHandler : IEventSystemHandler { void OnPointerDown(PointerEventData eventData); }
     public interface IPointerUpHandler : IEventSystemHandler { void OnPointerUp(PointerEventData eventData); }
+    public interface ISelectHandler : IEventSystemHandler { void OnSelect(BaseEventData eventData); }
+    public interface IDeselectHandler : IEventSystemHandler { void OnDeselect(BaseEventData eventData); }
 
     public class BaseEventData
     {
@@ -69,6 +71,14 @@ namespace UnityEngine.EventSystems
 
     public class UIBehaviour : MonoBehaviour
     {
+        public bool IsActive() { return isActiveAndEnabled; }
+    }
+
+    public abstract class BaseInputModule : UIBehaviour { }
+
+    public class StandaloneInputModule : BaseInputModule
+    {
+        public bool forceModuleActive { get; set; }
     }
 
     public class EventSystem : UIBehaviour
@@ -86,7 +96,59 @@ namespace UnityEngine.EventSystems
 
         public GameObject currentSelectedGameObject { get; private set; }
 
-        public void SetSelectedGameObject(GameObject selected) { currentSelectedGameObject = selected; }
+        private bool _selectionGuard;
+
+        /// <summary>Moves the selection: the old object gets OnDeselect, the new one OnSelect.</summary>
+        public void SetSelectedGameObject(GameObject selected)
+        {
+            if (_selectionGuard || selected == currentSelectedGameObject) return;
+            _selectionGuard = true;
+            try
+            {
+                BaseEventData data = new BaseEventData(this);
+                ExecuteEvents.Execute(currentSelectedGameObject, data, ExecuteEvents.deselectHandler);
+                currentSelectedGameObject = selected;
+                ExecuteEvents.Execute(currentSelectedGameObject, data, ExecuteEvents.selectHandler);
+            }
+            finally { _selectionGuard = false; }
+        }
+
+        public bool IsPointerOverGameObject() { return PointerOver != null && PointerOver.activeInHierarchy; }
+
+        /// <summary>Host: the object under the mouse pointer, if any.</summary>
+        public GameObject PointerOver { get; set; }
+
+        /// <summary>
+        /// Host: a left click on the object, as the input module delivers it: pointer down (the
+        /// selection moves to the clicked selectable, or is cleared), pointer up, then the click
+        /// to the nearest object up the hierarchy that handles it. False when nothing handled it.
+        /// </summary>
+        public static bool Click(GameObject target)
+        {
+            if (target == null || !target.activeInHierarchy) return false;
+            EventSystem es = current;
+            PointerEventData data = new PointerEventData(es) { button = PointerEventData.InputButton.Left, clickCount = 1, pointerEnter = target };
+            GameObject down = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerDownHandler);
+            if (es != null)
+            {
+                GameObject selectable = ExecuteEvents.GetEventHandler<ISelectHandler>(target);
+                if (selectable != es.currentSelectedGameObject) es.SetSelectedGameObject(null);
+                if (selectable != null) es.SetSelectedGameObject(selectable);
+            }
+            ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerUpHandler);
+            GameObject clicked = ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerClickHandler);
+            return clicked != null || down != null;
+        }
+
+        /// <summary>Host: the pointer moves onto (true) or off (false) the object.</summary>
+        public static void Hover(GameObject target, bool enter)
+        {
+            if (target == null) return;
+            PointerEventData data = new PointerEventData(current) { pointerEnter = enter ? target : null };
+            if (enter) ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerEnterHandler);
+            else ExecuteEvents.ExecuteHierarchy(target, data, ExecuteEvents.pointerExitHandler);
+            if (current != null) current.PointerOver = enter ? target : null;
+        }
 
         protected void OnEnable() { if (!Systems.Contains(this)) Systems.Add(this); }
         protected void OnDisable() { Systems.Remove(this); }
@@ -101,6 +163,26 @@ namespace UnityEngine.EventSystems
         public static EventFunction<IPointerExitHandler> pointerExitHandler = (h, d) => h.OnPointerExit((PointerEventData)d);
         public static EventFunction<IPointerDownHandler> pointerDownHandler = (h, d) => h.OnPointerDown((PointerEventData)d);
         public static EventFunction<IPointerUpHandler> pointerUpHandler = (h, d) => h.OnPointerUp((PointerEventData)d);
+        public static EventFunction<ISelectHandler> selectHandler = (h, d) => h.OnSelect(d);
+        public static EventFunction<IDeselectHandler> deselectHandler = (h, d) => h.OnDeselect(d);
+
+        /// <summary>The nearest object from the target up the hierarchy with an active T handler.</summary>
+        public static GameObject GetEventHandler<T>(GameObject root) where T : IEventSystemHandler
+        {
+            for (Transform t = root != null ? root.transform : null; t != null; t = t.parent)
+                foreach (Component c in t.gameObject.GetComponents<Component>())
+                    if (c is T && (!(c is Behaviour b) || b.isActiveAndEnabled)) return t.gameObject;
+            return null;
+        }
+
+        /// <summary>Executes on the nearest handler up the hierarchy; returns the object that handled it.</summary>
+        public static GameObject ExecuteHierarchy<T>(GameObject root, BaseEventData eventData, EventFunction<T> callbackFunction) where T : IEventSystemHandler
+        {
+            GameObject handler = GetEventHandler<T>(root);
+            if (handler == null) return null;
+            Execute(handler, eventData, callbackFunction);
+            return handler;
+        }
 
         /// <summary>Calls the handler on every active component of the object that implements T.</summary>
         public static bool Execute<T>(GameObject target, BaseEventData eventData, EventFunction<T> functor) where T : IEventSystemHandler

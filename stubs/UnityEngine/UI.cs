@@ -56,8 +56,23 @@ namespace UnityEngine.UI
         public class ToggleEvent : UnityEvent<bool> { }
 
         private bool _isOn;
+        private ToggleGroup _group;
 
         public ToggleEvent onValueChanged { get; set; } = new ToggleEvent();
+
+        public Graphic graphic { get; set; }
+
+        /// <summary>In a group, turning this toggle on turns the others off.</summary>
+        public ToggleGroup group
+        {
+            get { return _group; }
+            set
+            {
+                if (_group != null) _group.UnregisterToggle(this);
+                _group = value;
+                if (_group != null) _group.RegisterToggle(this);
+            }
+        }
 
         public bool isOn
         {
@@ -65,7 +80,10 @@ namespace UnityEngine.UI
             set
             {
                 if (_isOn == value) return;
+                if (!value && _group != null && _group.isActiveAndEnabled && !_group.allowSwitchOff && !_group.AnyTogglesOnExcept(this)) return;
                 _isOn = value;
+                if (graphic != null) graphic.enabled = value;
+                if (value && _group != null) _group.NotifyToggleOn(this);
                 onValueChanged.Invoke(value);
             }
         }
@@ -78,8 +96,4 @@ namespace UnityEngine.UI
         }
     }
 
-    public partial class InputField : Selectable
-    {
-        public string text { get; set; } = string.Empty;
-    }
 }

@@ -12,5 +12,16 @@ namespace UnityEngine.UI.Youthcat
         }
 
         public IconConfig[] iconMappings = new IconConfig[0];
+
+        /// <summary>How many of the mappings carry a tag.</summary>
+        public int countInUse
+        {
+            get
+            {
+                int n = 0;
+                if (iconMappings != null) foreach (IconConfig c in iconMappings) if (c != null && !string.IsNullOrEmpty(c.tag)) n++;
+                return n;
+            }
+        }
     }
 }
