@@ -322,7 +322,7 @@ namespace DallaTor.UI
                 FillItem(index, entry);
             }
             _lines.Add(entry);
-            if (kind == LineKind.Assistant) UpdateReplyActionAvailability();
+            UpdateReplyActionAvailability();
             TrimHistory();
             _dirty = true;
         }

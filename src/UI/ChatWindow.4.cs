@@ -9,7 +9,6 @@ namespace DallaTor.UI
 {
     internal sealed partial class ChatWindow
     {
-
         private void EnsureChatIndex()
         {
             if (_panel == null) return;

@@ -82,6 +82,32 @@ namespace DallaTor.Tests.UI
         }
 
         [Fact]
+        public void SettingsButtonAndGameMenuEntryOpenTheOtherScreens()
+        {
+            Click(Panel.Find("panel-bg/btn-box/setting-wnd-btn"));
+            UIOptionWindow options = _root.optionWindow;
+            Assert.False(_chat.IsOpen);
+            Assert.True(options.gameObject.activeSelf);
+            Assert.Equal(5, options.tabButtons.Length);
+            Assert.Equal(4, options.tabIndex);
+            Assert.Equal("DallaTor", options.tabTexts[4].text);
+            Transform page = options.tabTweeners[4].transform.Find("settings-page");
+            Assert.True(page.gameObject.activeInHierarchy);
+            Assert.True(page.Find("content/pane-model").gameObject.activeSelf);
+            Click(page.Find("nav/nav-general"));
+            Assert.True(page.Find("content/pane-general").gameObject.activeSelf);
+            Assert.False(page.Find("content/pane-model").gameObject.activeSelf);
+
+            bool opened = false;
+            Assert.True(AgentMenuButton.Ensure(KeyCode.R, () => opened = true));
+            _root.uiGame.gameMenu._Open();
+            Transform entry = _root.uiGame.gameMenu.transform.Find("button-agent");
+            Assert.Equal(_root.uiGame.gameMenu.screenshotButton.transform.GetSiblingIndex() + 1, entry.GetSiblingIndex());
+            Click(entry);
+            Assert.True(opened);
+        }
+
+        [Fact]
         public void StreamedReplyEndsAsOneReplyWithItsThinking()
         {
             _chat.AppendUser("电力不够怎么办");
