@@ -444,9 +444,10 @@ namespace DallaTor.UI
             _lastStreamRenderLength = -1;
             if (_replyTemplate != null)
             {
-                if (EnsureReplyForTurn() == null) return;
+                ReplyView reply = EnsureReplyForTurn();
+                if (reply == null) return;
                 _streamItem = FindTurnReplyItem(_currentTurnId);
-                _items[_streamItem].Reply.Body.gameObject.SetActive(true);
+                if (reply.Body != null) reply.Body.gameObject.SetActive(true);
             }
             else
             {

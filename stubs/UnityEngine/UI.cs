@@ -88,7 +88,11 @@ namespace UnityEngine.UI
             }
         }
 
-        public void SetIsOnWithoutNotify(bool value) { _isOn = value; }
+        public void SetIsOnWithoutNotify(bool value)
+        {
+            _isOn = value;
+            if (graphic != null) graphic.enabled = value;
+        }
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
