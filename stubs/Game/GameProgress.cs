@@ -17,9 +17,9 @@ public partial class TechState
 public partial class GameHistoryData
 {
     public Dictionary<int, TechState> techStates = new Dictionary<int, TechState>();
-    /// <summary>The research queue: fixed slots, 0 = empty; the first is being researched.</summary>
+    /// <summary>The research queue: fixed slots, 0 = empty; the first is researched unless the queue is paused.</summary>
     public int[] techQueue = new int[8];
-    public int currentTech { get { return techQueue != null && techQueue.Length > 0 ? techQueue[0] : 0; } }
+    public int currentTech { get { return !techQueuePaused && techQueue != null && techQueue.Length > 0 ? techQueue[0] : 0; } }
     public int techSpeed = 1;
     public HashSet<int> recipeUnlocked = new HashSet<int>();
     public HashSet<int> tutorialUnlocked = new HashSet<int>();

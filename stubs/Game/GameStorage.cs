@@ -96,6 +96,7 @@ public partial class StorageComponent
             if (grids[i].count == 0)
             {
                 grids[i].itemId = grids[i].filter;
+                grids[i].stackSize = grids[i].filter > 0 ? StackSizeOf(grids[i].filter) : 0;
                 grids[i].inc = 0;
             }
         }
@@ -106,7 +107,10 @@ public partial class StorageComponent
     {
         if (gridIndex < 0 || gridIndex >= size) return;
         grids[gridIndex].filter = filterId;
-        if (grids[gridIndex].count == 0) grids[gridIndex].itemId = filterId;
+        if (grids[gridIndex].count > 0) return;
+        // An empty grid shows the filtered item, with that item's stack size.
+        grids[gridIndex].itemId = filterId;
+        grids[gridIndex].stackSize = filterId > 0 ? StackSizeOf(filterId) : 0;
     }
 
     public void SetBans(int newBans)

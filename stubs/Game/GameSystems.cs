@@ -668,7 +668,8 @@ public partial class CargoContainer
 
 public partial class FactorySystem
 {
-    /// <summary>Returns an assembler's buffered inputs and outputs to the player's inventory.</summary>
+    /// <summary>Returns an assembler's buffered inputs (with their proliferator points) and outputs to
+    /// the player's inventory; what does not fit is thrown to the ground.</summary>
     public void TakeBackItems_Assembler(Player player, int assemblerId)
     {
         if (player == null || assemblerId <= 0 || assemblerId >= assemblerPool.Length) return;
@@ -676,8 +677,10 @@ public partial class FactorySystem
         if (a.requires != null && a.served != null)
             for (int i = 0; i < a.requires.Length && i < a.served.Length; i++)
             {
-                if (a.served[i] > 0) player.TryAddItemToPackage(a.requires[i], a.served[i], 0, true);
+                int inc = a.incServed != null && i < a.incServed.Length ? a.incServed[i] : 0;
+                if (a.served[i] > 0) player.TryAddItemToPackage(a.requires[i], a.served[i], inc, true);
                 a.served[i] = 0;
+                if (a.incServed != null && i < a.incServed.Length) a.incServed[i] = 0;
             }
         if (a.products != null && a.produced != null)
             for (int i = 0; i < a.products.Length && i < a.produced.Length; i++)
