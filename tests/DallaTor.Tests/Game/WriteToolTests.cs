@@ -15,6 +15,7 @@ namespace DallaTor.Tests.Game
         private readonly GameToolDispatcher _tools = new GameToolDispatcher(Plugin.Log);
         private readonly UIGame _ui;
         private readonly string _docs = Path.Combine(Path.GetTempPath(), "dallator-write-" + Guid.NewGuid().ToString("N"));
+        private readonly string _oldDocs = GameConfig.gameDocumentFolder;
 
         public WriteToolTests()
         {
@@ -28,6 +29,7 @@ namespace DallaTor.Tests.Game
         {
             WriteActionStack.Clear();
             GameUi.Tear();
+            GameConfig.gameDocumentFolder = _oldDocs;
             if (Directory.Exists(_docs)) Directory.Delete(_docs, true);
         }
 
@@ -351,6 +353,7 @@ namespace DallaTor.Tests.Game
         {
             if (UIRoot.instance != null) UnityEngine.Object.DestroyImmediate(UIRoot.instance.gameObject);
             UIRoot.instance = null;
+            UIGame.viewMode = EViewMode.Normal;
         }
     }
 }
