@@ -27,8 +27,6 @@ namespace DallaTor.Core
         public const string ModeSpawnNode = "spawnNode";
         public const string ExeName = "dallator-sidecar.exe";
 
-        // 与 Plugin.PluginVersion 保持一致（hello.modVersion）。
-        private const string ModVersion = "1.2.342";
         private const int PollMs = 50;
 
         private readonly PluginConfig _config;
@@ -120,7 +118,7 @@ namespace DallaTor.Core
                     Host = info.Host,
                     Port = info.Port,
                     Token = info.Token,
-                    ModVersion = ModVersion,
+                    ModVersion = Plugin.PluginVersion,
                     GameVersion = GameRefs.GameVersion,
                     GameLanguage = GameRefs.LanguageCode,
                     Capabilities = BuildCapabilities(),

@@ -123,6 +123,8 @@ namespace BepInEx.Logging
 
         public void Log(LogLevel level, object data)
         {
+            // Like BepInEx's console, debug lines are hidden unless asked for.
+            if (level == LogLevel.Debug && !Logger.ShowDebug) return;
             Logger.Write("[" + level + " : " + SourceName + "] " + data);
         }
 
@@ -140,6 +142,9 @@ namespace BepInEx.Logging
 
         /// <summary>Where log lines go; standard output unless the host points it elsewhere.</summary>
         public static Action<string> Sink { get; set; } = Console.WriteLine;
+
+        /// <summary>Whether debug lines are written (environment DALLATOR_DEBUG_LOG=1).</summary>
+        public static bool ShowDebug { get; set; } = Environment.GetEnvironmentVariable("DALLATOR_DEBUG_LOG") == "1";
 
         public static ManualLogSource CreateLogSource(string sourceName) { return new ManualLogSource(sourceName); }
 

@@ -43,6 +43,9 @@ public partial class UIRoot
         game.starmapWindow = Window<ManualBehaviour>("Starmap Window", inGame);
         game.markerWindow = Window<ManualBehaviour>("Marker Window", inGame);
         game.mechaWindow = Window<ManualBehaviour>("Mecha Window", inGame);
+        WindowFrame(game.mechaWindow.transform);
+        Image beaconInput = Node("scroll-view", Node("editor", Node("to-do-list", game.markerWindow.transform))).gameObject.AddComponent<Image>();
+        beaconInput.sprite = GameSprite("input-field-1");
         game.replicator = Window<UIReplicatorWindow>("Replicator Window", inGame);
         game.statWindow = Window<UIStatisticsWindow>("Statistics Window", inGame);
         game.statWindow.achievementPanelUI = Window<UIAchievementPanel>("achievement-panel", game.statWindow.transform);
@@ -60,6 +63,32 @@ public partial class UIRoot
         root.uiMainMenu = Window<UIMainMenu>("Main Menu", root.overlayCanvas.transform);
         instance = root;
         return root;
+    }
+
+    /// <summary>The game's window frame: panel-bg with border and glass, on the game's sprites (blank art).</summary>
+    private static void WindowFrame(Transform window)
+    {
+        Transform bg = Node("panel-bg", window);
+        Image panel = bg.gameObject.AddComponent<Image>();
+        panel.sprite = GameSprite("window-trsl-1");
+        panel.color = new Color(0.09f, 0.12f, 0.16f, 0.92f);
+        Image border = Node("border", bg).gameObject.AddComponent<Image>();
+        border.sprite = GameSprite("window-border-1");
+        border.color = new Color(0.45f, 0.6f, 0.75f, 0.6f);
+        Image glass = Node("glass", bg).gameObject.AddComponent<Image>();
+        glass.sprite = GameSprite("window-glass-1");
+        glass.color = new Color(1f, 1f, 1f, 0.05f);
+    }
+
+    /// <summary>A sprite of the game's resources (UI/Textures/Sprites/Sci-fi), blank, found by Resources.Load.</summary>
+    private static Sprite GameSprite(string name)
+    {
+        Sprite found = Resources.Load<Sprite>(name);
+        if (found != null) return found;
+        Sprite sprite = Sprite.Create(new Texture2D(4, 4), new Rect(0f, 0f, 4f, 4f), new Vector2(0.5f, 0.5f));
+        sprite.name = name;
+        Engine.RegisterAsset(sprite);
+        return sprite;
     }
 
     private static UIOptionWindow BuildOptionWindow(Transform parent)

@@ -158,6 +158,9 @@ namespace UnityEngine.UI
                 m_WasCanceled = true;
                 DeactivateInputField();
             }
+            // Keys the field itself handles while focused, as Unity's does in its update.
+            if (isFocused && (Input.GetKeyDown(KeyCode.Return) || Input.GetKeyDown(KeyCode.KeypadEnter))) Enter();
+            if (isFocused && Input.GetKeyDown(KeyCode.Backspace)) Backspace();
         }
 
         protected virtual void OnDisable() { DeactivateInputField(); }

@@ -21,7 +21,7 @@ namespace DallaTor.Tests.Game
         /// <summary>A fresh copy of the demo prototypes and save, so no test sees another's changes.</summary>
         public static void Load()
         {
-            if (Plugin.Log == null) Plugin.Log = new ManualLogSource("test");
+            TestLog.Ensure();
             GameLoader.LoadPrototypes(Path.Combine(Dir, "prototypes.json"));
             GameLoader.LoadSave(Path.Combine(Dir, "demo-save.json"));
             GameGoals.Reset();

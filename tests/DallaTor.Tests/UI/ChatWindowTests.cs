@@ -27,7 +27,7 @@ namespace DallaTor.Tests.UI
         public ChatWindowTests()
         {
             Engine.Reset();
-            if (Plugin.Log == null) Plugin.Log = new ManualLogSource("test");
+            TestLog.Ensure();
             GameMain.isRunning = true;
             GameMain.isLoading = false;
             GameMain.mainPlayer = new Player();
