@@ -71,9 +71,9 @@ namespace DallaTor.Tests.UI
             Assert.True(_chat.InputFocused);
             Assert.True(InputField.Type("造一条"));
             UnityEngine.Input.PressKey(KeyCode.Return);
-            InputField.Type("\n");
             Frame();
             UnityEngine.Input.ReleaseKey(KeyCode.Return);
+            Frame();
             Assert.Equal("造一条", sent);
 
             Click(Panel.Find("panel-bg/btn-box/close-wnd-btn"));
