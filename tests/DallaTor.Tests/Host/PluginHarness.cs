@@ -37,6 +37,7 @@ namespace DallaTor.Tests.Host
             Engine.Reset();
             Chainloader.PluginInfos.Clear();
             WriteActionStack.Clear();
+            VFInput.inputing = false;
             Paths.PluginPath = Path.Combine(Root, "plugins");
             Paths.ConfigPath = Path.Combine(Root, "config");
             Directory.CreateDirectory(Paths.ConfigPath);
