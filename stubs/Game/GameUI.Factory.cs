@@ -10,7 +10,7 @@ public partial class UIRoot
 {
     /// <summary>
     /// Builds the game's UI: an event system, the overlay canvases with the tip layers, the
-    /// in-game UI with its windows (closed), the game menu with its screenshot button, the
+    /// in-game UI with its windows (closed; the warning bar shown), the game menu with its screenshot button, the
     /// options window (closed) with four tabs and an apply button, and the main menu (closed).
     /// The result is UIRoot.instance.
     /// </summary>
@@ -38,6 +38,7 @@ public partial class UIRoot
         game.blueprintBrowser = Window<UIBlueprintBrowser>("Blueprint Browser", inGame);
         game.blueprintBrowser.inspector = Window<UIBlueprintInspector>("inspector", game.blueprintBrowser.transform);
         game.warningWindow = Window<UIWarningWindow>("Warning Window", inGame);
+        game.warningWindow.gameObject.SetActive(true);
         game.inventoryWindow = Window<ManualBehaviour>("Player Inventory", inGame);
         game.techTree = Window<UITechTree>("Tech Tree", inGame);
         game.starmapWindow = Window<ManualBehaviour>("Starmap Window", inGame);

@@ -123,9 +123,48 @@ public partial class UIBlueprintBrowser : ManualBehaviour
     public void SetCurrentDirectory(string fullPath) { currentDirectory = fullPath; }
 }
 
+/// <summary>
+/// The warning bar: one icon per signal of the live warnings ("signal-&lt;id&gt;", refreshed each
+/// frame); hoverSignalId is the signal of the icon under the pointer (0 when none).
+/// </summary>
 public partial class UIWarningWindow : ManualBehaviour
 {
     public int hoverSignalId;
+
+    protected void Update()
+    {
+        WarningSystem ws = GameMain.data != null ? GameMain.data.warningSystem : null;
+        HashSet<int> live = new HashSet<int>();
+        for (int i = 1; ws != null && i < ws.warningCursor && i < ws.warningPool.Length; i++)
+            if (ws.warningPool[i].id == i && ws.warningPool[i].state > 0) live.Add(ws.warningPool[i].signalId);
+        for (int i = transform.childCount - 1; i >= 0; i--)
+        {
+            UIWarningSignalIcon icon = transform.GetChild(i).GetComponent<UIWarningSignalIcon>();
+            if (icon == null || live.Remove(icon.signalId)) continue;
+            if (hoverSignalId == icon.signalId) hoverSignalId = 0;
+            icon.transform.SetParent(null, false);
+            Destroy(icon.gameObject);
+        }
+        foreach (int signalId in live)
+        {
+            GameObject go = new GameObject("signal-" + signalId, typeof(RectTransform));
+            go.transform.SetParent(transform, false);
+            go.AddComponent<UnityEngine.UI.Image>();
+            UIWarningSignalIcon icon = go.AddComponent<UIWarningSignalIcon>();
+            icon.window = this;
+            icon.signalId = signalId;
+        }
+    }
+}
+
+/// <summary>An icon of the warning bar: the pointer over it is the window's hoverSignalId.</summary>
+public partial class UIWarningSignalIcon : MonoBehaviour, UnityEngine.EventSystems.IPointerEnterHandler, UnityEngine.EventSystems.IPointerExitHandler
+{
+    public UIWarningWindow window;
+    public int signalId;
+
+    public void OnPointerEnter(UnityEngine.EventSystems.PointerEventData eventData) { window.hoverSignalId = signalId; }
+    public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { if (window.hoverSignalId == signalId) window.hoverSignalId = 0; }
 }
 
 public partial class UIGoalPanel : ManualBehaviour

@@ -1,0 +1,151 @@
+using System;
+using System.IO;
+using System.Linq;
+using UnityEngine;
+using UnityEngine.UI;
+using DallaTor.Game.Tools;
+using Xunit;
+
+namespace DallaTor.Tests.Host
+{
+    /// <summary>Cards, links, tethers, AI goals, exports and markers, driven through the Plugin component.</summary>
+    [Collection("plugin")]
+    public sealed class CardsGoalsTests
+    {
+        /// <summary>The player picks "takeover": write tools run without the confirm dialog.</summary>
+        private static PluginHarness Takeover()
+        {
+            PluginHarness h = new PluginHarness();
+            h.Plugin.ApplyPermissionLevelFromSettings("takeover");
+            h.Until(() => h.Client.Config.PermissionLevel == "takeover");
+            return h;
+        }
+
+        /// <summary>
+        /// Opens the window if closed, sends the text and waits until the turn has ended: the reply
+        /// (not a tool card) has brought the expected text once more and the status is back to ready.
+        /// </summary>
+        private static void Ask(PluginHarness h, string text, string expect = "的结果")
+        {
+            if (!h.WindowOpen) h.Press(KeyCode.R);
+            int before = Count(h.Transcript, expect);
+            h.Send(text);
+            h.Until(() => Count(h.Transcript, expect) > before && h.Status == "就绪");
+        }
+
+        private static int Count(string text, string part) { return (text.Length - text.Replace(part, "").Length) / part.Length; }
+
+        /// <summary>The newest shown card whose name starts with the prefix.</summary>
+        private static GameObject Card(PluginHarness h, string prefix)
+        {
+            return h.Panel.Find("content-column/output/scroll-view/viewport/content").GetComponentsInChildren<Button>(false)
+                .Select(b => b.gameObject).Last(g => g.name.StartsWith(prefix, StringComparison.Ordinal));
+        }
+
+        [Fact]
+        public void BlueprintCardOpensTheInspectorAndPastesFromTheGlobeView()
+        {
+            string docs = GameConfig.gameDocumentFolder;
+            using (PluginHarness h = Takeover())
+            {
+                try
+                {
+                    GameConfig.gameDocumentFolder = Path.Combine(h.Root, "docs");
+                    Ask(h, "save it game_copy_blueprint {\"entityIds\":[3,4],\"name\":\"熔炉\"}");
+                    GameObject card = Card(h, "blueprint-card-");
+                    Assert.Contains("熔炉", PluginHarness.Texts(card.transform));
+                    UIGame ui = UIRoot.instance.uiGame;
+                    string file = Path.Combine(GameConfig.blueprintFolder, "DallaTor", "熔炉.txt");
+
+                    h.Click(card);
+                    Assert.False(h.WindowOpen);
+                    Assert.True(ui.blueprintBrowser.active && ui.blueprintBrowser.inspector.active);
+                    Assert.Equal(Path.GetDirectoryName(file), ui.blueprintBrowser.currentDirectory);
+                    Assert.Equal(file, ui.blueprintBrowser.inspector.blueprintPath);
+
+                    // Without blueprints unlocked the window stays open with the reason.
+                    GameMain.history.blueprintLimit = 0;
+                    h.Press(KeyCode.R);
+                    GameObject use = card.transform.Find("content/actions/use").gameObject;
+                    h.Click(use);
+                    Assert.True(h.WindowOpen);
+                    Assert.Contains("尚未解锁蓝图粘贴", h.Transcript);
+
+                    // From the planet map: the map closes before paste mode starts.
+                    GameMain.history.blueprintLimit = 2000;
+                    ui.OpenGlobemap();
+                    h.Click(use);
+                    Assert.False(h.WindowOpen || ui.globemap.active);
+                    PlayerAction_Build build = GameMain.mainPlayer.controller.actionBuild;
+                    Assert.Equal(EBlueprintMode.Paste + " " + file, build.blueprintMode + " " + build.pastingPath);
+                }
+                finally { GameConfig.gameDocumentFolder = docs; }
+            }
+        }
+
+        private const string TetherBuilding = "game_tether_add {\"kind\":\"building\",\"planetId\":102,\"buildingId\":17}";
+
+        private static Vector3 Building17 { get { return GameMain.data.localPlanet.factory.entityPool[17].pos; } }
+
+        /// <summary>The live warnings of the tether signal.</summary>
+        private static WarningData[] TetherWarnings()
+        {
+            return GameMain.data.warningSystem.warningPool.Where(w => w.id > 0 && w.signalId == 519).ToArray();
+        }
+
+        [Fact]
+        public void LinkCardFocusesTheBuildingAndItsButtonTogglesTheTether()
+        {
+            using (PluginHarness h = Takeover())
+            {
+                Ask(h, "mark it " + TetherBuilding);
+                // The tool's GameTether.Added and the sidecar's link_card give one card.
+                GameObject card = Card(h, "link-card-");
+                Assert.Single(card.transform.parent.Cast<Transform>(), t => t.name.StartsWith("link-card-", StringComparison.Ordinal));
+                Assert.Contains("#17", PluginHarness.Texts(card.transform));
+                Text use = card.transform.Find("content/actions/use/label").GetComponent<Text>();
+                Assert.Equal("已定位", use.text);
+
+                UIGlobemap map = UIRoot.instance.uiGame.globemap;
+                h.Click(card);
+                Assert.True(map.active);
+                Assert.Equal(Building17, map.viewTarget);
+
+                h.Click(use.transform.parent.gameObject);
+                Assert.Equal("定位 0", use.text + " " + GameTether.List()["items"].Count);
+                h.Click(use.transform.parent.gameObject);
+                Assert.Equal("已定位 1", use.text + " " + GameTether.List()["items"].Count);
+            }
+        }
+
+        [Fact]
+        public void TethersKeepTheirMarkerAndArrowUntilReachedOrClearedFromTheWarningBar()
+        {
+            using (PluginHarness h = Takeover())
+            {
+                Ask(h, TetherBuilding);
+                Ask(h, "game_tether_add {\"kind\":\"planet\",\"planetId\":201}");
+                Ask(h, "game_tether_list");
+                Assert.Contains("当前方位指示 2 个", h.Transcript);
+                PlayerNavigation nav = GameMain.mainPlayer.navigation;
+                Assert.Equal(Building17, TetherWarnings().Single().localPos);
+                Assert.Equal(201, nav.indicatorAstroId);
+
+                // The player walks to the building: its tether and marker go, the arrow stays.
+                GameMain.mainPlayer.position = Building17;
+                h.Frames(2);
+                Assert.Empty(TetherWarnings());
+                Assert.Equal("1 201", GameTether.List()["items"].Count + " " + nav.indicatorAstroId);
+
+                // A right click on the tether's icon in the warning bar clears all.
+                GameMain.mainPlayer.position = Vector3.zero;
+                Ask(h, TetherBuilding);
+                h.Frames(2);
+                UnityEngine.EventSystems.EventSystem.Hover(UIRoot.instance.uiGame.warningWindow.transform.Find("signal-519").gameObject, true);
+                h.Press(KeyCode.Mouse1);
+                Assert.Equal("0 0", GameTether.List()["items"].Count + " " + nav.indicatorAstroId);
+                Assert.Empty(TetherWarnings());
+            }
+        }
+    }
+}
