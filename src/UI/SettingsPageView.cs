@@ -547,6 +547,10 @@ namespace DallaTor.UI
             {
                 VersionUnity.text = Application.unityVersion;
             }
+            if (DataDirValue != null)
+            {
+                DataDirValue.text = DataDirProvider != null ? DataDirProvider() : string.Empty;
+            }
         }
 
         private static string BepInExVersion()

@@ -163,7 +163,10 @@ sealed partial class Connection
         finally { _waits.TryRemove(key, out _); }
     }
 
-    /// <summary>provider.test / model.catalog：请求里的 baseUrl、apiKey 优先，否则用已存的。</summary>
+    /// <summary>
+    /// provider.test / model.catalog：请求里的 baseUrl、apiKey 优先，否则用已存的。地址回 404 且不以 /v1
+    /// 结尾时再试 &lt;baseUrl&gt;/v1，答上来的那个作为 resolvedBaseUrl 回报。
+    /// </summary>
     async Task ProviderRequest(string type, string id, JsonObject p)
     {
         string provider = p.Str("provider", "");
@@ -172,6 +175,11 @@ sealed partial class Connection
         string baseUrl = string.IsNullOrWhiteSpace(p.Str("baseUrl")) ? stored.Str("baseUrl") : p.Str("baseUrl").Trim();
         string key = string.IsNullOrWhiteSpace(p.Str("apiKey")) ? stored.Str("apiKey") : p.Str("apiKey").Trim();
         var probe = await Catalog.Probe(baseUrl, key);
+        if (probe.Long("status") == 404 && !baseUrl.TrimEnd('/').EndsWith("/v1"))
+        {
+            var v1 = await Catalog.Probe(baseUrl.TrimEnd('/') + "/v1", key);
+            if (v1.Long("status") != 404) { probe = v1; baseUrl = baseUrl.TrimEnd('/') + "/v1"; }
+        }
         var reply = new JsonObject { ["provider"] = provider, ["resolvedBaseUrl"] = baseUrl };
         if (type == "provider.test")
         {

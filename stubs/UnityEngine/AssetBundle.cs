@@ -17,7 +17,8 @@
 // (relative to this node, quoted when it holds spaces; @. is the node itself, @.. its parent):
 // a GameObject, Transform or component of the property's type found there. LoadAsset builds the
 // hierarchy as a prefab asset (outside the scene) that Instantiate copies; art (sprites,
-// textures) is absent.
+// textures) is absent, except that an asset whose one line is "texture WxH" loads as a blank
+// Texture2D of that size.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -71,6 +72,12 @@ namespace UnityEngine
         {
             List<string> lines;
             if (assetName == null || !_assets.TryGetValue(assetName, out lines)) return null;
+            if (lines.Count == 1 && lines[0].StartsWith("texture ", StringComparison.Ordinal))
+            {
+                if (!type.IsAssignableFrom(typeof(Texture2D))) return null;
+                string[] size = lines[0].Substring(8).Trim().Split('x');
+                return new Texture2D(int.Parse(size[0], CultureInfo.InvariantCulture), int.Parse(size[1], CultureInfo.InvariantCulture)) { name = assetName };
+            }
             GameObject go;
             if (!_built.TryGetValue(assetName, out go) || go == null)
             {
