@@ -47,6 +47,8 @@ namespace DallaTor.Tests.Host
             UIRoot.CreateForHost();
             Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin)).Instance;
             Until(() => Client != null && Client.State == ConnectionState.Ready && Status != null);
+            // The save is bound (its conversations known to the window) before the player types.
+            Until(() => !string.IsNullOrEmpty(((DallaTor.UI.ChatWindow)typeof(Plugin).GetField("_chat", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin)).ActiveConversationId));
             if (!configureKey) return;
             Client.SendConfigSet(providerConfig: JsonValue.Parse("{\"deepseek\":{\"apiKey\":\"k\",\"models\":[{\"id\":\"deepseek-v4-flash\"}]}}"), activeProvider: "deepseek");
             Until(() => Client.Config.IsReady);
