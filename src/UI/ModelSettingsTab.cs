@@ -220,7 +220,7 @@ namespace DallaTor.UI
         }
 
         /// <summary>快捷键页是否正在录入按键。</summary>
-        public static bool IsCapturingKey => _keysPage != null && _keysPage.IsCapturing;
+        public static bool IsCapturingKey => _keysPage != null && _keysPage.HoldsKeys;
 
         /// <summary>每帧驱动各分页；页面根已被销毁时丢掉分页引用。</summary>
         public static void Tick()

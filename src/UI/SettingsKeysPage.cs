@@ -26,6 +26,8 @@ namespace DallaTor.UI
         /// </summary>
         private string _capturing;
         private float _captureStartedAt;
+        /// <summary>捕获到按键的那一帧：这次按下归捕获所有，热键不能再拿它切窗口。</summary>
+        private int _capturedFrame = -1;
 
         public SettingsKeysPage(SettingsPageView view)
         {
@@ -35,6 +37,11 @@ namespace DallaTor.UI
         }
 
         public bool IsCapturing => !string.IsNullOrEmpty(_capturing);
+
+        /// <summary>
+        /// Capturing, or a capture took its chord this frame. The hotkey yields to both.
+        /// </summary>
+        public bool HoldsKeys => IsCapturing || _capturedFrame == Time.frameCount;
 
         private void Wire()
         {
@@ -120,6 +127,7 @@ namespace DallaTor.UI
                 return;
             }
 
+            _capturedFrame = Time.frameCount;
             Apply(_capturing, chord);
         }
 

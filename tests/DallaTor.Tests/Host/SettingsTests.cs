@@ -58,7 +58,9 @@ namespace DallaTor.Tests.Host
 
         private static string Cfg(PluginHarness h) { return File.ReadAllText(h.Plugin.Config.ConfigFilePath); }
 
-        private static Transform[] Rows(Transform list, string name) { return list.Cast<Transform>().Where(t => t.name == name && t.gameObject.activeSelf).ToArray(); }
+        private static Transform[] Rows(Transform list, string name = null) { return list.Cast<Transform>().Where(t => (name == null || t.name == name) && t.gameObject.activeSelf).ToArray(); }
+
+        private static string[] Names(Transform list) { return Rows(list).Select(t => t.name).ToArray(); }
 
         [Fact]
         public void TheTabAppearsInTheGameOptionsWindowAndTheGeneralPageSetsPermissionShowsVersionsAndCopies()
@@ -106,7 +108,7 @@ namespace DallaTor.Tests.Host
                 presets.OnItemButtonClick(presets.Items.IndexOf("OpenAI"));
                 Assert.Equal("openai", pane.Find("provider-pane/add-provider-row/input").GetComponent<InputField>().text);
                 Click(h, pane, "provider-pane/add-provider-row/button");
-                Assert.Equal(new[] { "provider-deepseek", "provider-openai" }, Rows(providers, "provider-deepseek").Concat(Rows(providers, "provider-openai")).Select(t => t.name));
+                Assert.Equal(new[] { "provider-deepseek", "provider-openai" }, Names(providers));
                 Assert.Equal("OpenAI", Text(editor, "editor-head/title"));
 
                 Type(h, editor.Find("add-model-row/input"), "gpt-x");
@@ -114,7 +116,7 @@ namespace DallaTor.Tests.Host
                 Type(h, editor.Find("add-model-row/input"), "gpt-y");
                 Click(h, editor, "add-model-row/button");
                 Click(h, Rows(models, "model-gpt-y")[0], "delete-button");
-                Assert.Equal(new[] { "model-gpt-x" }, models.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
+                Assert.Equal(new[] { "model-gpt-x" }, Names(models));
                 Click(h, Rows(models, "model-gpt-x")[0]);
                 Assert.Equal("当前", Text(Rows(models, "model-gpt-x")[0], "badge"));
                 Type(h, editor.Find("api-key-row/api-key-input"), "sk-openai");
@@ -124,7 +126,7 @@ namespace DallaTor.Tests.Host
                 Click(h, editor, "editor-head/delete-button");
                 Click(h, editor, "editor-head/delete-button");
                 Assert.Equal("至少保留一个供应商", Text(editor, "editor-hint"));
-                Assert.Equal(new[] { "provider-openai" }, providers.Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
+                Assert.Equal(new[] { "provider-openai" }, Names(providers));
                 Assert.Equal("deepseek", SidecarFile(h, "config.json")["activeProvider"].AsString());
 
                 Click(h, Options, "apply-button");
@@ -134,11 +136,10 @@ namespace DallaTor.Tests.Host
                 Assert.Equal(new[] { "openai" }, config["providers"].Members.Select(m => m.Key));
                 Assert.Equal("sk-openai", config["providers"]["openai"]["apiKey"].AsString());
                 // The drafts refresh from config.state: the key is never shown back, only that one is stored.
-                h.Until(() => h.Client.Config.Provider == "openai");
-                h.Frames(31);
                 InputField key = editor.Find("api-key-row/api-key-input").GetComponent<InputField>();
+                h.Until(() => ((Text)key.placeholder).text == "已配置，留空不修改");
                 Assert.Equal("", key.text);
-                Assert.Equal("已配置，留空不修改", ((Text)key.placeholder).text);
+                Assert.Equal(new[] { "provider-openai" }, Names(providers));
                 Assert.DoesNotContain("sk-openai", PluginHarness.Texts(Page));
             }
         }
@@ -241,10 +242,12 @@ namespace DallaTor.Tests.Host
                 h.Press(KeyCode.R);
                 Assert.Equal("已被「打开 / 关闭聊天窗」使用", Text(send, "conflict-text"));
                 Assert.Equal("Enter", Text(send, "key-label"));
+                Assert.False(h.WindowOpen);   // the captured press is not also the hotkey
 
                 Click(h, open, "input");
                 h.Press(KeyCode.F8);
                 Assert.Equal("F8", Text(open, "key-label"));
+                Assert.False(h.WindowOpen);
                 Assert.Contains("Hotkey = F8", Cfg(h));
                 Click(h, send, "input");
                 h.Press(KeyCode.F9);
@@ -386,13 +389,12 @@ namespace DallaTor.Tests.Host
                     JsonValue ext = SidecarFile(h, "extensions.json")["extensions"][0];
                     Assert.Equal("example.stockpile", ext["guid"].AsString());
                     Assert.Equal(2, ext["tools"].Count);
-                    foreach (string tier in new[] { "只读", "接管", "受限" })
+                    foreach ((string label, string tier) in new[] { ("只读", "readonly"), ("接管", "takeover"), ("受限", "limited") })
                     {
                         Click(h, Rows(list, "tool-row").Single(), "info/name-row/access-pill");
-                        Assert.StartsWith(tier, Text(Rows(list, "tool-row").Single(), "info/name-row/access-pill/access"));
+                        Assert.Equal(label, Text(Rows(list, "tool-row").Single(), "info/name-row/access-pill/access"));
+                        Assert.Equal(tier, JsonValue.Parse(File.ReadAllText(modsJson))["mods"]["example.stockpile"]["permission"].AsString());
                     }
-                    Click(h, Rows(list, "tool-row").Single(), "info/name-row/access-pill");
-                    Assert.Equal("readonly", JsonValue.Parse(File.ReadAllText(modsJson))["mods"]["example.stockpile"]["permission"].AsString());
                 }
                 finally
                 {
