@@ -312,7 +312,7 @@ namespace DallaTor
                 {
                     _chat.BlurActiveInput();
                 }
-                else if (!_chat.TitleEditEndedThisFrame)
+                else if (!_chat.TitleEditEndedThisFrame && !_chat.EscapeUsedThisFrame)
                 {
                     _chat.SetOpen(false);
                 }

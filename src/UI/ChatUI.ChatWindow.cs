@@ -454,11 +454,11 @@ namespace DallaTor.UI
             {
                 // Esc is handled in this order: ask panel, slash menu, then window. Each step
                 // consumes Esc and returns, so one press does only one of them.
-                if (VFInput.escape) { VFInput.UseEscape(); _askPanel.SkipCurrent(); return; }
+                if (VFInput.escape) { VFInput.UseEscape(); _escapeUsedFrame = Time.frameCount; _askPanel.SkipCurrent(); return; }
                 _wantInputFocus = false;
             }
             // Esc 先关闭斜杠菜单
-            if (IsOpen && _toolMenuOpen && VFInput.escape) { VFInput.UseEscape(); HideToolMenu(); if (_input != null && _input.text == "/") SetInputText(string.Empty, 0); return; }
+            if (IsOpen && _toolMenuOpen && VFInput.escape) { VFInput.UseEscape(); _escapeUsedFrame = Time.frameCount; HideToolMenu(); if (_input != null && _input.text == "/") SetInputText(string.Empty, 0); return; }
             if (IsOpen && _toolMenuOpen)
             {
                 if (UnityEngine.Input.GetKeyDown(KeyCode.DownArrow)) MoveToolSelection(1);

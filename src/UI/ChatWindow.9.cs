@@ -410,6 +410,7 @@ internal sealed partial class ChatWindow
     private int _streamItem = -1;
     private int _lastStreamRenderLength = -1;
     private int _titleEditEndFrame = -1;
+    private int _escapeUsedFrame = -1;
     private readonly List<ConversationInfo> _conversations = new List<ConversationInfo>();
     private readonly List<ConversationView> _conversationViews = new List<ConversationView>();
     private readonly Dictionary<string, bool> _conversationExpanded = new Dictionary<string, bool>(StringComparer.Ordinal);

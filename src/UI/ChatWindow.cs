@@ -331,6 +331,11 @@ namespace DallaTor.UI {
             get { return Time.frameCount == _titleEditEndFrame; }
         }
 
+        /// <summary>本帧的 Esc 是否已被提问面板或斜杠菜单用掉。</summary>
+        public bool EscapeUsedThisFrame {
+            get { return Time.frameCount == _escapeUsedFrame; }
+        }
+
         /// <summary>把焦点送进输入框；提问面板显示时不抢焦。</summary>
         public void FocusInput() {
             if (_input == null) {

@@ -1,6 +1,6 @@
 // Stand-in additions to the game's data and input classes that the plug-in's UI reads (advisor
-// tip prototypes, the text colour palette, the Escape key of VFInput, signal icon tags), which
-// cannot be had here. Kept apart from the data files of the game stand-in.
+// tip prototypes, the text colour palette, the Escape key and typing flag of VFInput, signal icon
+// tags), which cannot be had here. Kept apart from the data files of the game stand-in.
 using System;
 using UnityEngine;
 
@@ -29,11 +29,17 @@ public static partial class VFInput
 {
     private static int _escapeUsedFrame = -1;
 
-    /// <summary>Escape went down this frame and no one has used it yet.</summary>
-    public static bool escape { get { return Input.GetKeyDown(KeyCode.Escape) && _escapeUsedFrame != Time.frameCount; } }
+    /// <summary>Escape went down this frame, no one has used it yet and no text is being typed.</summary>
+    public static bool escape { get { return Input.GetKeyDown(KeyCode.Escape) && !inputing && _escapeUsedFrame != Time.frameCount; } }
 
     /// <summary>Marks this frame's Escape as used, so later readers see none.</summary>
     public static void UseEscape() { _escapeUsedFrame = Time.frameCount; }
+}
+
+public partial class UIRoot
+{
+    /// <summary>Each frame the game sets its typing flag from the focused input field, before others set it.</summary>
+    private void Update() { VFInput.inputing = UnityEngine.UI.InputField.Focused != null; }
 }
 
 public partial class SignalProtoSet

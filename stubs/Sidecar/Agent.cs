@@ -15,6 +15,8 @@ sealed class Turn
     public string PromptId, ConversationId, State = "thinking";
     public readonly CancellationTokenSource Cts = new();
     public readonly List<string> Steers = new();
+    /// <summary>回复两段增量之间的间隔（毫秒）；提问里写 pace=N 可放慢，便于测试在回合进行中操作。</summary>
+    public int DeltaMs = 8;
 }
 
 sealed partial class Connection
@@ -55,10 +57,11 @@ sealed partial class Connection
             {
                 // 运行中收到插话：并入当前回合的回答。
                 if (_turns.TryGetValue(conv.Str("id"), out var running) && p.Str("mode") == "steer") { running.Steers.Add(text); return; }
-                if (running == null && ready && why == null) _turns[conv.Str("id")] = turn = new Turn { PromptId = promptId, ConversationId = conv.Str("id") };
+                if (running == null && ready && why == null)
+                    _turns[conv.Str("id")] = turn = new Turn { PromptId = promptId, ConversationId = conv.Str("id"), DeltaMs = Pace(text) };
             }
         }
-        if (turn != null) { _ = Task.Run(() => RunTurn(turn, save, conv, text, tool)); return; }
+        if (turn != null) { _ = Task.Run(() => RunTurn(turn, save, conv, text, tool, !string.IsNullOrEmpty(p.Str("requiredTool")))); return; }
         var error = conv == null ? Err("conversation_not_found", "找不到会话 " + p.Str("conversationId"))
             : !ready ? Err("config_required", "尚未配置 API Key：当前供应商没有密钥")
             : why != null ? Err("tool_required", why) : Err("conversation_busy", "该会话正在回答");
@@ -66,7 +69,7 @@ sealed partial class Connection
         await Send("error", error, promptId);
     }
 
-    async Task RunTurn(Turn t, JsonObject save, JsonObject conv, string text, JsonObject tool)
+    async Task RunTurn(Turn t, JsonObject save, JsonObject conv, string text, JsonObject tool, bool required)
     {
         string convId = t.ConversationId, title = null;
         var reply = new StringBuilder();
@@ -92,7 +95,7 @@ sealed partial class Connection
             if (title != null) await Send("conversation.updated", new JsonObject { ["conversationId"] = convId, ["title"] = title });
             await Status("thinking", convId);
             var args = FirstObject(text);
-            string reasoning = tool != null ? "规则：调用 " + tool.Str("name") + "，参数 " + Js(args) + "。"
+            string reasoning = tool != null ? "规则：调用 " + tool.Str("name") + (required ? "（requiredTool 指定）" : "") + "，参数 " + Js(args) + "。"
                 : "规则：消息里没有点名可用的工具，直接按原文回复（" + text.Trim().Length + " 字）。";
             await Send("stream", new JsonObject { ["channel"] = "reasoning", ["delta"] = reasoning, ["conversationId"] = convId });
             steps.Add(new JsonObject { ["kind"] = "thinking", ["text"] = reasoning });
@@ -112,7 +115,7 @@ sealed partial class Connection
                 t.State = "thinking";
                 await Status("thinking", convId);
             }
-            await Stream(reply, body, convId, t.Cts.Token);
+            await Stream(reply, body, convId, t.DeltaMs, t.Cts.Token);
             // 插话逐条并入；没有剩余插话时才在同一把锁里结束回合，免得漏掉。
             for (int i = 0; ; i++)
             {
@@ -122,7 +125,7 @@ sealed partial class Connection
                     if (i >= t.Steers.Count) { _turns.Remove(convId); break; }
                     steer = t.Steers[i];
                 }
-                await Stream(reply, "\n\n收到插话「" + J.Clip(steer.Trim(), 200) + "」，已并入本轮回答。", convId, t.Cts.Token);
+                await Stream(reply, "\n\n收到插话「" + J.Clip(steer.Trim(), 200) + "」，已并入本轮回答。", convId, t.DeltaMs, t.Cts.Token);
             }
         }
         catch (OperationCanceledException) { interrupted = true; }
@@ -232,7 +235,14 @@ sealed partial class Connection
         return sb.ToString();
     }
 
-    async Task Stream(StringBuilder sb, string text, string convId, CancellationToken ct)
+    /// <summary>提问里的 pace=N（1..2000 毫秒）；没有则 8。</summary>
+    static int Pace(string text)
+    {
+        var m = System.Text.RegularExpressions.Regex.Match(text, @"\bpace=(\d{1,4})\b");
+        return m.Success ? Math.Clamp(int.Parse(m.Groups[1].Value), 1, 2000) : 8;
+    }
+
+    async Task Stream(StringBuilder sb, string text, string convId, int deltaMs, CancellationToken ct)
     {
         for (int i = 0, n; i < text.Length; i += n)
         {
@@ -241,7 +251,7 @@ sealed partial class Connection
             if (char.IsHighSurrogate(text[i + n - 1]) && i + n < text.Length) n++;
             sb.Append(text, i, n);
             await Send("stream", new JsonObject { ["channel"] = "text", ["delta"] = text.Substring(i, n), ["conversationId"] = convId });
-            await Task.Delay(8, ct);
+            await Task.Delay(deltaMs, ct);
         }
     }
 

@@ -336,9 +336,13 @@ namespace UnityEngine.UI
         private void Enter()
         {
             if (lineType != LineType.MultiLineNewline) { DeactivateInputField(); return; }
-            int before = m_Text.Length;
-            Append('\n');
-            if (m_Text.Length > before) OnNewLine?.Invoke(m_Text, m_CaretSelectPosition - 1);
+            if (readOnly) return;
+            char c = onValidateInput != null ? onValidateInput(m_Text, m_CaretSelectPosition, '\n') : '\n';
+            if (c == '\0') return;
+            InsertRaw(c.ToString());
+            // The game raises OnNewLine before onValueChanged: its handler sees the break first.
+            if (c == '\n') OnNewLine?.Invoke(m_Text, m_CaretSelectPosition - 1);
+            SendOnValueChangedAndUpdateLabel();
         }
 
         /// <summary>The focused field, if any (selected in the current event system and taking input).</summary>

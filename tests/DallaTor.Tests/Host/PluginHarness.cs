@@ -46,6 +46,8 @@ namespace DallaTor.Tests.Host
             UIRoot.CreateForHost();
             Plugin = (Plugin)Chainloader.LoadPlugin(typeof(Plugin)).Instance;
             Until(() => Client != null && Client.State == ConnectionState.Ready && Status != null);
+            // A prompt sent before save.bound would go to a stand-in "legacy" conversation the sidecar does not know.
+            Until(() => ((DallaTor.UI.ChatWindow)typeof(Plugin).GetField("_chat", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Plugin)).ActiveConversationId != null);
             if (!configureKey) return;
             Client.SendConfigSet(providerConfig: JsonValue.Parse("{\"deepseek\":{\"apiKey\":\"k\",\"models\":[{\"id\":\"deepseek-v4-flash\"}]}}"), activeProvider: "deepseek");
             Until(() => Client.Config.IsReady);
