@@ -1,6 +1,7 @@
 // Stand-in additions to the game's data and input classes that the plug-in's UI reads (advisor
-// tip prototypes, the text colour palette, the Escape key and typing flag of VFInput, signal icon
-// tags), which cannot be had here. Kept apart from the data files of the game stand-in.
+// tip prototypes, the text colour palette, the Escape key and typing flag of VFInput, the game menu
+// on Escape, signal icon tags), which cannot be had here. Kept apart from the data files of the
+// game stand-in.
 using System;
 using UnityEngine;
 
@@ -40,6 +41,18 @@ public partial class UIRoot
 {
     /// <summary>Each frame the game sets its typing flag from the focused input field, before others set it.</summary>
     private void Update() { VFInput.inputing = UnityEngine.UI.InputField.Focused != null; }
+}
+
+public partial class UIGame
+{
+    /// <summary>An Escape no one used this frame opens or closes the game menu.</summary>
+    private void LateUpdate()
+    {
+        if (!VFInput.escape || gameMenu == null) return;
+        VFInput.UseEscape();
+        if (gameMenu.active) gameMenu._Close();
+        else gameMenu._Open();
+    }
 }
 
 public partial class SignalProtoSet

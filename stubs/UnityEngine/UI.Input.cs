@@ -88,6 +88,8 @@ namespace UnityEngine.UI
             if (characterLimit > 0 && value.Length > characterLimit) value = value.Substring(0, characterLimit);
             m_Text = value;
             ClampPositions();
+            // The game's coloured text follows the new text, as on typing.
+            if (!string.IsNullOrEmpty(m_ColorText)) CalculateColorText(false);
             if (sendCallback) onValueChanged.Invoke(m_Text);
             UpdateLabel();
         }

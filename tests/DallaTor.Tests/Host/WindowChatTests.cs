@@ -96,8 +96,8 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = new PluginHarness())
             {
                 UIGameMenu menu = UIRoot.instance.uiGame.gameMenu;
-                menu._Open();
-                h.Frames(2);
+                h.Press(KeyCode.Escape);
+                Assert.True(menu.active);
                 Transform button = menu.transform.Find("button-agent");
                 Assert.NotNull(button);
                 Assert.Equal(menu.screenshotButton.transform.GetSiblingIndex() + 1, button.GetSiblingIndex());
@@ -143,7 +143,6 @@ namespace DallaTor.Tests.Host
                 h.Until(() => h.Transcript.Contains("收到你的消息") && h.Status == "就绪");
                 Assert.Contains("first line\nsecond\n", h.Transcript);
                 Assert.Contains("收到你的消息（17 字）", h.Transcript);
-                Assert.Equal("", Input(h).text);
             }
         }
 
@@ -185,6 +184,7 @@ namespace DallaTor.Tests.Host
                 h.Press(KeyCode.Return);
                 h.Until(() => h.Status == "就绪" && h.Transcript.Contains("的结果："));
                 Assert.Contains("规则：调用 " + rows[1].Substring(1) + "（requiredTool 指定）", Steps(h));
+                Assert.Equal("", Input(h).textComponent.text);
             }
         }
 
