@@ -51,6 +51,7 @@ namespace DallaTor.Tests.Host
                 Assert.False(h.WindowOpen);
                 h.Press(KeyCode.R);
                 Assert.True(h.WindowOpen);
+                Assert.True(VFInput.inputing);
                 Focus(h);
                 h.Press(KeyCode.R);
                 Assert.True(h.WindowOpen);
@@ -58,6 +59,7 @@ namespace DallaTor.Tests.Host
                 Assert.False(Input(h).isFocused);
                 h.Press(KeyCode.R);
                 Assert.False(h.WindowOpen);
+                Assert.False(VFInput.inputing);
                 GameMain.isRunning = false;
                 h.Press(KeyCode.R);
                 Assert.False(h.WindowOpen);
@@ -125,6 +127,20 @@ namespace DallaTor.Tests.Host
                 string steps = Steps(h);
                 Assert.Contains("思考\n规则：调用 game_get_power，参数 {}。", steps);
                 Assert.Contains("工具 · 电力状态\n需求 4 MW · 满足 97%", steps);
+            }
+        }
+
+        [Fact]
+        public void WithoutAKeyAMessageIsNotSentAndTheStatusAsksForSetup()
+        {
+            using (PluginHarness h = new PluginHarness(configureKey: false))
+            {
+                h.Press(KeyCode.R);
+                h.Send("hello");
+                h.Frames(20);
+                Assert.Equal("待配置", h.Status);
+                Assert.Contains("尚未配置 AI。", h.Transcript);
+                Assert.DoesNotContain("hello", h.Transcript);
             }
         }
 
@@ -202,6 +218,7 @@ namespace DallaTor.Tests.Host
                 h.Click(ToolBar + "break-button");
                 h.Until(() => h.Status == "就绪");
                 Assert.Contains("已停止", h.Transcript);
+                Assert.DoesNotContain("即可调用该工具", h.Transcript);
                 Assert.True(Shown(h, ToolBar + "send-button"));
             }
         }
