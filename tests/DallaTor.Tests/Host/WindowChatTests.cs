@@ -116,7 +116,7 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = new PluginHarness())
             {
                 h.Press(KeyCode.R);
-                h.Send("how is the power? game_get_power pace=40");
+                h.Send("how is the power? game_get_power pace=100");
                 h.Until(() => h.Transcript.Contains("的结果："));
                 Assert.Equal("思考中…", h.Status);
                 Assert.DoesNotContain("accumulatorKw", h.Transcript);
@@ -229,7 +229,7 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = new PluginHarness())
             {
                 h.Press(KeyCode.R);
-                h.Send("tell me a long story pace=100");
+                h.Send("tell me a long story pace=300");
                 h.Until(() => h.Transcript.Contains("收到你的消息"));
                 h.Send("make it short");
                 h.Until(() => h.Status == "就绪");
