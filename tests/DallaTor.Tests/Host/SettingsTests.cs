@@ -302,7 +302,7 @@ namespace DallaTor.Tests.Host
                 h.Press(KeyCode.R);
                 h.Send("hello there");
                 h.Until(() => h.Status == "就绪" && h.Transcript.Contains("hello there"));
-                h.Press(KeyCode.Escape);
+                h.Click("panel-bg/btn-box/close-wnd-btn");
                 // Another save played earlier, as the sidecar keeps it.
                 long now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
                 File.WriteAllText(Path.Combine(h.Root, "data", "saves", "old-save.json"), "{\"saveKey\":\"old-save\",\"saveName\":\"旧存档\",\"lastSeen\":" + (now - 60000)
