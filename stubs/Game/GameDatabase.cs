@@ -270,7 +270,11 @@ public partial class SignalProto : Proto
     public Sprite iconSprite;
 }
 
-public enum EGoalLevel { None, Story, Free, Challenge }
+/// <summary>
+/// A goal's level, and the goal guidance ("目标建议") a save was created with, from full guidance to
+/// the story line alone. A save at Story is free explore (自由探索): the game hides its goal panel.
+/// </summary>
+public enum EGoalLevel { None, Full, Key, Story }
 
 public partial class GoalProto : Proto
 {

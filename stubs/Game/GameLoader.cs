@@ -103,7 +103,7 @@ public static partial class GameLoader
 
     /// <summary>
     /// Reads a save into GameMain.data and enters it (isRunning, mainPlayer, gameTick, a main
-    /// camera above the player). The keys are GameData's fields: gameName, gameTick, gameDesc,
+    /// camera above the player, the goal logic). The keys are GameData's fields: gameName, gameTick, gameDesc,
     /// galaxy (stars with their planets and veins), localPlanet (an id), mainPlayer, factories (in
     /// factory-index order, each with its planet's id), history, statistics, warningSystem,
     /// goalSystem, galacticDigital, milestoneSystem.
@@ -158,6 +158,7 @@ public static partial class GameLoader
         GameMain.isLoading = false;
         GameMain.isRunning = true;
         GameMain.gameScenario = new GameScenarioLogic();
+        GameMain.gameScenario.goalLogic.Init(data);
         DSPGame.IsMenuDemo = false;
         SetUpCamera(data.mainPlayer);
         return data;

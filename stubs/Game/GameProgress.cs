@@ -138,6 +138,8 @@ public partial class GoalLogic
     public Dictionary<int, int> determinatorIndices;
     public int determinatorCursor;
 
+    /// <summary>The game inits its goal logic when a save is entered; a sandbox save has none (Init returns early).</summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public void Init(GameData data)
     {
         if (data == null || data.goalSystem == null) return;

@@ -39,6 +39,8 @@ public partial class UIRoot
         game.blueprintBrowser.inspector = Window<UIBlueprintInspector>("inspector", game.blueprintBrowser.transform);
         game.warningWindow = Window<UIWarningWindow>("Warning Window", inGame);
         game.warningWindow.gameObject.SetActive(true);
+        game.goalPanel = Window<UIGoalPanel>("Goal Panel", inGame);
+        game.goalPanel.goalText = Node("goal-list", game.goalPanel.transform).gameObject.AddComponent<Text>();
         game.inventoryWindow = Window<ManualBehaviour>("Player Inventory", inGame);
         game.techTree = Window<UITechTree>("Tech Tree", inGame);
         game.starmapWindow = Window<ManualBehaviour>("Starmap Window", inGame);

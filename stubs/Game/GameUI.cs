@@ -2,7 +2,10 @@
 // be had here. Opening a window sets state that can be read back; nothing is drawn.
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Text;
 using UnityEngine;
+using UnityEngine.UI;
 
 public enum EViewMode { Normal, Globe, Starmap, DysonEditor }
 
@@ -26,6 +29,16 @@ public partial class UIGame : ManualBehaviour
     public ManualBehaviour mechaWindow;
     public UIReplicatorWindow replicator;
     public UIStatisticsWindow statWindow;
+    public UIGoalPanel goalPanel;
+
+    /// <summary>Each frame in a game the goal panel is shown (and refreshed) when DetermineVisible says so.</summary>
+    protected void Update()
+    {
+        if (goalPanel == null) return;
+        if (!GameMain.isRunning || !UIGoalPanel.DetermineVisible()) { goalPanel._Close(); return; }
+        goalPanel._Open();
+        goalPanel.Refresh();
+    }
 
     public void OpenPlayerInventory() { Open(inventoryWindow); }
     public void OpenTechTree() { Open(techTree); }
@@ -167,14 +180,48 @@ public partial class UIWarningSignalIcon : MonoBehaviour, UnityEngine.EventSyste
     public void OnPointerExit(UnityEngine.EventSystems.PointerEventData eventData) { if (window.hoverSignalId == signalId) window.hoverSignalId = 0; }
 }
 
+/// <summary>
+/// The goal panel on the left: the queued goal groups that are ongoing, each with its shown
+/// children ("name current/target"), one line each in goalText; goals below the save's guidance
+/// level are left out.
+/// </summary>
 public partial class UIGoalPanel : ManualBehaviour
 {
-    /// <summary>Whether the game shows the goal panel: not in sandbox saves, only for story goals.</summary>
+    public Text goalText;
+
+    /// <summary>
+    /// Whether the game shows the goal panel: not in sandbox saves (their goal system is off) and
+    /// not in free-explore saves (guidance Story). Not inlined, so a patch reaches every caller.
+    /// </summary>
+    [MethodImpl(MethodImplOptions.NoInlining)]
     public static bool DetermineVisible()
     {
         GameDesc desc = GameMain.data != null ? GameMain.data.gameDesc : null;
-        return desc != null && !desc.isSandboxMode && desc.goalLevel == EGoalLevel.Story;
+        return desc != null && !desc.isSandboxMode && desc.goalLevel != EGoalLevel.Story;
     }
+
+    public void Refresh()
+    {
+        GoalSystem system = GameMain.data != null ? GameMain.data.goalSystem : null;
+        EGoalLevel guidance = GameMain.data != null && GameMain.data.gameDesc != null ? GameMain.data.gameDesc.goalLevel : EGoalLevel.None;
+        StringBuilder sb = new StringBuilder();
+        for (int i = 0; system != null && LDB.goals != null && i < system.queueCursor; i++)
+        {
+            GoalData group = system.GetGoalDataById(system.goalQueue[i]);
+            GoalProto proto = LDB.goals.Select(system.goalQueue[i]);
+            if (group == null || proto == null || group.stage != EGoalStage.Ongoing || proto.Level < guidance) continue;
+            sb.Append(Name(proto)).Append('\n');
+            foreach (GoalProto child in LDB.goals.dataArray)
+            {
+                GoalData c = child != null && child.ParentId == proto.ID && child.Level >= guidance ? system.GetGoalDataById(child.ID) : null;
+                if (c != null && (c.stage == EGoalStage.Ongoing || c.stage == EGoalStage.Completed))
+                    sb.Append("  ").Append(Name(child)).Append(' ').Append(c.currentValue).Append('/').Append(c.targetValue).Append('\n');
+            }
+        }
+        if (goalText != null) goalText.text = sb.ToString().TrimEnd('\n');
+    }
+
+    private static string Name(GoalProto p) { return string.IsNullOrEmpty(p.name) ? p.Name : p.name; }
 }
 
 public partial class UITechTree : ManualBehaviour

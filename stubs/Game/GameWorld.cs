@@ -184,6 +184,6 @@ public partial class GameDesc
     public bool isSandboxMode;
     public bool isPeaceMode = true;
     public bool isCombatMode { get { return !isPeaceMode; } }
-    public EGoalLevel goalLevel = EGoalLevel.Story;
+    public EGoalLevel goalLevel = EGoalLevel.Full;
     public ulong seedKey;
 }

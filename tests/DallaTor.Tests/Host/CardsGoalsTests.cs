@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.Json.Nodes;
 using UnityEngine;
 using UnityEngine.UI;
 using DallaTor.Game.Tools;
@@ -145,6 +146,76 @@ namespace DallaTor.Tests.Host
                 h.Press(KeyCode.Mouse1);
                 Assert.Equal("0 0", GameTether.List()["items"].Count + " " + nav.indicatorAstroId);
                 Assert.Empty(TetherWarnings());
+            }
+        }
+        /// <summary>The player loads another save: the demo save under another seed, changed by edit.</summary>
+        private static void SwitchSave(PluginHarness h, Action<JsonObject> edit)
+        {
+            JsonObject save = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Demo.Dir, "demo-save.json"))).AsObject();
+            save["gameDesc"]["seedKey64"] = 99;
+            edit(save);
+            string path = Path.Combine(h.Root, "other-save.json");
+            File.WriteAllText(path, save.ToJsonString());
+            GameLoader.LoadSave(path);
+            h.Frames(3);
+        }
+
+        /// <summary>The lines of the game's goal panel, or null while it is hidden.</summary>
+        private static string GoalPanel()
+        {
+            UIGoalPanel panel = UIRoot.instance.uiGame.goalPanel;
+            return panel.active ? panel.goalText.text : null;
+        }
+
+        /// <summary>The AI goal store kept in the save (the hidden player to-do module).</summary>
+        private static GoalStoreState StoredGoals()
+        {
+            DigitalSystem digital = GameMain.data.galacticDigital;
+            TodoModule store = digital.todos.buffer.Take(digital.todos.cursor).Single(t => t != null && t.content.StartsWith("icarus2-goals:", StringComparison.Ordinal));
+            return GoalStoreState.Parse(store.content);
+        }
+
+        [Fact]
+        public void AiGoalsShowInTheFreeExploreGoalPanelAndStayInTheSave()
+        {
+            using (PluginHarness h = Takeover())
+            {
+                // The demo save is free explore, where the game hides the goal panel: its stored AI goal keeps it shown.
+                Assert.Equal(EGoalLevel.Story, GameMain.data.gameDesc.goalLevel);
+                Assert.Equal("齿轮生产\n  造 60 个齿轮 24/60", GoalPanel());
+                Ask(h, "game_todo_write {\"todos\":[{\"content\":\"铺设传送带\",\"status\":\"in_progress\"}]}");
+                Ask(h, "game_todo_add {\"group\":\"熔炉\",\"goals\":[{\"templateId\":102,\"title\":\"建 4 台熔炉\"}]}");
+                Ask(h, "game_todo_remove {\"groupId\":910000}");
+                h.Frames(2);
+                Assert.DoesNotContain("goalPanelOff", h.Transcript);
+                Assert.DoesNotContain("齿轮", GoalPanel());
+                Assert.Contains("铺设传送带 0/1", GoalPanel());
+                Assert.Contains("熔炉\n  建 4 台熔炉 0/0", GoalPanel());
+                GoalStoreState stored = StoredGoals();
+                Assert.Equal("建 4 台熔炉 铺设传送带", string.Join(" ", stored.goals.Select(g => g.title).Concat(stored.todos.Select(t => t.text))));
+
+                // The game completes the goal: its stage is written back to the save.
+                GameMain.data.goalSystem.GetGoalDataById(stored.goals[0].goalId).stage = EGoalStage.Completed;
+                h.Frames(2);
+                Assert.Equal((int)EGoalStage.Completed, StoredGoals().goals[0].stage);
+            }
+            // Unloaded: the patch is gone and the game's own rule hides the panel again.
+            Assert.True(GameGoals.HasActiveAiGoals());
+            Assert.False(UIGoalPanel.DetermineVisible());
+        }
+        [Fact]
+        public void FreeExploreLeftNativeHidesAiGoalsWhileASandboxSaveGetsItsGoalSystem()
+        {
+            using (PluginHarness h = new PluginHarness("[Goals]\nShowAiGoalsInFreeExplore = false\n"))
+            {
+                Assert.Null(GoalPanel());
+                Ask(h, "game_todo_write {\"todos\":[{\"content\":\"铺设传送带\"}]}");
+                Assert.Contains("目标面板当前关闭", h.Transcript);
+
+                // A sandbox save has no goal system; with its stored AI goal the plug-in starts one.
+                SwitchSave(h, save => save["gameDesc"]["isSandboxMode"] = true);
+                Assert.True(GameMain.gameScenario.goalLogic.isInit && GameMain.data.gameDesc.isSandboxMode);
+                Assert.Equal("齿轮生产\n  造 60 个齿轮 24/60", GoalPanel());
             }
         }
     }
