@@ -53,6 +53,9 @@ public partial class UIRoot
         game.statWindow = Window<UIStatisticsWindow>("Statistics Window", inGame);
         game.statWindow.achievementPanelUI = Window<UIAchievementPanel>("achievement-panel", game.statWindow.transform);
         game.statWindow.achievementPanelUI.gameObject.SetActive(true);
+        if (LDB.achievements != null)
+            foreach (AchievementProto a in LDB.achievements.dataArray)
+                if (a != null) game.statWindow.achievementPanelUI.uiEntries[a.ID] = Node("achievement-" + a.ID, game.statWindow.achievementPanelUI.transform).gameObject.AddComponent<UIAchievementEntry>();
         game.advisorTip = Window<UIAdvisorTip>("Advisor Tip", inGame);
         game.simpleColorPicker = Window<UISimpleColorPicker>("Color Picker", inGame);
         game.simpleColorPicker.pickerTrans = Node("picker", game.simpleColorPicker.transform);

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using UnityEngine.UI;
@@ -148,7 +149,7 @@ namespace DallaTor.Tests.Host
                 Assert.Empty(TetherWarnings());
             }
         }
-        /// <summary>The player loads another save: the demo save under another seed, changed by edit.</summary>
+        /// <summary>The player loads another save (the demo save under another seed, changed by edit); waits until it is bound.</summary>
         private static void SwitchSave(PluginHarness h, Action<JsonObject> edit)
         {
             JsonObject save = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Demo.Dir, "demo-save.json"))).AsObject();
@@ -156,8 +157,16 @@ namespace DallaTor.Tests.Host
             edit(save);
             string path = Path.Combine(h.Root, "other-save.json");
             File.WriteAllText(path, save.ToJsonString());
+            string conversation = Conversation(h);
             GameLoader.LoadSave(path);
+            h.Until(() => Conversation(h) != null && Conversation(h) != conversation);
             h.Frames(3);
+        }
+
+        /// <summary>The chat window's conversation: the sidecar binds a new one for a new save.</summary>
+        private static string Conversation(PluginHarness h)
+        {
+            return ((DallaTor.UI.ChatWindow)typeof(Plugin).GetField("_chat", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Plugin)).ActiveConversationId;
         }
 
         /// <summary>The lines of the game's goal panel, or null while it is hidden.</summary>
@@ -216,6 +225,80 @@ namespace DallaTor.Tests.Host
                 SwitchSave(h, save => save["gameDesc"]["isSandboxMode"] = true);
                 Assert.True(GameMain.gameScenario.goalLogic.isInit && GameMain.data.gameDesc.isSandboxMode);
                 Assert.Equal("齿轮生产\n  造 60 个齿轮 24/60", GoalPanel());
+            }
+        }
+        [Fact]
+        public void ASaveSwitchClearsTethersAndLeftoverTetherWarnings()
+        {
+            using (PluginHarness h = Takeover())
+            {
+                Ask(h, TetherBuilding);
+                Text use = Card(h, "link-card-").transform.Find("content/actions/use/label").GetComponent<Text>();
+                // The other save holds a tether marker left from an earlier run and a statistics-plan warning without its plan.
+                SwitchSave(h, save =>
+                {
+                    save["warningSystem"]["warningPool"].AsArray().Add(JsonNode.Parse("{\"id\":3,\"state\":1,\"signalId\":519,\"factoryId\":-6,\"objectId\":-51901,\"astroId\":102}"));
+                    save["warningSystem"]["warningPool"].AsArray().Add(JsonNode.Parse("{\"id\":4,\"state\":1,\"signalId\":518,\"factoryId\":-5,\"objectId\":3}"));
+                });
+                Assert.Equal("定位 0", use.text + " " + GameTether.List()["items"].Count);
+                Assert.Equal("501 503", string.Join(" ", GameMain.data.warningSystem.warningPool.Where(w => w.id > 0).Select(w => w.signalId)));
+                Ask(h, TetherBuilding);
+                Assert.Single(TetherWarnings());
+            }
+            // Unloading the plug-in takes its tethers and markers away.
+            Assert.Equal(0, GameTether.List()["items"].Count);
+            Assert.Empty(TetherWarnings());
+        }
+
+        [Fact]
+        public void LongMarkerLabelsAreShortenedOncePerSave()
+        {
+            using (PluginHarness h = new PluginHarness())
+            {
+                MarkerComponent[] markers = GameMain.data.galacticDigital.markerPool;
+                Assert.Equal("铁矿 铁矿区", markers[1].word + " " + markers[1].name);
+                markers[2].word = "主基地";
+                h.Frames(2);
+                Assert.Equal("主基地", markers[2].word);
+
+                SwitchSave(h, save => { JsonNode m = save["galacticDigital"]["markerPool"][1]; m["word"] = "采矿前哨"; m["name"] = ""; });
+                markers = GameMain.data.galacticDigital.markerPool;
+                Assert.Equal("采矿 采矿前哨", markers[2].word + " " + markers[2].name);
+            }
+        }
+
+        [Fact]
+        public void LinksInAReplyOpenTheWebPageTheTechTheRecipeTheAchievementAndTheBuilding()
+        {
+            using (PluginHarness h = new PluginHarness())
+            {
+                Application.OpenedUrls.Clear();
+                Ask(h, "看 [官网](https://example.com/dsp) [电磁学](tech:1001) [齿轮](recipe:1201) [成就](achievement:1) [基地](dsp://entity/building/102/17)", "收到你的消息");
+                Text body = h.Panel.Find("content-column/output/scroll-view/viewport/content").GetComponentsInChildren<Text>(false).Last(t => t.text.Contains("<link="));
+                int[] ids = System.Text.RegularExpressions.Regex.Matches(body.text, "<link=(\\d+)>").Select(m => int.Parse(m.Groups[1].Value)).ToArray();
+                Assert.Contains("收到你的消息", body.text);
+                Assert.Equal(5, ids.Length);
+                UIGame ui = UIRoot.instance.uiGame;
+                Action<int> click = id =>
+                {
+                    if (!h.WindowOpen) h.Press(KeyCode.R);
+                    Assert.True(body.ClickLink(id));
+                    h.Frames();
+                };
+
+                click(ids[0]);
+                Assert.Equal("https://example.com/dsp", Application.OpenedUrls.Single());
+                Assert.True(h.WindowOpen);
+                click(ids[1]);
+                Assert.False(h.WindowOpen);
+                Assert.True(ui.techTree.active && ui.techTree.selectedTechId == 1001);
+                click(ids[2]);
+                Assert.True(ui.replicator.active && ui.replicator.focusedRecipeId == LDB.items.Select(1201).maincraft.ID);
+                click(ids[3]);
+                Assert.Equal(1, ui.statWindow.achievementPanelUI.highlightedId);
+                click(ids[4]);
+                Assert.True(ui.globemap.active);
+                Assert.Equal(Building17, ui.globemap.viewTarget);
             }
         }
     }
