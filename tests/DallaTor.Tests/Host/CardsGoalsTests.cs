@@ -5,6 +5,8 @@ using System.Reflection;
 using System.Text.Json.Nodes;
 using UnityEngine;
 using UnityEngine.UI;
+using DallaTor.Common.Protocol;
+using DallaTor.Game;
 using DallaTor.Game.Tools;
 using Xunit;
 
@@ -85,6 +87,36 @@ namespace DallaTor.Tests.Host
             }
         }
 
+        /// <summary>Where a card's file is looked for: relPath inside the blueprint folder, then fileName there, then path.</summary>
+        [Fact]
+        public void BlueprintCardPathsResolveInsideTheBlueprintFolder()
+        {
+            string docs = GameConfig.gameDocumentFolder, root = Path.Combine(Path.GetTempPath(), "dallator-bp-" + Guid.NewGuid().ToString("N"));
+            try
+            {
+                GameConfig.gameDocumentFolder = root;
+                string lib = GameConfig.blueprintFolder, outside = Path.Combine(root, "c.txt");
+                Directory.CreateDirectory(Path.Combine(lib, "sub"));
+                foreach (string f in new[] { Path.Combine(lib, "a.txt"), Path.Combine(lib, "sub", "b.txt"), outside }) File.WriteAllText(f, "x");
+                Func<string, string, string, string> resolve = (rel, name, path) => BlueprintActions.ResolvePath(BlueprintCardInfo.Parse(
+                    DallaTor.Common.Json.JsonValue.NewObject().SetIfNotNull("relPath", rel).SetIfNotNull("fileName", name).SetIfNotNull("path", path)));
+
+                Assert.Equal(Path.Combine(lib, "sub", "b.txt"), resolve("sub\\b.txt", "a.txt", null));
+                // '..' and absolute paths are refused; the bare file name is looked up in the folder instead.
+                Assert.Equal(Path.Combine(lib, "a.txt"), resolve("sub/../../c.txt", "x/a.txt", null));
+                Assert.Equal(Path.Combine(lib, "a.txt"), resolve(outside, "a.txt", null));
+                Assert.Null(resolve("../c.txt", null, null));
+                // A name the folder lacks: an existing path is taken, else the folder's path (reported missing).
+                Assert.Equal(outside, resolve(null, "c.txt", outside));
+                Assert.Equal(Path.Combine(lib, "d.txt"), resolve(null, null, Path.Combine(root, "d.txt")));
+            }
+            finally
+            {
+                GameConfig.gameDocumentFolder = docs;
+                Directory.Delete(root, true);
+            }
+        }
+
         private const string TetherBuilding = "game_tether_add {\"kind\":\"building\",\"planetId\":102,\"buildingId\":17}";
 
         private static Vector3 Building17 { get { return GameMain.data.localPlanet.factory.entityPool[17].pos; } }
@@ -117,6 +149,8 @@ namespace DallaTor.Tests.Host
                 Assert.Equal("定位 0", use.text + " " + GameTether.List()["items"].Count);
                 h.Click(use.transform.parent.gameObject);
                 Assert.Equal("已定位 1", use.text + " " + GameTether.List()["items"].Count);
+                Ask(h, "game_tether_clear");
+                Assert.Equal("定位 0", use.text + " " + GameTether.List()["items"].Count);
             }
         }
 
@@ -149,14 +183,21 @@ namespace DallaTor.Tests.Host
                 Assert.Empty(TetherWarnings());
             }
         }
-        /// <summary>The player loads another save (the demo save under another seed, changed by edit); waits until it is bound.</summary>
-        private static void SwitchSave(PluginHarness h, Action<JsonObject> edit)
+        /// <summary>
+        /// The player loads another save: the demo save under another seed, changed by edit (or the
+        /// demo save itself when there is no edit). Waits until the sidecar has bound it.
+        /// </summary>
+        private static void SwitchSave(PluginHarness h, Action<JsonObject> edit = null)
         {
-            JsonObject save = JsonNode.Parse(File.ReadAllText(Path.Combine(Game.Demo.Dir, "demo-save.json"))).AsObject();
-            save["gameDesc"]["seedKey64"] = 99;
-            edit(save);
-            string path = Path.Combine(h.Root, "other-save.json");
-            File.WriteAllText(path, save.ToJsonString());
+            string path = Path.Combine(Game.Demo.Dir, "demo-save.json");
+            if (edit != null)
+            {
+                JsonObject save = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+                save["gameDesc"]["seedKey64"] = 99;
+                edit(save);
+                path = Path.Combine(h.Root, "other-save.json");
+                File.WriteAllText(path, save.ToJsonString());
+            }
             string conversation = Conversation(h);
             GameLoader.LoadSave(path);
             h.Until(() => Conversation(h) != null && Conversation(h) != conversation);
@@ -299,6 +340,41 @@ namespace DallaTor.Tests.Host
                 click(ids[4]);
                 Assert.True(ui.globemap.active);
                 Assert.Equal(Building17, ui.globemap.viewTarget);
+            }
+        }
+        [Fact]
+        public void CardsComeBackWithTheConversationAndStillAct()
+        {
+            string docs = GameConfig.gameDocumentFolder;
+            using (PluginHarness h = Takeover())
+            {
+                try
+                {
+                    GameConfig.gameDocumentFolder = Path.Combine(h.Root, "docs");
+                    Ask(h, "game_copy_blueprint {\"entityIds\":[3],\"name\":\"熔炉\"}");
+                    Ask(h, TetherBuilding);
+                    SwitchSave(h, save => { });
+                    Assert.DoesNotContain("熔炉", h.Transcript);
+                    // Back in the first save, its conversation is replayed from the sidecar's history (cards[], linkCards[]).
+                    SwitchSave(h);
+                    h.Click(Card(h, "link-card-"));
+                    Assert.Equal(Building17, UIRoot.instance.uiGame.globemap.viewTarget);
+                    h.Click(Card(h, "blueprint-card-").transform.Find("content/actions/view").gameObject);
+                    Assert.Equal(Path.Combine(GameConfig.blueprintFolder, "DallaTor", "熔炉.txt"), UIRoot.instance.uiGame.blueprintBrowser.inspector.blueprintPath);
+                }
+                finally { GameConfig.gameDocumentFolder = docs; }
+            }
+        }
+        [Fact]
+        public void TheSidecarsKnowledgeSearchReadsTheGameExports()
+        {
+            using (PluginHarness h = new PluginHarness())
+            {
+                Ask(h, "kb_search {\"query\":\"齿轮\"}");
+                Assert.Contains("[items #1201] 齿轮", h.Transcript);
+                Assert.Contains("[recipes #5] 齿轮", h.Transcript);
+                // The export calls are internal: no tool card of their own.
+                Assert.DoesNotContain("导出", h.Transcript.Replace("导出数据", ""));
             }
         }
     }
