@@ -628,6 +628,8 @@ namespace DallaTor.UI
             float scrollableHeight = Mathf.Max(1f, contentHeight - viewportHeight);
             float anchoredY = -userRt.anchoredPosition.y;
             _scrollBottomFrames = 0;
+            // 刚回放完的内容还待渲染：这次渲染不再贴底，免得盖掉定位。
+            _suppressAutoScrollOnce = _dirty;
             // 1 is the top. Example: viewport 400, content 2000 gives 1600 scrollable; a user line
             // at y = -1000 gives 1 - (1000 - 200) / 1600 = 0.5, placing the line's top
             // mid-viewport.
