@@ -255,8 +255,9 @@ sealed partial class Connection
                 r["conversationId"] = conv?.Str("id") ?? cid;
                 r["ok"] = conv != null;
                 string title = (p.Str("title") ?? "").Trim();
+                if (type.EndsWith("pin")) r["pinned"] = p.Bool("pinned");   // 失败时也回显请求值：插件据此还原成 !pinned
                 if (conv == null) r["error"] = "conversation_not_found";
-                else if (type.EndsWith("pin")) { conv["pinned"] = p.Bool("pinned"); r["pinned"] = p.Bool("pinned"); }
+                else if (type.EndsWith("pin")) conv["pinned"] = p.Bool("pinned");
                 else if (type.EndsWith("rename") && (title.Length == 0 || title.Length > 64 || title.Any(char.IsControl))) { r["ok"] = false; r["error"] = "invalid_title"; }
                 else if (type.EndsWith("rename")) { conv["title"] = title; r["title"] = title; conv["autoTitle"] = false; }
                 else if (TurnState(conv.Str("id")) != "idle") { r = Err("busy", "该会话正在回答，暂时不能删除"); return "error"; }

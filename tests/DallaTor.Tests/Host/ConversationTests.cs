@@ -1,7 +1,9 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DallaTor.Common.Json;
+using DallaTor.Common.Transport;
 using UnityEngine;
 using UnityEngine.EventSystems;
 using UnityEngine.UI;
@@ -152,6 +154,95 @@ namespace DallaTor.Tests.Host
                 Assert.Equal("keep", Titles(h));
                 Assert.Contains("「keep」", h.Transcript);
                 Assert.Single(Book(h)["conversations"].Items);
+            }
+        }
+
+        [Fact]
+        public void RenameAndPinAreRevertedWhenTheSidecarRefuses()
+        {
+            using (PluginHarness h = Open())
+            {
+                Ask(h, "gone");
+                JsonValue book = Book(h);
+                string id = book["activeConversationId"].AsString();
+                // A second link removes the conversation behind the window's back.
+                using (SidecarClient other = new SidecarClient(h.Client.Options))
+                {
+                    other.Start();
+                    h.Until(() => other.State == ConnectionState.Ready);
+                    other.SendConversationDelete(id, book["saveKey"].AsString());
+                    h.Until(() => !Book(h)["conversations"].Items.Any(c => c["id"].AsString() == id));
+                }
+                InputField title = h.Panel.Find("content-column/title/name-input").GetComponent<InputField>();
+                h.Click(title.gameObject);
+                h.Frames(2);
+                Assert.True(InputField.Type("Renamed\n"));
+                h.Until(() => h.Transcript.Contains("会话操作失败：conversation_not_found"));
+                Assert.Equal("gone", title.text);
+                Assert.Equal("gone", Title(Groups(h)[0]));
+
+                Transform header = Groups(h)[0].Find("header");
+                EventSystem.Hover(header.gameObject, true);
+                h.Click(header.Find("pin").gameObject);
+                // The index is rebuilt at once with the conversation pinned (its pin shows without hover).
+                Func<bool> pinned = () => Groups(h)[0].Find("header/pin").gameObject.activeSelf;
+                Assert.True(pinned());
+                h.Until(() => !pinned());
+                header = Groups(h)[0].Find("header");
+                Assert.True(header.Find("time").gameObject.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void RecordListsGrowFiveAtATimeAndTheActiveHeaderFoldsThem()
+        {
+            using (PluginHarness h = Open())
+            {
+                for (int i = 1; i <= 11; i++) Ask(h, "q" + i);
+                Transform records = Groups(h)[0].Find("records");
+                Func<string> rows = () => string.Join(",", records.Cast<Transform>().Where(t => t.gameObject.activeSelf && t.name.StartsWith("record-")).Select(t => t.Find("link/label").GetComponent<Text>().text));
+                Assert.Equal("q11,q10,q9,q8,q7", rows());
+                Assert.Equal("展开其余 6 条记录", records.Find("expand-more/label").GetComponent<Text>().text);
+                h.Click(records.Find("expand-more").gameObject);
+                Assert.Equal("q11,q10,q9,q8,q7,q6,q5,q4,q3,q2", rows());
+                h.Click(records.Find("expand-more").gameObject);
+                Assert.Equal(11, rows().Split(',').Length);
+                h.Frames();
+                Assert.Null(records.Find("expand-more"));
+                h.Click(Groups(h)[0].Find("header").gameObject);
+                Assert.False(records.gameObject.activeSelf);
+                h.Click(Groups(h)[0].Find("header").gameObject);
+                Assert.True(records.gameObject.activeSelf);
+            }
+        }
+
+        [Fact]
+        public void BadgesShowRunningAttentionAndABackgroundReplyAndTheTimeSinceTheLastReply()
+        {
+            using (PluginHarness h = Open())
+            {
+                string calm = Groups(h)[0].name;
+                Func<string, Transform> header = name => h.Panel.Find(Index + "/" + name + "/header");
+                Func<string, string> badge = name => string.Join(",", header(name).Find("status").Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
+                h.Send("calm " + new string('.', 300));
+                h.Until(() => badge(calm) == "loading");
+                h.Until(() => h.Transcript.Contains("收到你的消息") && h.Status == "就绪");
+                Assert.Equal("chevron", badge(calm));
+
+                h.Click("chat-index/chat-index-topbar/new-conversation");
+                h.Until(() => h.Transcript.Contains("已新建会话。"));
+                string busy = Groups(h)[0].name;
+                h.Send("game_set_research {\"techId\":1002}");
+                h.Until(() => badge(busy) == "warning");
+
+                // Five minutes of game time pass; switching away cancels the confirmation, so the
+                // turn ends in the background.
+                GameMain.gameTick += 5 * 60 * 60;
+                h.Click(header(calm).gameObject);
+                h.Until(() => badge(busy) == "new");
+                Assert.Equal("5分钟", header(calm).Find("time/num").GetComponent<Text>().text);
+                h.Click(header(busy).gameObject);
+                h.Until(() => badge(busy) == "chevron" && h.Transcript.Contains("玩家拒绝了这次操作"));
             }
         }
     }
