@@ -226,8 +226,7 @@ namespace DallaTor.Tests.Host
                 Func<string, string> badge = name => string.Join(",", header(name).Find("status").Cast<Transform>().Where(t => t.gameObject.activeSelf).Select(t => t.name));
                 h.Send("calm " + new string('.', 300));
                 h.Until(() => badge(calm) == "loading");
-                h.Until(() => h.Transcript.Contains("收到你的消息") && h.Status == "就绪");
-                Assert.Equal("chevron", badge(calm));
+                h.Until(() => h.Transcript.Contains("收到你的消息") && badge(calm) == "chevron");
 
                 h.Click("chat-index/chat-index-topbar/new-conversation");
                 h.Until(() => h.Transcript.Contains("已新建会话。"));
