@@ -296,9 +296,10 @@ sealed partial class Connection
         lock (_store.Gate)
         {
             var h = Store.History(conv);
-            if (h.Count > _o.CompactAfter)
+            int limit = _store.CompactAfter(_o.CompactAfter);
+            if (h.Count > limit)
             {
-                int n = h.Count - _o.CompactAfter / 2;
+                int n = h.Count - limit / 2;
                 long Tokens(IEnumerable<JsonNode> ms) => ms.Sum(m => Encoding.UTF8.GetByteCount(m.Str("text", ""))) / 4 + 1;
                 var old = h.Take(n).Select(m => m.DeepClone()).ToArray();
                 var asked = old.Where(m => m.Str("role") == "user").Select(m => J.Clip(m.Str("text"), 30)).ToList();

@@ -354,7 +354,7 @@ sealed partial class Connection
         conv.Obj("compactions").Remove(id);
         r["ok"] = true;
         r["removed"] = 1;
-        r["mayRecompact"] = h.Count > _o.CompactAfter;
+        r["mayRecompact"] = h.Count > _store.CompactAfter(_o.CompactAfter);
         return true;
     }
 

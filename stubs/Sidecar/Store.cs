@@ -1,6 +1,6 @@
 // Stand-in for the sidecar program (not in this repository): does the sidecar's work without a language model.
 // State kept as JSON files in the data dir: config.json (providers with their keys, active provider
-// and model, thinking and permission levels, disabled tools), extensions.json, and
+// and model, thinking and permission levels, disabled tools, compactAfter), extensions.json, and
 // saves/<saveKey>.json (one save's conversations with their history). Callers hold Gate.
 using System.Text.Encodings.Web;
 using System.Text.Json;
@@ -51,6 +51,9 @@ sealed class Store
 
     public List<string> Disabled => (Config.Arr("disabledTools") ?? new()).Select(n => n?.ToString()).Where(s => !string.IsNullOrEmpty(s)).ToList();
 
+    /// <summary>压缩阈值：config.json 的 compactAfter（config.set 可改），否则命令行的 --compact-after。</summary>
+    public int CompactAfter(int fallback) => Config.Long("compactAfter") >= 4 ? (int)Config.Long("compactAfter") : fallback;
+
     public bool Ready => !string.IsNullOrEmpty(Providers.Obj(Config.Str("activeProvider") ?? "").Str("apiKey"));
 
     /// <summary>config.state：密钥从不回传，只给 hasKey。</summary>
@@ -99,6 +102,12 @@ sealed class Store
             if ((entry.Arr("models")?.Count ?? 0) == 0) return "供应商 " + kv.Key + " 至少需要一个模型";
             if (!Catalog.IsBuiltinProvider(kv.Key) && entry.Str("baseUrl") == null) return "自定义供应商 " + kv.Key + " 需要 baseUrl";
             provs[kv.Key] = entry;
+        }
+        if (p["compactAfter"] != null)
+        {
+            // 替身自己的键（测试用）：历史超过这么多条就压缩。
+            if (p.Long("compactAfter") < 4) return "compactAfter 至少为 4";
+            next["compactAfter"] = p.Long("compactAfter");
         }
         if (provs.Count == 0) return "至少保留一个供应商";
         string ap = p.Str("activeProvider");

@@ -34,6 +34,12 @@ namespace DallaTor.Tests.Host
             h.Until(() => h.Transcript.Contains("「" + text + "」") && h.Status == "就绪");
         }
 
+        private static void NewConversation(PluginHarness h)
+        {
+            h.Click("chat-index/chat-index-topbar/new-conversation");
+            h.Until(() => h.Transcript.Contains("已新建会话。"));
+        }
+
         /// <summary>The conversation groups of the index, top to bottom.</summary>
         private static List<Transform> Groups(PluginHarness h)
         {
@@ -49,11 +55,43 @@ namespace DallaTor.Tests.Host
 
         private static Transform Group(PluginHarness h, string title) { return Groups(h).Single(g => Title(g) == title); }
 
-        /// <summary>The stand-in sidecar's book of the demo save (saves/&lt;key&gt;.json in its data dir).</summary>
-        private static JsonValue Book(PluginHarness h)
+        /// <summary>The stand-in sidecar's book of a save (saves/&lt;key&gt;.json in its data dir).</summary>
+        private static JsonValue Book(PluginHarness h, string saveName = "演示存档")
         {
-            string path = Directory.GetFiles(Path.Combine(h.Root, "data", "saves"), "*.json").Single(f => Path.GetFileName(f) != "_.json");
-            return JsonValue.Parse(File.ReadAllText(path));
+            return Directory.GetFiles(Path.Combine(h.Root, "data", "saves"), "*.json").Select(f => JsonValue.Parse(File.ReadAllText(f)))
+                .Single(b => b["saveName"].AsString() == saveName);
+        }
+
+        /// <summary>The active conversation's messages as the sidecar keeps them: "role:text" lines.</summary>
+        private static string History(PluginHarness h)
+        {
+            JsonValue book = Book(h);
+            JsonValue conv = book["conversations"].Items.Single(c => c["id"].AsString() == book["activeConversationId"].AsString());
+            return string.Join("\n", conv["history"].Items.Select(m => m["role"].AsString() + ":" + (m["kind"].IsString ? "compaction" : m["text"].AsString().Split('\n')[0])));
+        }
+
+        /// <summary>The reply footer buttons of that name (return, withdraw) that are shown, oldest first.</summary>
+        private static List<GameObject> Shown(PluginHarness h, string name)
+        {
+            List<GameObject> shown = new List<GameObject>();
+            foreach (Transform item in h.Panel.Find("content-column/output/scroll-view/viewport/content"))
+            {
+                Transform b = item.Find("footer/" + name);
+                if (b != null && b.gameObject.activeInHierarchy) shown.Add(b.gameObject);
+            }
+            return shown;
+        }
+
+        private static int Count(string text, string part) { return text.Split(part).Length - 1; }
+
+        /// <summary>The texts under the root that show once the window is open (the window itself may be closed).</summary>
+        private static string Hidden(Transform root)
+        {
+            return string.Join("\n", root.GetComponentsInChildren<Text>(true).Where(t =>
+            {
+                for (Transform p = t.transform; p != root; p = p.parent) if (!p.gameObject.activeSelf) return false;
+                return t.enabled;
+            }).Select(t => t.text));
         }
 
         [Fact]
@@ -76,14 +114,12 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = Open())
             {
                 Ask(h, "alpha");
-                h.Click("chat-index/chat-index-topbar/new-conversation");
-                h.Until(() => h.Transcript.Contains("已新建会话。"));
+                NewConversation(h);
                 foreach (string q in new[] { "b1", "b2", "b3" }) Ask(h, q);
                 h.Click(Group(h, "alpha").Find("header").gameObject);
                 h.Until(() => h.Transcript.Contains("「alpha」"));
                 Assert.DoesNotContain("b1", h.Transcript);
-                JsonValue book = Book(h);
-                Assert.Equal("alpha", book["conversations"].Items.Single(c => c["id"].AsString() == book["activeConversationId"].AsString())["title"].AsString());
+                Assert.StartsWith("user:alpha\n", History(h));
                 // Back and forth once more, so the index holds b1's records as the sidecar keeps them.
                 h.Click(Group(h, "b1").Find("header").gameObject);
                 h.Until(() => h.Transcript.Contains("「b3」"));
@@ -124,8 +160,7 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = Open())
             {
                 Ask(h, "older");
-                h.Click("chat-index/chat-index-topbar/new-conversation");
-                h.Until(() => h.Transcript.Contains("已新建会话。"));
+                NewConversation(h);
                 Ask(h, "newer");
                 Assert.Equal("newer|older", Titles(h));
                 Transform header = Group(h, "older").Find("header");
@@ -144,8 +179,7 @@ namespace DallaTor.Tests.Host
             using (PluginHarness h = Open())
             {
                 Ask(h, "keep");
-                h.Click("chat-index/chat-index-topbar/new-conversation");
-                h.Until(() => h.Transcript.Contains("已新建会话。"));
+                NewConversation(h);
                 Ask(h, "drop");
                 Transform header = Group(h, "drop").Find("header");
                 EventSystem.Hover(header.gameObject, true);
@@ -228,8 +262,7 @@ namespace DallaTor.Tests.Host
                 h.Until(() => badge(calm) == "loading");
                 h.Until(() => h.Transcript.Contains("收到你的消息") && badge(calm) == "chevron");
 
-                h.Click("chat-index/chat-index-topbar/new-conversation");
-                h.Until(() => h.Transcript.Contains("已新建会话。"));
+                NewConversation(h);
                 string busy = Groups(h)[0].name;
                 h.Send("game_set_research {\"techId\":1002}");
                 h.Until(() => badge(busy) == "warning");
@@ -242,6 +275,102 @@ namespace DallaTor.Tests.Host
                 Assert.Equal("5分钟", header(calm).Find("time/num").GetComponent<Text>().text);
                 h.Click(header(busy).gameObject);
                 h.Until(() => badge(busy) == "chevron" && h.Transcript.Contains("玩家拒绝了这次操作"));
+            }
+        }
+
+        [Fact]
+        public void EnteringASaveBindsItsConversationsLeavingUnbindsAndSandboxBindsAgain()
+        {
+            using (PluginHarness h = Open())
+            {
+                Ask(h, "demo q");
+                GameMain.data.gameDesc.isSandboxMode = true;
+                h.Until(() => Book(h)["sandbox"].AsBool());
+
+                string demo = Path.Combine(Game.Demo.Dir, "demo-save.json"), other = Path.Combine(h.Root, "other-save.json");
+                File.WriteAllText(other, File.ReadAllText(demo).Replace("\"演示存档\"", "\"第二存档\"").Replace("2024-03-01T08:00:00", "2024-05-01T08:00:00"));
+                GameLoader.LoadSave(other);
+                h.Until(() => h.Transcript.Contains("已为存档「第二存档」开启新对话。"));
+                Assert.DoesNotContain("demo q", h.Transcript);
+                Assert.Equal("新对话", Titles(h));
+                Assert.False(Book(h, "第二存档")["sandbox"].AsBool());
+
+                GameMain.isRunning = false;
+                Transform transcript = h.Panel.Find("content-column/output/scroll-view/viewport/content");
+                h.Until(() => Hidden(transcript) == "已离开存档，对话暂时解绑。");
+                Assert.False(h.WindowOpen);
+                Assert.Empty(Groups(h));
+
+                GameLoader.LoadSave(demo);
+                GameMain.data.gameDesc.isSandboxMode = true;
+                h.Until(() => Hidden(transcript).Contains("demo q"));
+                h.Press(KeyCode.R);
+                Assert.Contains("已绑定存档「演示存档」的对话（恢复 2 条历史）。", h.Transcript);
+                Assert.Contains("该存档已启用游戏沙盒工具", h.Transcript);
+                Assert.Contains("「demo q」", h.Transcript);
+                Assert.Equal("demo q", Titles(h));
+            }
+        }
+
+        [Fact]
+        public void ReturnOnTheLastReplyAsksTheSameQuestionAgain()
+        {
+            using (PluginHarness h = Open())
+            {
+                Ask(h, "first");
+                Ask(h, "again");
+                // Only the last reply offers it (with withdraw).
+                GameObject back = Shown(h, "return").Single();
+                Assert.Same(back.transform.parent, Shown(h, "withdraw").Single().transform.parent);
+                h.Click(back);
+                // The old reply goes at once; the question stays and nothing is offered until the new reply is in.
+                Assert.Equal(1, Count(h.Transcript, "「first」"));
+                Assert.Equal(0, Count(h.Transcript, "「again」"));
+                Assert.Contains("\nagain\n", h.Transcript);
+                Assert.Empty(Shown(h, "return"));
+                h.Until(() => Shown(h, "return").Count == 1);
+                Assert.Equal(1, Count(h.Transcript, "「again」"));
+                Assert.Equal("user:first\nassistant:收到你的消息（5 字）：「first」。\nuser:again\nassistant:收到你的消息（5 字）：「again」。", History(h));
+            }
+        }
+
+        [Fact]
+        public void WithdrawRemovesTheLastTurnHereAndInTheSidecar()
+        {
+            using (PluginHarness h = Open())
+            {
+                Ask(h, "keep me");
+                Ask(h, "take back");
+                h.Click(Shown(h, "withdraw").Single());
+                Assert.DoesNotContain("take back", h.Transcript);
+                Assert.Contains("「keep me」", h.Transcript);
+                Assert.Equal("keep me", Groups(h)[0].Find("records/record-1/link/label").GetComponent<Text>().text);
+                Assert.Null(Groups(h)[0].Find("records/record-2"));
+                h.Until(() => !History(h).Contains("take back"));
+                Assert.Equal("user:keep me\nassistant:收到你的消息（7 字）：「keep me」。", History(h));
+                Assert.Single(Shown(h, "withdraw"));
+            }
+        }
+
+        [Fact]
+        public void ACompactionCardAppearsAndWithdrawUndoesIt()
+        {
+            using (PluginHarness h = Open())
+            {
+                JsonValue set = JsonValue.NewObject();
+                set.Set("compactAfter", 4);
+                Assert.True(h.Client.Send("config.set", set));
+                foreach (string q in new[] { "c1", "c2" }) Ask(h, q);
+                h.Send("c3");
+                h.Until(() => h.Transcript.Contains("已压缩较早的 4 条消息（其中提问 2 条）：c1；c2") && h.Status == "就绪");
+                Assert.Contains("自动压缩上下文", h.Transcript);
+                Assert.Equal("assistant:compaction\nuser:c3\nassistant:收到你的消息（2 字）：「c3」。", History(h));
+
+                h.Click(Shown(h, "withdraw").Single());
+                h.Until(() => h.Transcript.Contains("已撤销压缩"));
+                Assert.DoesNotContain("已压缩较早", h.Transcript);
+                Assert.DoesNotContain("自动压缩上下文", h.Transcript);
+                Assert.Equal(6, History(h).Split('\n').Length);
             }
         }
     }
