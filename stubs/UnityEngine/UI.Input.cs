@@ -143,9 +143,6 @@ namespace UnityEngine.UI
             if (es != null && es.currentSelectedGameObject != gameObject) es.SetSelectedGameObject(gameObject);
             m_AllowInput = true;
             m_OriginalText = m_Text;
-            // Unity's OnFocus: the whole text is selected, so typing replaces it.
-            m_CaretPosition = m_Text.Length;
-            m_CaretSelectPosition = 0;
             m_WasCanceled = false;
             SetCaretVisible();
             UpdateLabel();

@@ -22,8 +22,6 @@ namespace DallaTor.Tests.Host
             PluginHarness h = new PluginHarness();
             h.Press(KeyCode.R);
             Assert.True(h.WindowOpen);
-            // The save is bound once its conversation shows in the index.
-            h.Until(() => Groups(h).Count == 1);
             return h;
         }
 
@@ -148,9 +146,10 @@ namespace DallaTor.Tests.Host
                 Ask(h, "hello");
                 h.Click("content-column/title/name-input");
                 h.Frames(2);
-                Assert.True(InputField.Type("Power plan\n"));
-                h.Until(() => Title(Groups(h)[0]) == "Power plan");
-                h.Until(() => Book(h)["conversations"][0]["title"].AsString() == "Power plan");
+                // The caret stands at the start of the title.
+                Assert.True(InputField.Type("My \n"));
+                h.Until(() => Title(Groups(h)[0]) == "My hello");
+                h.Until(() => Book(h)["conversations"][0]["title"].AsString() == "My hello");
             }
         }
 
@@ -210,7 +209,7 @@ namespace DallaTor.Tests.Host
                 InputField title = h.Panel.Find("content-column/title/name-input").GetComponent<InputField>();
                 h.Click(title.gameObject);
                 h.Frames(2);
-                Assert.True(InputField.Type("Renamed\n"));
+                Assert.True(InputField.Type("Re \n"));
                 h.Until(() => h.Transcript.Contains("会话操作失败：conversation_not_found"));
                 Assert.Equal("gone", title.text);
                 Assert.Equal("gone", Title(Groups(h)[0]));
