@@ -69,7 +69,7 @@ public partial class UIButton : MonoBehaviour, IPointerClickHandler, IPointerEnt
 }
 
 /// <summary>The game's drop-down: items with data, a selected index, an index-change event.</summary>
-public partial class UIComboBox : MonoBehaviour
+public partial class UIComboBox : MonoBehaviour, IPointerClickHandler
 {
     private int _itemIndex = -1;
 
@@ -118,7 +118,37 @@ public partial class UIComboBox : MonoBehaviour
         UpdateText();
     }
 
-    public void OnPopButtonClick() { isDroppedDown = !isDroppedDown; if (m_DropDownList != null) m_DropDownList.gameObject.SetActive(isDroppedDown); }
+    /// <summary>Opens or closes the list; an open list shows one clickable row per item ("item-N").</summary>
+    public void OnPopButtonClick()
+    {
+        isDroppedDown = !isDroppedDown;
+        if (m_DropDownList == null) return;
+        if (isDroppedDown)
+        {
+            foreach (Transform old in m_DropDownList) Destroy(old.gameObject);
+            for (int i = 0; i < Items.Count; i++)
+            {
+                GameObject row = new GameObject("item-" + i, typeof(RectTransform));
+                row.transform.SetParent(m_DropDownList, false);
+                row.AddComponent<Text>().text = Items[i];
+                row.AddComponent<ComboItem>().Set(this, i);
+            }
+        }
+        m_DropDownList.gameObject.SetActive(isDroppedDown);
+    }
+
+    public void OnPointerClick(PointerEventData eventData) { OnPopButtonClick(); }
+
+    /// <summary>One row of an open list.</summary>
+    private sealed class ComboItem : MonoBehaviour, IPointerClickHandler
+    {
+        private UIComboBox _owner;
+        private int _index;
+
+        public void Set(UIComboBox owner, int index) { _owner = owner; _index = index; }
+
+        public void OnPointerClick(PointerEventData eventData) { _owner.OnItemButtonClick(_index); }
+    }
 
     /// <summary>Host: the player picks an item from the open list.</summary>
     public void OnItemButtonClick(int index)
