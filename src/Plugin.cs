@@ -1005,7 +1005,6 @@ namespace DallaTor
                 Log.LogInfo("[ask] 窗口关闭，已用顾问提示通知玩家（" + questions.Count + " 题）。");
                 return;
             }
-            _chat.SetOpen(true);
             if (!_chat.ShowAsk(questions))
             {
                 SendAskError(call.CallId, "tool_unavailable", "作答面板不可用或已有一个问题");

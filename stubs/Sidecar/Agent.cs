@@ -1,8 +1,9 @@
 // Stand-in for the sidecar program (not in this repository): does the sidecar's work without a language model.
 // One agent turn per prompt by a fixed rule instead of a model: the tool named by requiredTool, by a
 // leading "/name" or by the first catalog tool name in the text is called with the first JSON object
-// in the text as its args (a write tool asks confirm_request first); with none, a plain reply built
-// from the text. Also abort, steer, cards, compaction, kb_search and tool_debug.
+// in the text as its args (a write tool asks confirm_request first; a "timeoutMs" in the args sets
+// the call's deadline); with none, a plain reply built from the text. Also abort, steer, cards,
+// compaction, kb_search and tool_debug.
 using System.Diagnostics;
 using System.Text;
 using System.Text.Json;
@@ -267,7 +268,9 @@ sealed partial class Connection
             if (answer == null) return Fail("timeout", "等待确认超时");
             if (answer.Str("decision") != "allow" || answer.Str("token") != token) return Fail("confirmation_denied", "玩家拒绝了这次操作");
         }
-        int timeout = (int)Math.Clamp(tool.Long("_timeoutMs") > 0 ? tool.Long("_timeoutMs") : name.StartsWith("game_export_") ? 30000 : 15000, 500, 30000);
+        // 参数里的 timeoutMs 定本次调用的时限（替身的规则：代替模型选的等待时长）。
+        long asked = args.Long("timeoutMs");
+        int timeout = (int)Math.Clamp(asked > 0 ? asked : tool.Long("_timeoutMs") > 0 ? tool.Long("_timeoutMs") : name.StartsWith("game_export_") ? 30000 : 15000, 500, 30000);
         var call = new JsonObject { ["callId"] = callId, ["name"] = name, ["args"] = args.DeepClone(), ["risk"] = risk, ["timeoutMs"] = timeout, ["conversationId"] = convId };
         if (token != null) call["token"] = token;
         if (isInternal) call["internal"] = true;
