@@ -51,6 +51,7 @@ public partial class UIRoot
         game.statWindow.achievementPanelUI = Window<UIAchievementPanel>("achievement-panel", game.statWindow.transform);
         game.statWindow.achievementPanelUI.gameObject.SetActive(true);
         game.advisorTip = Window<UIAdvisorTip>("Advisor Tip", inGame);
+        Node("text", game.advisorTip.transform).gameObject.AddComponent<Text>();
         game.simpleColorPicker = Window<UISimpleColorPicker>("Color Picker", inGame);
         game.simpleColorPicker.pickerTrans = Node("picker", game.simpleColorPicker.transform);
         game.signalTagPicker = Window<UISignalTagPicker>("Signal Picker", inGame);

@@ -74,7 +74,7 @@ public partial class UIAdvisorTip : ManualBehaviour
     public string shownText;
     private float _startedAt;
 
-    /// <summary>Shows the tip of the id when tips are on: the banner opens with the tip's script.</summary>
+    /// <summary>Shows the tip of the id when tips are on: the banner opens with the tip's script in its text.</summary>
     public void RunAdvisorTip(int tipId)
     {
         if (!showAdvisorTips) return;
@@ -82,6 +82,8 @@ public partial class UIAdvisorTip : ManualBehaviour
         if (proto == null) return;
         playingTip = proto;
         shownText = proto.Script;
+        Text label = GetComponentInChildren<Text>(true);
+        if (label != null) label.text = shownText;
         _startedAt = Time.realtimeSinceStartup;
         _Open();
     }
