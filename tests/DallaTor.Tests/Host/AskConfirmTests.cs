@@ -345,7 +345,7 @@ namespace DallaTor.Tests.Host
                 Reply(h, "[调试] kb_search · ");
                 Assert.Contains("成功 · sidecar", h.Transcript);
 
-                Submit(h, "/game_get_overview");
+                Submit(h, "/game_get_overview {}");
                 Submit(h, "!tool game_get_power");
                 Shows(h, "[调试] 当前正在回答，等本轮结束后再执行。");
                 // (A line added while the reply streams takes over the reply card, so only its end is waited for.)
