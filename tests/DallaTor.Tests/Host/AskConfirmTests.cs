@@ -202,14 +202,17 @@ namespace DallaTor.Tests.Host
                 Reply(h, "「放置标记」（game_place_marker");
                 Assert.Contains("天苑四 II", h.Transcript);
 
-                UIComboBox permission = h.Panel.Find("content-column/input/editor/tool-bar/permission-combo").GetComponent<UIComboBox>();
-                permission.OnItemButtonClick(2);
+                const string combo = "content-column/input/editor/tool-bar/permission-combo";
+                h.Click(combo);
+                h.Click(combo + "/Dropdown List ScrollBox/item-2");
+                Assert.Equal("接管", h.Panel.Find(combo + "/text").GetComponent<Text>().text);
                 h.Until(() => h.Client.Config.PermissionLevel == "takeover");
                 h.Send(SetResearch);
                 Reply(h, "研究目标已切换为");
                 Assert.Equal(1101, Research);
 
-                permission.OnItemButtonClick(0);
+                h.Click(combo);
+                h.Click(combo + "/Dropdown List ScrollBox/item-0");
                 h.Until(() => h.Client.Config.PermissionLevel == "readonly");
                 h.Send(marker);
                 Panel(h);
