@@ -57,6 +57,7 @@ public partial class UIRoot
             foreach (AchievementProto a in LDB.achievements.dataArray)
                 if (a != null) game.statWindow.achievementPanelUI.uiEntries[a.ID] = Node("achievement-" + a.ID, game.statWindow.achievementPanelUI.transform).gameObject.AddComponent<UIAchievementEntry>();
         game.advisorTip = Window<UIAdvisorTip>("Advisor Tip", inGame);
+        Node("text", game.advisorTip.transform).gameObject.AddComponent<Text>();
         game.simpleColorPicker = Window<UISimpleColorPicker>("Color Picker", inGame);
         game.simpleColorPicker.pickerTrans = Node("picker", game.simpleColorPicker.transform);
         game.signalTagPicker = Window<UISignalTagPicker>("Signal Picker", inGame);
