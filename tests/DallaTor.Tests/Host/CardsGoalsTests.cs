@@ -46,6 +46,58 @@ namespace DallaTor.Tests.Host
                 .Select(b => b.gameObject).Last(g => g.name.StartsWith(prefix, StringComparison.Ordinal));
         }
 
+        private const string TetherBuilding = "game_tether_add {\"kind\":\"building\",\"planetId\":102,\"buildingId\":17}";
+
+        private static Vector3 Building17 { get { return GameMain.data.localPlanet.factory.entityPool[17].pos; } }
+
+        /// <summary>The live warnings of the tether signal.</summary>
+        private static WarningData[] TetherWarnings()
+        {
+            return GameMain.data.warningSystem.warningPool.Where(w => w.id > 0 && w.signalId == 519).ToArray();
+        }
+
+        /// <summary>
+        /// The player loads another save: the demo save under another seed, changed by edit (or the
+        /// demo save itself when there is no edit). Waits until the sidecar has bound it.
+        /// </summary>
+        private static void SwitchSave(PluginHarness h, Action<JsonObject> edit = null)
+        {
+            string path = Path.Combine(Game.Demo.Dir, "demo-save.json");
+            if (edit != null)
+            {
+                JsonObject save = JsonNode.Parse(File.ReadAllText(path)).AsObject();
+                save["gameDesc"]["seedKey64"] = 99;
+                edit(save);
+                path = Path.Combine(h.Root, "other-save.json");
+                File.WriteAllText(path, save.ToJsonString());
+            }
+            string conversation = Conversation(h);
+            GameLoader.LoadSave(path);
+            h.Until(() => Conversation(h) != null && Conversation(h) != conversation);
+            h.Frames(3);
+        }
+
+        /// <summary>The chat window's conversation: the sidecar binds a new one for a new save.</summary>
+        private static string Conversation(PluginHarness h)
+        {
+            return ((DallaTor.UI.ChatWindow)typeof(Plugin).GetField("_chat", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Plugin)).ActiveConversationId;
+        }
+
+        /// <summary>The lines of the game's goal panel, or null while it is hidden.</summary>
+        private static string GoalPanel()
+        {
+            UIGoalPanel panel = UIRoot.instance.uiGame.goalPanel;
+            return panel.active ? panel.goalText.text : null;
+        }
+
+        /// <summary>The AI goal store kept in the save (the hidden player to-do module).</summary>
+        private static GoalStoreState StoredGoals()
+        {
+            DigitalSystem digital = GameMain.data.galacticDigital;
+            TodoModule store = digital.todos.buffer.Take(digital.todos.cursor).Single(t => t != null && t.content.StartsWith("icarus2-goals:", StringComparison.Ordinal));
+            return GoalStoreState.Parse(store.content);
+        }
+
         [Fact]
         public void BlueprintCardOpensTheInspectorAndPastesFromTheGlobeView()
         {
@@ -117,16 +169,6 @@ namespace DallaTor.Tests.Host
             }
         }
 
-        private const string TetherBuilding = "game_tether_add {\"kind\":\"building\",\"planetId\":102,\"buildingId\":17}";
-
-        private static Vector3 Building17 { get { return GameMain.data.localPlanet.factory.entityPool[17].pos; } }
-
-        /// <summary>The live warnings of the tether signal.</summary>
-        private static WarningData[] TetherWarnings()
-        {
-            return GameMain.data.warningSystem.warningPool.Where(w => w.id > 0 && w.signalId == 519).ToArray();
-        }
-
         [Fact]
         public void LinkCardFocusesTheBuildingAndItsButtonTogglesTheTether()
         {
@@ -183,47 +225,6 @@ namespace DallaTor.Tests.Host
                 Assert.Empty(TetherWarnings());
             }
         }
-        /// <summary>
-        /// The player loads another save: the demo save under another seed, changed by edit (or the
-        /// demo save itself when there is no edit). Waits until the sidecar has bound it.
-        /// </summary>
-        private static void SwitchSave(PluginHarness h, Action<JsonObject> edit = null)
-        {
-            string path = Path.Combine(Game.Demo.Dir, "demo-save.json");
-            if (edit != null)
-            {
-                JsonObject save = JsonNode.Parse(File.ReadAllText(path)).AsObject();
-                save["gameDesc"]["seedKey64"] = 99;
-                edit(save);
-                path = Path.Combine(h.Root, "other-save.json");
-                File.WriteAllText(path, save.ToJsonString());
-            }
-            string conversation = Conversation(h);
-            GameLoader.LoadSave(path);
-            h.Until(() => Conversation(h) != null && Conversation(h) != conversation);
-            h.Frames(3);
-        }
-
-        /// <summary>The chat window's conversation: the sidecar binds a new one for a new save.</summary>
-        private static string Conversation(PluginHarness h)
-        {
-            return ((DallaTor.UI.ChatWindow)typeof(Plugin).GetField("_chat", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(h.Plugin)).ActiveConversationId;
-        }
-
-        /// <summary>The lines of the game's goal panel, or null while it is hidden.</summary>
-        private static string GoalPanel()
-        {
-            UIGoalPanel panel = UIRoot.instance.uiGame.goalPanel;
-            return panel.active ? panel.goalText.text : null;
-        }
-
-        /// <summary>The AI goal store kept in the save (the hidden player to-do module).</summary>
-        private static GoalStoreState StoredGoals()
-        {
-            DigitalSystem digital = GameMain.data.galacticDigital;
-            TodoModule store = digital.todos.buffer.Take(digital.todos.cursor).Single(t => t != null && t.content.StartsWith("icarus2-goals:", StringComparison.Ordinal));
-            return GoalStoreState.Parse(store.content);
-        }
 
         [Fact]
         public void AiGoalsShowInTheFreeExploreGoalPanelAndStayInTheSave()
@@ -253,6 +254,7 @@ namespace DallaTor.Tests.Host
             Assert.True(GameGoals.HasActiveAiGoals());
             Assert.False(UIGoalPanel.DetermineVisible());
         }
+
         [Fact]
         public void FreeExploreLeftNativeHidesAiGoalsWhileASandboxSaveGetsItsGoalSystem()
         {
@@ -268,6 +270,7 @@ namespace DallaTor.Tests.Host
                 Assert.Equal("齿轮生产\n  造 60 个齿轮 24/60", GoalPanel());
             }
         }
+
         [Fact]
         public void ASaveSwitchClearsTethersAndLeftoverTetherWarnings()
         {
@@ -342,6 +345,7 @@ namespace DallaTor.Tests.Host
                 Assert.Equal(Building17, ui.globemap.viewTarget);
             }
         }
+
         [Fact]
         public void CardsComeBackWithTheConversationAndStillAct()
         {
@@ -365,6 +369,7 @@ namespace DallaTor.Tests.Host
                 finally { GameConfig.gameDocumentFolder = docs; }
             }
         }
+
         [Fact]
         public void TheSidecarsKnowledgeSearchReadsTheGameExports()
         {
