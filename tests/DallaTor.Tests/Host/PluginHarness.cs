@@ -41,6 +41,9 @@ namespace DallaTor.Tests.Host
             Paths.PluginPath = Path.Combine(Root, "plugins");
             Paths.ConfigPath = Path.Combine(Root, "config");
             Directory.CreateDirectory(Paths.ConfigPath);
+            // ModPolicy keeps the mods.json path of its first use; each run's folder differs.
+            typeof(ModPolicy).GetField("_path", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            ModPolicy.Reload();
             File.WriteAllText(Path.Combine(Paths.ConfigPath, "dallator.cfg"), "[Sidecar]\nPort = 0\nExePath = " + SidecarHarness.ExePath
                 + "\nDataDir = " + Path.Combine(Root, "data") + "\nStartupTimeoutMs = 10000\n" + extraConfig);
             Game.Demo.Load();

@@ -43,6 +43,9 @@ namespace DallaTor.Tests.Mods
         {
             if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
             Chainloader.PluginInfos.Clear();
+            // ModPolicy keeps the mods.json path of its first use (the game's config folder never
+            // moves); each test's folder differs, so it is forgotten here.
+            typeof(ModPolicy).GetField("_path", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).SetValue(null, null);
             ModPolicy.Reload();
             ModManifest.Reset();
             WriteActionStack.Clear();
