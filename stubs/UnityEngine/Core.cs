@@ -862,9 +862,9 @@ namespace UnityEngine
             time += deltaTime;
         }
 
+        /// <summary>frameCount keeps counting, as in a Unity process: code keys "this frame" on it.</summary>
         internal static void Reset()
         {
-            frameCount = 0;
             time = unscaledTime = deltaTime = unscaledDeltaTime = 0f;
         }
     }
