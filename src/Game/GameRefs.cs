@@ -182,27 +182,20 @@ namespace DallaTor.Game
         /// <summary>游戏菜单（ESC）的根节点；不在游戏内或读取出错时为 null。</summary>
         public static Transform GameMenuRoot
         {
-            get
-            {
-                try
-                {
-                    UIGame game = UIRoot.instance != null ? UIRoot.instance.uiGame : null;
-                    return game != null && game.gameMenu != null ? game.gameMenu.transform : null;
-                }
-                catch { return null; }
-            }
+            get { UIGameMenu menu = GameMenu; return menu != null ? menu.transform : null; }
         }
 
         /// <summary>游戏菜单里的「截图」按钮；聊天入口按钮排在它上方。</summary>
         public static Button GameMenuScreenshotButton
         {
+            get { UIGameMenu menu = GameMenu; return menu != null ? menu.screenshotButton : null; }
+        }
+
+        private static UIGameMenu GameMenu
+        {
             get
             {
-                try
-                {
-                    UIGame game = UIRoot.instance != null ? UIRoot.instance.uiGame : null;
-                    return game != null && game.gameMenu != null ? game.gameMenu.screenshotButton : null;
-                }
+                try { return UIRoot.instance != null && UIRoot.instance.uiGame != null ? UIRoot.instance.uiGame.gameMenu : null; }
                 catch { return null; }
             }
         }
