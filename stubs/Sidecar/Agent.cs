@@ -419,7 +419,7 @@ sealed partial class Connection
             var tool = _catalog.Find(e => e.Str("name") == name);
             lock (_store.Gate) convId = Store.Active(_store.Save(_saveKey)).Str("id");
             var sw = Stopwatch.StartNew();
-            var res = tool == null ? Fail("tool_not_found", "没有这个工具：" + name) : await RunTool(tool, args, convId, _life.Token);
+            var res = tool == null ? Fail("tool_not_found", "没有这个工具：" + name) : await RunTool(tool, args, convId, _life.Token, true);
             var o = new JsonObject
             {
                 ["ok"] = res.Bool("ok"), ["tool"] = name, ["source"] = tool == null ? "unknown" : name == Catalog.KbSearch ? "sidecar" : "game",

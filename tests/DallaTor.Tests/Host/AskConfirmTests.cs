@@ -358,6 +358,7 @@ namespace DallaTor.Tests.Host
                 Reply(h, "[调试] game_get_power · ");
                 string transcript = h.Transcript;
                 Assert.Contains("成功 · 游戏侧", transcript);
+                Assert.DoesNotContain("工具 · 电力状态", transcript);
                 Assert.Contains("\"demandKw\": 4002", transcript);
                 Assert.Contains("「电力」（game_get_power）的结果：需求 4 MW", transcript);
 
