@@ -258,15 +258,16 @@ namespace DallaTor.UI
         /// Adds one message. Before the panel exists only the line is kept, and RebuildTranscript
         /// builds it later. An assistant message first goes into the reply card of the current
         /// turn that is streaming or still has an empty body, so a turn never shows two replies.
+        /// A message of its own (a debug console line) belongs to no turn and never goes into a reply card.
         /// </summary>
-        private void AddMessage(LineKind kind, string text, string gameTime = null)
+        private void AddMessage(LineKind kind, string text, string gameTime = null, bool ownMessage = false)
         {
             text = text ?? string.Empty;
             Line entry = new Line
             {
                 Kind = kind,
                 Text = text,
-                TurnId = _currentTurnId,
+                TurnId = ownMessage ? 0 : _currentTurnId,
                 Time = kind == LineKind.System ? null : (string.IsNullOrEmpty(gameTime) ? GameClock() : gameTime)
             };
             if (_content == null)
@@ -277,7 +278,7 @@ namespace DallaTor.UI
                 return;
             }
 
-            if (kind == LineKind.Assistant && _replyTemplate != null)
+            if (kind == LineKind.Assistant && _replyTemplate != null && !ownMessage)
             {
                 int replyIndex = FindReplyItemForText();
                 if (replyIndex >= 0)
@@ -314,7 +315,11 @@ namespace DallaTor.UI
                 }
             }
 
+            // Items take their turn id from _currentTurnId when created.
+            int turnId = _currentTurnId;
+            _currentTurnId = entry.TurnId;
             int index = CreateItem(kind);
+            _currentTurnId = turnId;
             if (index >= 0)
             {
                 Item item = _items[index];

@@ -82,7 +82,7 @@ namespace DallaTor.UI
                 return;
             }
             // The text is escaped before display, so it is shown as given.
-            AddMessage(LineKind.Assistant, Escape(text), null);
+            AddMessage(LineKind.Assistant, Escape(text), null, true);
             _awaitingResponse = false;
         }
 

@@ -351,8 +351,9 @@ namespace DallaTor.Tests.Host
                 Submit(h, "/game_get_overview {}");
                 Submit(h, "!tool game_get_power");
                 Shows(h, "[调试] 当前正在回答，等本轮结束后再执行。");
-                // (A line added while the reply streams takes over the reply card, so only its end is waited for.)
                 Reply(h, "paused：false");
+                string streamed = h.Transcript;
+                Assert.True(streamed.Contains("「总览」（game_get_overview）的结果：") && streamed.Contains("[调试] 当前正在回答，等本轮结束后再执行。"), streamed);
 
                 h.Send("!tool game_get_power {}");
                 Reply(h, "[调试] game_get_power · ");
