@@ -260,7 +260,7 @@ sealed partial class Connection
     async Task<JsonObject> RunTool(JsonObject tool, JsonObject args, string convId, CancellationToken ct, bool isInternal = false)
     {
         string name = tool.Str("name"), callId = J.Id("call"), token = null;
-        if (name == Catalog.KbSearch) return await KbSearch(args, convId, ct);
+        if (name == Catalog.KbSearch) return await KbSearch(args, convId, ct, isInternal);
         long risk = tool.Long("risk");
         if (risk > 0)
         {
@@ -341,10 +341,11 @@ sealed partial class Connection
 
     // ================= kb_search =================
 
-    async Task<JsonObject> KbSearch(JsonObject args, string convId, CancellationToken ct)
+    async Task<JsonObject> KbSearch(JsonObject args, string convId, CancellationToken ct, bool isInternal)
     {
         var activity = new JsonObject { ["callId"] = J.Id("kb"), ["conversationId"] = convId, ["phase"] = "start", ["name"] = Catalog.KbSearch, ["args"] = Js(args) };
-        await Send("tool_activity", (JsonObject)activity.DeepClone());
+        // 内部调用（调试）不属于可见回合，不发 tool_activity。
+        if (!isInternal) await Send("tool_activity", (JsonObject)activity.DeepClone());
         string query = (args.Str("query") ?? args.Str("q") ?? "").Trim();
         var (rows, error) = query.Length == 0 ? (null, "缺少 query") : await KbRows(convId, ct);
         JsonObject res = error != null ? Fail(query.Length == 0 ? "invalid_args" : "tool_unavailable", error) : null;
@@ -371,7 +372,7 @@ sealed partial class Connection
         activity["ok"] = res.Bool("ok");
         activity["summary"] = res.Bool("ok") ? res.Obj("data").Arr("hits").Count + " 条" : res.Obj("error").Str("message");
         activity["detail"] = res.Obj("data").Str("display") ?? "";
-        await Send("tool_activity", activity);
+        if (!isInternal) await Send("tool_activity", activity);
         return res;
     }
 
