@@ -1264,13 +1264,15 @@ namespace DallaTor.Common.Text
         {
             item = default(ListItem);
             int indent = 0;
-            while (indent < line.Length && (line[indent] == ' ' || line[indent] == '\t'))
+            int at = 0;
+            while (at < line.Length && (line[at] == ' ' || line[at] == '\t'))
             {
                 // A tab counts as four columns. The indent written is capped at 12 spaces.
-                indent += line[indent] == '\t' ? 4 : 1;
+                indent += line[at] == '\t' ? 4 : 1;
+                at++;
             }
-            if (indent >= line.Length) return false;
-            string rest = line.Substring(indent);
+            if (at >= line.Length) return false;
+            string rest = line.Substring(at);
             bool ordered = false;
             string number = string.Empty;
             if (rest.Length >= 2 && (rest[0] == '-' || rest[0] == '*' || rest[0] == '+') && rest[1] == ' ')
