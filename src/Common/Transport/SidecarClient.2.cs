@@ -305,7 +305,10 @@ namespace DallaTor.Common.Transport
                     {
                         throw new TimeoutException("握手超时或被对端关闭");
                     }
-                    await readyTask.ConfigureAwait(false);
+                    if (!await readyTask.ConfigureAwait(false))
+                    {
+                        throw new WebSocketException("握手失败");
+                    }
                     backoff = _options.MinBackoffMs;
                     EmitLog("已连接 " + _options.Uri + "，会话 " + _sessionId);
 
