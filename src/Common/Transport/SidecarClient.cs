@@ -426,7 +426,10 @@ namespace DallaTor.Common.Transport
                     {
                         throw new TimeoutException("握手超时或被对端关闭");
                     }
-                    await readyTask.ConfigureAwait(false);
+                    if (!await readyTask.ConfigureAwait(false))
+                    {
+                        throw new WebSocketException("握手失败");
+                    }
                     // Only a completed handshake resets backoff. A connect that succeeds but fails
                     // the handshake keeps growing the delay.
                     backoff = _options.MinBackoffMs; // 握手成功，重置退避
