@@ -472,7 +472,7 @@ namespace DallaTor.Game.Tools
         private static void Put(Color32[] pixels, int width, int height, int x, int y, Color32 color)
         {
             if (x < 0 || y < 0 || x >= width || y >= height) return;
-            pixels[y * width + x] = color;
+            pixels[(height - 1 - y) * width + x] = color;   // 像素数组自下而上排列，图像坐标自上而下
         }
     }
 }
