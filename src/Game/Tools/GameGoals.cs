@@ -323,6 +323,14 @@ namespace DallaTor.Game.Tools
             // A group is matched by exact title, including groups whose goals are all dismissed. A
             // new group takes the next id and its goals follow. Example: on a fresh save, adding
             // two goals gives group 910000 and goals 910001 and 910002.
+            for (var i = 0; i < goals.Count; i++)
+            {
+                var tid = goals[i]["templateId"].AsInt(0);
+                var proto = LDB.goals.Select(tid);
+                if (proto == null) throw new InvalidOperationException("找不到目标模板 #" + tid.ToString(CultureInfo.InvariantCulture));
+                if (IsGroupDeterminator(proto.DeterminatorName))
+                    throw new InvalidOperationException("模板 #" + tid.ToString(CultureInfo.InvariantCulture) + " 是分组，不能直接添加");
+            }
             if (groupId <= 0) groupId = _nextId++;
             for (var i = 0; i < goals.Count; i++)
             {
@@ -784,10 +792,10 @@ namespace DallaTor.Game.Tools
                 });
             }
             _store.todos = updated;
+            SaveStore();
             EnsureTodoGroup();
             // 此处不调 GoalLogic.Init：场景可能尚未就绪，目标转换推迟到进入存档后的 ApplyAll。
-            _needsApply = false;
-            _applied = true;
+            if (ApplyAll()) { _needsApply = false; _applied = true; }
             return TodoResult();
         }
 

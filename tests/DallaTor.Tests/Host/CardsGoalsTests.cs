@@ -235,7 +235,10 @@ namespace DallaTor.Tests.Host
                 Assert.Equal(EGoalLevel.Story, GameMain.data.gameDesc.goalLevel);
                 Assert.Equal("齿轮生产\n  造 60 个齿轮 24/60", GoalPanel());
                 Ask(h, "game_todo_write {\"todos\":[{\"content\":\"铺设传送带\",\"status\":\"in_progress\"}]}");
+                Assert.Equal("铺设传送带", StoredGoals().todos.Single().text);
                 Ask(h, "game_todo_add {\"group\":\"熔炉\",\"goals\":[{\"templateId\":102,\"title\":\"建 4 台熔炉\"}]}");
+                // A list with an unknown template adds none of its goals.
+                Ask(h, "game_todo_add {\"group\":\"钢材\",\"goals\":[{\"templateId\":102},{\"templateId\":7}]}", "没有完成");
                 Ask(h, "game_todo_remove {\"groupId\":910000}");
                 h.Frames(2);
                 Assert.DoesNotContain("goalPanelOff", h.Transcript);
