@@ -332,7 +332,7 @@ namespace DallaTor.Game.Tools
             Common.Json.JsonValue x = obj["x"];
             Common.Json.JsonValue y = obj["y"];
             Common.Json.JsonValue z = obj["z"];
-            if (x == null || y == null || z == null)
+            if (x == null || y == null || z == null || x.IsNull || y.IsNull || z.IsNull)
             {
                 return false;
             }
