@@ -186,10 +186,15 @@ namespace DallaTor.Game.Tools
                     // Only what is still buffered comes back: fed 40, 15 consumed, so 25 return to
                     // the bag.
                     int take = Math.Min(added, a.served[inputIndex]);
+                    // The returned inc follows the same share as the returned items.
+                    int incTake = added > 0 ? (int)((long)inc * take / added) : 0;
                     a.served[inputIndex] -= take;
                     if (a.incServed != null && inputIndex < a.incServed.Length)
-                        a.incServed[inputIndex] = Math.Max(0, a.incServed[inputIndex] - inc);
-                    if (take > 0) player.TryAddItemToPackage(itemId, take, inc, false, entity.id, false);
+                    {
+                        incTake = Math.Min(incTake, Math.Max(0, a.incServed[inputIndex]));
+                        a.incServed[inputIndex] = Math.Max(0, a.incServed[inputIndex] - incTake);
+                    }
+                    if (take > 0) player.TryAddItemToPackage(itemId, take, incTake, false, entity.id, false);
                 });
 
             JsonValue data = JsonValue.NewObject();
