@@ -213,7 +213,7 @@ namespace DallaTor.Game.Tools
                 row.Set("iconTag", GameToolFormat.ItemIconTag(slot.itemId));
                 row.Set("count", slot.count);
                 row.Set("max", slot.max);
-                row.Set("inTransit", slot.inc);
+                row.Set("inTransit", slot.localOrder + slot.remoteOrder);
                 row.Set("localLogic", slot.localLogic.ToString());
                 row.Set("remoteLogic", slot.remoteLogic.ToString());
                 rows.Add(row);
