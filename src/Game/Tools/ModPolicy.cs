@@ -113,12 +113,15 @@ namespace DallaTor.Game.Tools
                     entries[member.Key] = entry;
                 }
             }
-            catch (Exception e) { Plugin.Log?.LogWarning("[mods] 读取 mods.json 失败：" + e.Message); }
+            // A file that can't be read now is read again on the next call and not saved over;
+            // malformed content starts a fresh list.
+            catch (Exception e) { if (!(e is FormatException)) _entries = null; Plugin.Log?.LogWarning("[mods] 读取 mods.json 失败：" + e.Message); }
             return entries;
         }
 
         private static void Save()
         {
+            if (_entries == null) return;
             try
             {
                 var root = JsonValue.NewObject();
