@@ -93,7 +93,7 @@ internal sealed class RenderLayoutTool : IGameToolHandler {
         }
 
         var gridJson = JsonValue.NewArray();
-        for (int r = 0; r < height; r++) {
+        for (int r = height - 1; r >= 0; r--) {
             var row = new char[width];
             for (int c = 0; c < width; c++) row[c] = grid[r, c];
             gridJson.Add(new string(row));
