@@ -60,10 +60,10 @@ namespace DallaTor.Game.Tools
             {
                 var entity = factory.entityPool[i];
                 if (entity.id != i || entity.protoId <= 0) continue;
-                // Floor sends positions just below the origin to -1 so they are dropped instead of
-                // truncating into column or row 0.
+                // Floor sends positions just below the origin out of range so they are dropped instead of
+                // truncating into the edge column or row. Rows run from +Z at the top to -Z at the bottom.
                 var col = (int)Math.Floor((entity.pos.x - originX) / cell);
-                var row = (int)Math.Floor((entity.pos.z - originZ) / cell);
+                var row = height - 1 - (int)Math.Floor((entity.pos.z - originZ) / cell);
                 if (col < 0 || col >= width || row < 0 || row >= height) continue;
                 var ch = CharFor(factory, entity);
                 // 同一格多建筑时保留更"重要"的字符,并记录次数。

@@ -214,7 +214,7 @@ namespace DallaTor.Tests.Game
         {
             JsonValue d = Data("game_render_layout", "{\"entityId\":5,\"radius\":10,\"cellSize\":2}");
             Assert.Equal("10 10", d["width"].AsInt() + " " + d["height"].AsInt());
-            Assert.Equal('M', d["grid"][5].AsString()[5]);
+            Assert.Equal('M', d["grid"][4].AsString()[5]);
             Assert.Equal("entity", d["origin"]["centerSource"].AsString());
             Assert.Contains("{\"char\":\"=\",\"kind\":\"传送带\",\"count\":", d["legend"].ToJson());
             Assert.Equal(40, Data("game_render_layout")["height"].AsInt());
