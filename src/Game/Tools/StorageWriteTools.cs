@@ -43,7 +43,7 @@ internal sealed class StorageDepositTool : StorageWriteToolBase
             var returned = player.TryAddItemToPackage(itemId, amount - stored, storedInc, false, target.Entity.id, false);
             if (returned < amount - stored)
             {
-                target.Storage.AddItem(itemId, amount - stored, storedInc, out _, true);
+                target.Storage.AddItem(itemId, amount - stored - returned, storedInc, out _, true);
                 throw Fail("存储已满，且剩余物品无法放回背包；请先整理背包");
             }
         }
