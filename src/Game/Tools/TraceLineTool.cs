@@ -77,10 +77,10 @@ namespace DallaTor.Game.Tools
                     int self = b.entityId;
                     // Inputs are linked from this belt to its feeders, so edges point both
                     // downstream and upstream from the seed side only.
-                    Link(adj, self, b.outputId, "belt");
-                    Link(adj, self, b.backInputId, "belt");
-                    Link(adj, self, b.leftInputId, "belt");
-                    Link(adj, self, b.rightInputId, "belt");
+                    Link(adj, self, b.outputId > 0 ? ct.beltPool[b.outputId].entityId : 0, "belt");
+                    Link(adj, self, b.backInputId > 0 ? ct.beltPool[b.backInputId].entityId : 0, "belt");
+                    Link(adj, self, b.leftInputId > 0 ? ct.beltPool[b.leftInputId].entityId : 0, "belt");
+                    Link(adj, self, b.rightInputId > 0 ? ct.beltPool[b.rightInputId].entityId : 0, "belt");
                 }
             }
 

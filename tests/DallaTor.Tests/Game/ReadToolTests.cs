@@ -159,7 +159,7 @@ namespace DallaTor.Tests.Game
             Assert.Equal("1001 2 99900", all[2]["miner"]["productId"].AsInt() + " " + all[2]["miner"]["veinCount"].AsInt() + " " + all[2]["miner"]["totalVeinAmount"].AsLong());
             Assert.Equal("电弧熔炉>传送带", all[3]["inserter"]["pickTargetName"].AsString() + ">" + all[3]["inserter"]["insertTargetName"].AsString());
             JsonValue belt = all[4]["belt"];
-            Assert.Equal("1 12 10 3", belt["pathId"].AsInt() + " " + belt["outputId"].AsInt() + " " + belt["backInputId"].AsInt() + " " + belt["pathCargoCount"].AsInt());
+            Assert.Equal("1 4 2 3", belt["pathId"].AsInt() + " " + belt["outputId"].AsInt() + " " + belt["backInputId"].AsInt() + " " + belt["pathCargoCount"].AsInt());
             Assert.Equal("1101:4", belt["cargoItems"][0]["itemId"].AsInt() + ":" + belt["cargoItems"][0]["count"].AsInt());
             Assert.Equal("30 195 1201:158,1101:37", all[5]["storage"]["slots"].AsInt() + " " + all[5]["storage"]["totalCount"].AsInt() + " "
                 + all[5]["storage"]["items"][0]["itemId"].AsInt() + ":" + all[5]["storage"]["items"][0]["count"].AsInt() + "," + all[5]["storage"]["items"][1]["itemId"].AsInt() + ":" + all[5]["storage"]["items"][1]["count"].AsInt());
