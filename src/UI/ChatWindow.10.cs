@@ -577,8 +577,9 @@ internal sealed partial class ChatWindow
 
         WireSettingsButton(panel);
 
-        Button? sendButton = FindComponent<Button>(panel,
+        Transform? sendNode = FindNode(panel,
             "input/editor/tool-bar/send-button", "tool-bar/send-button", "send-button", "SendButton");
+        Button? sendButton = sendNode != null ? sendNode.GetComponent<Button>() : null;
         if (sendButton != null)
         {
             sendButton.onClick.AddListener(SubmitPendingInput);

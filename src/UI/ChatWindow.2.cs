@@ -120,7 +120,8 @@ namespace DallaTor.UI
 
             WireSettingsButton(panel);
 
-            _sendButton = FindComponent<Button>(panel, "input/editor/tool-bar/send-button", "tool-bar/send-button", "send-button", "SendButton");
+            Transform sendNode = FindNode(panel, "input/editor/tool-bar/send-button", "tool-bar/send-button", "send-button", "SendButton");
+            _sendButton = sendNode != null ? sendNode.GetComponent<Button>() : null;
             if (_sendButton != null)
             {
                 _sendButton.onClick.AddListener(SubmitPendingInput);
@@ -129,7 +130,8 @@ namespace DallaTor.UI
             {
                 Plugin.Log.LogInfo("prefab 里没有发送按钮，改用 Enter 发送（Ctrl+Enter 换行）。");
             }
-            _breakButton = FindComponent<Button>(panel, "input/editor/tool-bar/break-button", "tool-bar/break-button", "break-button", "BreakButton");
+            Transform breakNode = FindNode(panel, "input/editor/tool-bar/break-button", "tool-bar/break-button", "break-button", "BreakButton");
+            _breakButton = breakNode != null ? breakNode.GetComponent<Button>() : null;
             if (_breakButton != null)
             {
                 _breakButton.onClick.AddListener(OnBreakClicked);
