@@ -161,6 +161,12 @@ namespace DallaTor.UI
             // already chose is kept.
             if (!_conversationVisible.TryGetValue(info.Id, out visible) || visible < 5)
                 _conversationVisible[info.Id] = 5;
+            ConversationView existingView = FindConversationView(info.Id);
+            if (existingView != null)
+            {
+                existingView.Expanded = true;
+                if (existingView.Visible < 5) existingView.Visible = 5;
+            }
             // Moving the conversation to the front before the stable sort means it wins any tie on
             // UpdatedAt and CreatedAt.
             _conversations.Remove(info);
