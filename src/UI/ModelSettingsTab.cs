@@ -2636,7 +2636,7 @@ namespace DallaTor.UI
             _providers.Add(deepseek);
             _selectedProvider = DefaultProvider;
             _activeProvider = DefaultProvider;
-            _activeModel = DefaultModel;
+            _activeModel = string.Empty;
         }
 
         private static string DisplayName(string id)
