@@ -11,7 +11,7 @@ using Xunit;
 
 namespace DallaTor.Tests.Host
 {
-    /// <summary>Conversations in the chat index, history and the save binding (JOBS.md B2 11-14, B3 19-25).</summary>
+    /// <summary>Conversations in the chat index, history and the save binding.</summary>
     [Collection("plugin")]
     public sealed class ConversationTests
     {
