@@ -7,11 +7,11 @@ namespace DallaTor.Common.Text
     {
         /// <summary>正文字号（与界面当前字号一致）。</summary>
         public int BodyFontSize = 14;
-        /// <summary>字号下限（T14：10）。</summary>
+        /// <summary>字号下限（10）。</summary>
         public int MinSize = 10;
-        /// <summary>字号上限（T14：36）。</summary>
+        /// <summary>字号上限（36）。</summary>
         public int MaxSize = 36;
-        /// <summary>单段最大处理长度（T14：12000）；超长按原文显示。</summary>
+        /// <summary>单段最大处理长度（12000）；超长按原文显示。</summary>
         public int MaxLength = 12000;
         /// <summary>是否解析 Markdown 行内样式（标题/粗体/斜体/代码/引用/下划线）。</summary>
         public bool AllowMarkdown = true;
@@ -134,17 +134,17 @@ namespace DallaTor.Common.Text
     }
 
     /// <summary>
-    /// 可选链接 id 解析注入（T11；处理器保持 UI-free，VM.md §2.2.3）。
+    /// 可选链接 id 解析注入（处理器保持 UI-free，VM.md §2.2.3）。
     /// 默认 null = 仅输出占位链接，由调用方注入 resolver；未注入时正文
     /// 保持可读，链接解析不在处理器内强求。
     /// </summary>
     public sealed class RichTextLinkResolvers
     {
-        /// <summary>科技树显示名 → id（T18：实体解析）。</summary>
+        /// <summary>科技树显示名 → id（实体解析）。</summary>
         public System.Func<string, int> TechTag;
-        /// <summary>物品配方显示名 → id（T18：实体解析）。</summary>
+        /// <summary>物品配方显示名 → id（实体解析）。</summary>
         public System.Func<string, int> RecipeTag;
-        /// <summary>成就名 → id（T18）。</summary>
+        /// <summary>成就名 → id。</summary>
         public System.Func<string, int> AchievementKey;
     }
 }

@@ -140,7 +140,7 @@ namespace DallaTor.Common.Transport
             // The returned id lets the caller match the sidecar's reply through replyTo.
             return env["id"].AsString();
         }
-        /// <summary>请求供应商目录（vNext）。</summary>
+        /// <summary>请求供应商目录。</summary>
         public string SendProviderCatalog()
         {
             if (_state != ConnectionState.Ready) return null;
@@ -174,7 +174,7 @@ namespace DallaTor.Common.Transport
         }
 
         /// <summary>
-        /// 绑定当前存档（T19）：侧车按 saveKey 隔离历史，
+        /// 绑定当前存档：侧车按 saveKey 隔离历史，
         /// saveName/蓝图/沙盒作元数据。
         /// 未 Ready 时返回 null。
         /// </summary>
@@ -339,7 +339,7 @@ namespace DallaTor.Common.Transport
             try { _sendSignal.Release(); } catch (SemaphoreFullException) { /* ignore */ }
             return env["id"].AsString();
         }
-        /// <summary>提问完成后回传游戏时间（§3.21.7 / T21）。</summary>
+        /// <summary>提问完成后回传游戏时间（§3.21.7）。</summary>
         public bool SendReplyTime(string prompt, string reply, string gameTime, string conversationId = null, long gameTick = 0)
         {
             if (_state != ConnectionState.Ready || string.IsNullOrEmpty(prompt) || string.IsNullOrEmpty(gameTime)) return false;
@@ -349,7 +349,7 @@ namespace DallaTor.Common.Transport
             return true;
         }
 
-        /// <summary>压缩完成后回传游戏时间，供侧车写入历史（T21）。</summary>
+        /// <summary>压缩完成后回传游戏时间，供侧车写入历史。</summary>
         public bool SendContextCompactedTime(string compactionId, string conversationId, string gameTime, long gameTick = 0, long timestamp = 0)
         {
             if (_state != ConnectionState.Ready || string.IsNullOrEmpty(gameTime)) return false;
