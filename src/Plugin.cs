@@ -857,9 +857,8 @@ namespace DallaTor
                             if (compacted == null) break;
                             SidecarClient backgroundClient = _client;
                             if (backgroundClient == null) return;
-                            string backgroundCompactionId = compacted.CompactionId;
                             string backgroundConversationId = compacted.ConversationId ?? _chat?.ActiveConversationId;
-                            backgroundClient.SendContextCompactedTime(backgroundCompactionId, backgroundConversationId,
+                            backgroundClient.SendContextCompactedTime(compacted.CompactionId, backgroundConversationId,
                                 ChatWindow.CurrentGameClock(), ChatWindow.CurrentGameTick(), 0L);
                             break;
                         }

@@ -55,8 +55,7 @@ namespace DallaTor.Input
             // for this frame only.
             KeyPressedThisFrame = false;
 
-            bool pressed = KeyChordInput.IsPressedThisFrame(Key);
-            if (!pressed)
+            if (!KeyChordInput.IsPressedThisFrame(Key))
             {
                 return false;
             }

@@ -588,8 +588,7 @@ namespace DallaTor.Common.Protocol
 
         public static JsonValue BuildConversationsIndex()
         {
-            var payload = JsonValue.NewObject();
-            return payload;
+            return JsonValue.NewObject();
         }
 
         public static JsonValue BuildConversationsExport(string saveKey, string conversationId, string format = "md")

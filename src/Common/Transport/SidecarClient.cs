@@ -363,8 +363,7 @@ namespace DallaTor.Common.Transport
         {
             // Ids keep increasing across reconnects for the life of this instance, for example
             // "m-1", "m-2".
-            var n = Interlocked.Increment(ref _messageCounter);
-            return "m-" + n;
+            return "m-" + Interlocked.Increment(ref _messageCounter);
         }
 
         // ------------------------------------------------------------ 后台连接循环
