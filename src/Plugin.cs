@@ -1147,7 +1147,7 @@ namespace DallaTor
         private void ClearPendingConfirm()
         {
             _pendingConfirm = null;
-            _advisor?.Dismiss(991002);
+            _advisor?.Dismiss(AdvisorNotifier.ConfirmTipId);
         }
 
         private void OnAskCompleted(List<AskAnswer> answers)
@@ -1187,7 +1187,7 @@ namespace DallaTor
         private void ClearPendingAsk()
         {
             _pendingAskQuestions = null;
-            _advisor?.Dismiss(991003);
+            _advisor?.Dismiss(AdvisorNotifier.AskTipId);
         }
 
         private void CheckAskTimeout()

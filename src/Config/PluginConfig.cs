@@ -1,5 +1,6 @@
 using System;
 using BepInEx.Configuration;
+using DallaTor.Common.Protocol;
 using DallaTor.Input;
 
 namespace DallaTor.Config
@@ -233,7 +234,7 @@ namespace DallaTor.Config
                 "spawnNode = 开发用，拉起本机 node + dist/sidecar.cjs").Value;
             SidecarHost = cfg.Bind("Sidecar", "Host", "127.0.0.1",
                 "sidecar 监听地址（仅允许回环：127.0.0.1 / ::1 / localhost）。").Value;
-            SidecarPort = cfg.Bind("Sidecar", "Port", 8765,
+            SidecarPort = cfg.Bind("Sidecar", "Port", Protocol.DefaultPort,
                 "sidecar 监听端口。").Value;
             SidecarExePath = cfg.Bind("Sidecar", "ExePath", "",
                 "留空 = 使用插件目录下的 sidecar/dallator-sidecar.exe。").Value;

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using DallaTor.Common.Json;
+using DallaTor.Common.Protocol;
 
 namespace DallaTor.Core
 {
@@ -12,7 +13,7 @@ namespace DallaTor.Core
         /// missing, which then fails.
         /// </summary>
         public string Host = "127.0.0.1";
-        public int Port = 8765;
+        public int Port = Protocol.DefaultPort;
         public string Token = String.Empty;
         public int Pid;
         public string Version = String.Empty;

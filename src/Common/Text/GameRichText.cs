@@ -715,12 +715,12 @@ namespace DallaTor.Common.Text
                             int rawId = ctx.NextRawLinkId++;
                             // Bare <link> ids count up from 21001 per call. Once the counter
                             // reaches 900000 the tag still applies, but with no link id.
-                            style.LinkId = rawId >= 21001 && rawId < 900000 ? rawId : 0;
+                            style.LinkId = rawId >= 21001 && rawId < RichTextLinkAllocator.WebMin ? rawId : 0;
                         }
                         else
                         {
                             // <link=N> accepts a direct positive id up to 999999.
-                            if (int.TryParse(arg, out int id) && id > 0 && id <= 999999)
+                            if (int.TryParse(arg, out int id) && id > 0 && id <= RichTextLinkAllocator.WebMax)
                             {
                                 // Reserving the id keeps the allocator from handing the same
                                 // number to a later web link in this or another call that shares

@@ -8,7 +8,7 @@ namespace DallaTor.Common.Transport
         /// <summary>WebSocket 主机（客户端不解析它，只原样放进 URL）。</summary>
         public string Host = "127.0.0.1";
 
-        public int Port = 8765;
+        public int Port = Protocol.Protocol.DefaultPort;
 
         /// <summary>握手鉴权用的令牌。</summary>
         public string Token = string.Empty;
