@@ -316,7 +316,7 @@ namespace DallaTor.Tests.Game
 
     /// <summary>
     /// The game's in-game UI as the write tools reach it: UIRoot.instance.uiGame with its windows
-    /// (closed). Stands until a UI builder for the stand-in lands on main.
+    /// (closed).
     /// </summary>
     internal static class GameUi
     {

@@ -10,7 +10,7 @@ using Xunit;
 
 namespace DallaTor.Tests.Host
 {
-    /// <summary>B1 (window, input, entry points) and B2 items 7-10 and 18, driven as the player would.</summary>
+    /// <summary>The chat window, its input and entry points, messages, the slash menu, stop, steering, copy and reconnect, driven as the player would.</summary>
     [Collection("plugin")]
     public sealed class WindowChatTests
     {

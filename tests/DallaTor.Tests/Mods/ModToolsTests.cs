@@ -22,7 +22,7 @@ namespace DallaTor.Tests.Mods
         }
     }
 
-    /// <summary>B9: tools declared by other plug-ins (jobs 40-42).</summary>
+    /// <summary>Tools declared by other plug-ins.</summary>
     [Collection("Mods")]
     public class ModToolsTests
     {

@@ -29,7 +29,7 @@ namespace DallaTor.Tests.Mods
         {
             Paths.ConfigPath = Path.Combine(Root, "config");
             Paths.PluginPath = Path.Combine(Root, "plugins");
-            // Plugin.Awake (Plugin.cs:183) hooks mod write tools into the write gate; Plugin.cs is not built yet.
+            // As Plugin.Awake does: mod write tools go through the write gate.
             Protocol.ExtraWriteTool = ModManifest.IsWrite;
             GameMain.isRunning = true;
             GameMain.isLoading = false;

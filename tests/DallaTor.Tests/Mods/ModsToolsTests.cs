@@ -11,7 +11,7 @@ namespace DallaTor.Tests.Mods
     [BepInEx.BepInPlugin("dallator", "DallaTor", "1.0.0")]
     public class SelfPlugin : BepInEx.BaseUnityPlugin { }
 
-    /// <summary>B4 mods_* tools (job 43): inspect other plug-ins, change their config, author adapters.</summary>
+    /// <summary>The mods_* tools: inspect other plug-ins, change their config, author adapters.</summary>
     [Collection("Mods")]
     public class ModsToolsTests
     {
