@@ -69,10 +69,10 @@ namespace DallaTor.Game.Tools
             // The squared radius is compared against squared distance, so no square root is taken
             // per entity.
             var radius2 = radius * radius;
-            long powerKw = 0;
+            long requiredEnergy = 0;
             var matched = 0;
             var listed = 0;
-            var matchedEntities = 0;
+            var powerConsumers = 0;
             var belts = 0;
             var inserters = 0;
             var stations = 0;
@@ -114,11 +114,11 @@ namespace DallaTor.Game.Tools
                     var need = consumer.requiredEnergy;
                     // This sums raw requiredEnergy and converts with GameToolFormat.Kw only when
                     // the totals are written. Non-positive needs are left out.
-                    if (need > 0) powerKw += need;
+                    if (need > 0) requiredEnergy += need;
                     if (consumer.networkId > 0) networks.Add(consumer.networkId);
                     // This counts every building with a valid consumer slot, including ones that
                     // currently need nothing. It is reported as powerConsumers.
-                    matchedEntities++;
+                    powerConsumers++;
                 }
                 // Generators add their network too, so a network touched only by generators inside
                 // the area still shows up in powerNetworks.
@@ -196,8 +196,8 @@ namespace DallaTor.Game.Tools
             data.Set("categories", cats);
             var totals = JsonValue.NewObject();
             totals.Set("buildings", matched);
-            totals.Set("powerConsumers", matchedEntities);
-            totals.Set("powerKw", GameToolFormat.Round(GameToolFormat.Kw(powerKw), 1));
+            totals.Set("powerConsumers", powerConsumers);
+            totals.Set("powerKw", GameToolFormat.Round(GameToolFormat.Kw(requiredEnergy), 1));
             totals.Set("belts", belts);
             totals.Set("inserters", inserters);
             totals.Set("stations", stations);
@@ -208,7 +208,7 @@ namespace DallaTor.Game.Tools
             data.Set("available", true);
             data.Set("assumptions", Assumptions(all));
             data.Set("display", (all ? "整星球" : "半径 " + GameToolFormat.Round(radius, 0) + "m") + " · 建筑 " + matched
-                + " · 装机功率 " + GameToolFormat.PowerDisplay(GameToolFormat.Kw(powerKw)) + " · 配方 " + recipes.Count + " 种");
+                + " · 装机功率 " + GameToolFormat.PowerDisplay(GameToolFormat.Kw(requiredEnergy)) + " · 配方 " + recipes.Count + " 种");
             return new GameToolJobResult { Data = data };
         }
 

@@ -296,21 +296,20 @@ namespace DallaTor.Game.Tools
             if (entity.beltId <= 0 || factory.cargoTraffic == null) { return string.Empty; }
             BeltComponent belt = factory.cargoTraffic.beltPool[entity.beltId];
             CargoPath path = factory.cargoTraffic.GetCargoPath(belt.segPathId);
-            int items = 0, spacers = 0;
+            int beltCount = 0, cargoCount = 0;
             if (path != null)
             {
-                // items holds the number of belts on the path, not a cargo count.
-                items = path.belts == null ? 0 : path.belts.Count;
+                beltCount = path.belts == null ? 0 : path.belts.Count;
                 for (int i = 0; i < path.pathLength; i++)
                 {
                     // After each 246 the loop skips 9 more entries, so together with i++ it moves
                     // forward 10 positions per count.
-                    if (path.buffer[i] == 246) { spacers++; i += 9; }
+                    if (path.buffer[i] == 246) { cargoCount++; i += 9; }
                 }
             }
             int display = belt.segIndex + belt.segPivotOffset;
             // The end index is inclusive, segIndex + segLength - 1.
-            return Strings.GetInvariant("link.card.belt", belt.segPathId, items, spacers, belt.segIndex, belt.segIndex + belt.segLength - 1, display);
+            return Strings.GetInvariant("link.card.belt", belt.segPathId, beltCount, cargoCount, belt.segIndex, belt.segIndex + belt.segLength - 1, display);
         }
 
         private static string Inserter(PlanetFactory factory, EntityData entity)
@@ -335,13 +334,13 @@ namespace DallaTor.Game.Tools
             else if (inserter.insertTarget == 0 && inserter.pickTarget == 0) { status = Strings.Get("link.card.status.link_broken"); }
             ItemProto proto = LDB.items == null ? null : LDB.items.Select((int)entity.protoId);
             // Falls back to a cycle of 200000 when the prototype has no positive inserterSTT.
-            // speed is the ratio of this inserter's stt to that cycle.
+            // length is the ratio of this inserter's stt to that cycle.
             int cycle = proto == null || proto.prefabDesc == null || proto.prefabDesc.inserterSTT <= 0 ? 200000 : proto.prefabDesc.inserterSTT;
-            double speed = (double)inserter.stt / cycle;
+            double length = (double)inserter.stt / cycle;
             // For example, stt 100000 gives 3. A non-positive stt gives 0 instead of dividing by
             // it.
-            double perMin = inserter.stt <= 0 ? 0.0 : (double)300000 / inserter.stt;
-            return Strings.GetInvariant("link.card.inserter", power, status, speed, perMin);
+            double tripsPerSecond = inserter.stt <= 0 ? 0.0 : (double)300000 / inserter.stt;
+            return Strings.GetInvariant("link.card.inserter", power, status, length, tripsPerSecond);
         }
 
         private static string Splitter(PlanetFactory factory, EntityData entity)
@@ -505,7 +504,7 @@ namespace DallaTor.Game.Tools
             // Shots per cycle are ROF × muzzleCount. The cycle length is the round interval plus
             // one muzzle interval between each pair of muzzles. For example, ROF 1, 2 muzzles,
             // round interval 30 and muzzle interval 10 give 2 × 60 / 40 = 3.
-            if (proto != null && proto.prefabDesc != null) { PrefabDesc desc = proto.prefabDesc; double intervalRate = desc.turretRoundInterval + desc.turretMuzzleInterval * (desc.turretMuzzleCount - 1f); if (intervalRate > 0) { rate = desc.turretROF * desc.turretMuzzleCount * 60.0 / intervalRate; } }
+            if (proto != null && proto.prefabDesc != null) { PrefabDesc desc = proto.prefabDesc; double cycleTicks = desc.turretRoundInterval + desc.turretMuzzleInterval * (desc.turretMuzzleCount - 1f); if (cycleTicks > 0) { rate = desc.turretROF * desc.turretMuzzleCount * 60.0 / cycleTicks; } }
             return Strings.GetInvariant("link.card.turret", power, status, rate);
         }
 

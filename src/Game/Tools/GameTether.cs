@@ -573,13 +573,13 @@ namespace DallaTor.Game.Tools
 
         private static bool HasLocalEntries()
         {
-            PlanetData player = (GameMain.mainPlayer != null) ? GameMain.mainPlayer.planetData : null;
-            if (player == null) return false;
+            PlanetData localPlanet = (GameMain.mainPlayer != null) ? GameMain.mainPlayer.planetData : null;
+            if (localPlanet == null) return false;
             for (int i = 0; i < Entries.Count; i++)
             {
                 Target info = Entries[i].Info;
                 if (info.Kind != "building" && info.Kind != "vein") continue;
-                if (info.PlanetId == player.id)
+                if (info.PlanetId == localPlanet.id)
                     return true;
             }
             return false;

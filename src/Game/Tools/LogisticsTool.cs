@@ -61,8 +61,8 @@ namespace DallaTor.Game.Tools
                     PlanetTransport transport = planet.factory.transport;
                     if (transport == null || transport.stationPool == null) continue;
                     // Slot 0 is skipped; the bound is the smaller of cursor and pool length.
-                    int limit2 = Math.Min(transport.stationCursor, transport.stationPool.Length);
-                    for (int stationId = 1; stationId < limit2; stationId++)
+                    int stationBound = Math.Min(transport.stationCursor, transport.stationPool.Length);
+                    for (int stationId = 1; stationId < stationBound; stationId++)
                     {
                         StationComponent station = transport.stationPool[stationId];
                         if (station == null || station.id == 0) continue;

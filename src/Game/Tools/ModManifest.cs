@@ -52,14 +52,14 @@ namespace DallaTor.Game.Tools
             Status.Clear();
             // Read once per load. When the bridge is off, statuses are still recorded but no tools
             // are registered.
-            var stage2 = ModBridge.Enabled;
+            var anyEnabled = ModBridge.Enabled;
             foreach (var info in ModBridge.AllPlugins())
             {
                 var guid = info.Metadata.GUID ?? string.Empty;
                 // A plugin with an empty GUID gets no Status entry, so StatusFor reports None for
                 // it.
                 if (guid.Length == 0) continue;
-                LoadOne(info, guid, stage2);
+                LoadOne(info, guid, anyEnabled);
             }
             if (ByToolName.Count > 0) Plugin.Log?.LogInfo($"[mods] 已加载 {ByToolName.Count} 个 manifest 工具");
         }
@@ -139,7 +139,7 @@ namespace DallaTor.Game.Tools
             // Tools are changed in place (Risk, Parameters, Name) even when the plugin is not
             // registered afterwards.
             var result = new List<ManifestTool>();
-            var plugin = ModBridge.IdFor(info);
+            var pluginId = ModBridge.IdFor(info);
             var ai = string.Equals(manifest.Source, "ai", StringComparison.OrdinalIgnoreCase);
             foreach (var tool in manifest.Tools)
             {
@@ -157,7 +157,7 @@ namespace DallaTor.Game.Tools
                 if (normalized == null) { Plugin.Log?.LogWarning($"[mods] 工具参数 schema 非法，跳过：{tool.Name}：{schemaError}"); continue; }
                 tool.Parameters = normalized;
                 // 重名的工具不登记。
-                var full = "mod_" + plugin + "_" + ModBridge.Slug(tool.Name);
+                var full = "mod_" + pluginId + "_" + ModBridge.Slug(tool.Name);
                 // First one wins. A name already taken by an earlier registered plugin, or by an
                 // earlier entry of this manifest, is dropped without a log.
                 if (!ByToolName.ContainsKey(full) && !result.Exists(item => string.Equals(item.Name, full, StringComparison.Ordinal)))

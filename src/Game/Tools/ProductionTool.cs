@@ -62,24 +62,24 @@ internal sealed class ProductionTool : IGameToolHandler
         string filter = itemFilter != null ? itemFilter.Trim().ToLowerInvariant() : null;
         List<ProdEntry> items = new List<ProdEntry>();
         const int windowIndex = 1; // 最近 1 分钟
-        int count = 6 + windowIndex;
+        int consumedIndex = 6 + windowIndex;
 
         // 根据产线统计：每分钟产出(total[i])/消耗(total[6+i])
-        ItemProto[] items_ = LDB.items != null ? LDB.items.dataArray : null;
-        if (items_ != null && stat.productIndices != null && stat.productPool != null)
+        ItemProto[] protos = LDB.items != null ? LDB.items.dataArray : null;
+        if (protos != null && stat.productIndices != null && stat.productPool != null)
         {
-            for (int i = 0; i < items_.Length; i++)
+            for (int i = 0; i < protos.Length; i++)
             {
-                ItemProto proto = items_[i];
+                ItemProto proto = protos[i];
                 if (proto == null) continue;
                 int id = proto.ID;
                 if (id <= 0 || id >= stat.productIndices.Length) continue;
                 int idx = stat.productIndices[id];
                 if (idx <= 0 || idx >= stat.productPool.Length) continue;
                 ProductStat ps = stat.productPool[idx];
-                if (ps == null || ps.total == null || ps.total.Length <= count) continue;
+                if (ps == null || ps.total == null || ps.total.Length <= consumedIndex) continue;
                 long produced = ps.total[windowIndex];
-                long consumed = ps.total[count];
+                long consumed = ps.total[consumedIndex];
                 if (produced == 0 && consumed == 0) continue;
                 string name = !string.IsNullOrEmpty(proto.name) ? proto.name : GameToolFormat.ItemName(id);
                 if (filter != null && !name.ToLowerInvariant().Contains(filter) && !id.ToString(CultureInfo.InvariantCulture).Contains(filter)) continue;

@@ -85,15 +85,15 @@ namespace DallaTor.Game.Tools
             }
 
             var visited = new HashSet<int> { seed };
-            var dist = new Queue<int>();
+            var queue = new Queue<int>();
             var depthOf = new Dictionary<int, int> { { seed, 0 } };
-            dist.Enqueue(seed);
+            queue.Enqueue(seed);
             var edges = new List<Edge>();
             bool truncated = false;
 
-            while (dist.Count > 0)
+            while (queue.Count > 0)
             {
-                int cur = dist.Dequeue();
+                int cur = queue.Dequeue();
                 int d = depthOf[cur];
                 List<Edge> next;
                 // Nodes at the depth limit keep their recorded depth but are not expanded.
@@ -112,7 +112,7 @@ namespace DallaTor.Game.Tools
                         // The node that triggers truncation stays in visited and is output with
                         // its depth, but it is not queued, and the other edges of cur are dropped.
                         if (visited.Count >= maxNodes) { truncated = true; break; }
-                        dist.Enqueue(other);
+                        queue.Enqueue(other);
                     }
                 }
                 if (truncated) break;
