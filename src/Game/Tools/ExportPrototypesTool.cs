@@ -50,16 +50,15 @@ namespace DallaTor.Game.Tools
             // Total is read once when the job starts. Every later bounds check uses this snapshot,
             // and each Build method also re-checks the index against the live array.
             int total = Total(set);
-            int offset = Math.Max(0, (int)args["offset"].AsInt(0));
+            int offset = Math.Max(0, args["offset"].AsInt(0));
             // An offset past the end is pulled back to total rather than rejected. The job then
             // yields zero rows and reports done.
             if (offset > total)
                 offset = total;
 
             // A missing limit, or one that is zero or negative, falls back to DefaultLimit.
-            // Anything above MaxLimit is capped. The value is cast to int after AsInt, so the
-            // clamping assumes the caller sends a value in int range.
-            int limit = (int)args["limit"].AsInt(DefaultLimit);
+            // Anything above MaxLimit is capped.
+            int limit = args["limit"].AsInt(DefaultLimit);
             if (limit <= 0)
                 limit = DefaultLimit;
             if (limit > MaxLimit)

@@ -241,7 +241,7 @@ namespace DallaTor.Game.Tools
             // The value is a percentage. In productive mode it is extraSpeed × 10 / speed.
             // Otherwise it is how far speedOverride exceeds speed; for example, speedOverride
             // 20000 with speed 10000 gives 100. The speed > 0 guard leaves it at 0 otherwise.
-            if (assembler.speed > 0) { increase = productive ? (double)(assembler.extraSpeed * 10.0) / assembler.speed : (double)(assembler.speedOverride * 100.0) / assembler.speed - 100.0; }
+            if (assembler.speed > 0) { increase = productive ? assembler.extraSpeed * 10.0 / assembler.speed : assembler.speedOverride * 100.0 / assembler.speed - 100.0; }
             string status;
             if (assembler.replicating)
             {

@@ -192,8 +192,7 @@ internal sealed class GameToolDispatcher
             _active.Clear();
             foreach (ActiveCall call in snapshot)
             {
-                GameToolOutcome outcome = Error(call.CallId, call.Name, "not_in_game", "游戏已退出存档");
-                SafeDone(onDone, outcome);
+                SafeDone(onDone, Error(call.CallId, call.Name, "not_in_game", "游戏已退出存档"));
             }
             return;
         }

@@ -76,7 +76,6 @@ namespace DallaTor.Game.Tools
             AdapterKind kind;
             int declared;
             List<ManifestTool> accepted;
-            AdapterStatus outcome;
             try
             {
                 // 外置声明优先,其次随插件自带,最后内置参考适配。
@@ -111,10 +110,9 @@ namespace DallaTor.Game.Tools
             declared = manifest.Tools.Count;
             accepted = AcceptTools(info, guid, manifest);
             // 全被拒但原本有声明 = Invalid;否则按来源记下收下的工具数。
-            outcome = accepted.Count == 0 && declared > 0
+            Status[guid] = accepted.Count == 0 && declared > 0
                 ? AdapterStatus.Of(AdapterKind.Invalid, 0, "所有工具的参数 schema 都无效")
                 : AdapterStatus.Of(kind, accepted.Count, null);
-            Status[guid] = outcome;
             // Status was written first, so a disabled plugin still shows how many tools it would
             // expose.
             if (accepted.Count == 0) return;

@@ -83,14 +83,13 @@ namespace DallaTor.Game.Tools
             {
                 throw Fail("放置定位标记失败");
             }
-            var capturedWarning = effectId;
             WriteActionStack.Push("移除刚放置的定位标记", () =>
             {
                 var sys = GameMain.data?.warningSystem;
                 if (sys != null)
                 {
                     // 按标记 id 精确清除
-                    sys.RemoveWarningData(capturedWarning);
+                    sys.RemoveWarningData(effectId);
                 }
             });
             return Ok("已在 " + planet.displayName + " 放置定位标记（抵达附近或离开行星后消失）");
