@@ -93,12 +93,12 @@ namespace DallaTor.UI
             string prompt = value["question"].AsString();
             if (string.IsNullOrWhiteSpace(prompt)) prompt = value["prompt"].AsString();
             if (string.IsNullOrWhiteSpace(prompt)) { error = "questions[" + index + "].question 不能为空"; return false; }
-            AskQuestion out1 = new AskQuestion { Prompt = prompt.Trim(), Header = value["header"].AsString() };
+            AskQuestion parsed = new AskQuestion { Prompt = prompt.Trim(), Header = value["header"].AsString() };
             // allowCustom takes precedence, allowFreeform is its fallback, and custom input
             // defaults to on.
-            out1.AllowCustom = value["allowCustom"].AsBool(value["allowFreeform"].AsBool(true));
+            parsed.AllowCustom = value["allowCustom"].AsBool(value["allowFreeform"].AsBool(true));
             // multiSelect likewise falls back to allowMultiple.
-            out1.MultiSelect = value["multiSelect"].AsBool(value["allowMultiple"].AsBool());
+            parsed.MultiSelect = value["multiSelect"].AsBool(value["allowMultiple"].AsBool());
 
             JsonValue opts = value["options"];
             if (opts != null && opts.IsArray)
@@ -108,18 +108,18 @@ namespace DallaTor.UI
                 if (opts.Count > MaxOptions) { error = "questions[" + index + "] 最多 " + MaxOptions + " 个选项"; return false; }
                 foreach (JsonValue o in opts.Items)
                 {
-                    if (out1.Options.Count >= MaxOptions) break;
+                    if (parsed.Options.Count >= MaxOptions) break;
                     AskOption opt = ParseOption(o);
                     // Options without a usable label are skipped without error.
                     if (opt == null || string.IsNullOrWhiteSpace(opt.Label)) continue;
-                    out1.Options.Add(opt);
+                    parsed.Options.Add(opt);
                 }
             }
             // A question needs at least one option or custom input, otherwise it could not be
             // answered.
-            if (!out1.AllowCustom && out1.Options.Count == 0) { error = "questions[" + index + "] 没有选项且不允许自定义输入"; return false; }
+            if (!parsed.AllowCustom && parsed.Options.Count == 0) { error = "questions[" + index + "] 没有选项且不允许自定义输入"; return false; }
 
-            question = out1;
+            question = parsed;
             return true;
         }
 

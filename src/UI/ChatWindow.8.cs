@@ -898,20 +898,20 @@ internal sealed partial class ChatWindow
         // 首段文字复用 Body，其余文字段与表格依次插在其后
         var insertAt = reply.Body.transform.GetSiblingIndex() + 1;
         var tableIconMapping = TryGetPreferredIconMapping();
-        var usedOwner = true;
+        var ownerUnused = true;
         for (var i = 0; i < segments.Count; i++)
         {
             var segment = segments[i];
             if (segment.IsTable)
             {
-                if (usedOwner)
+                if (ownerUnused)
                 {
                     // A table that comes before any text leaves Body empty, hidden and without
                     // link handlers.
                     reply.Body.text = string.Empty;
                     ReleaseLinkTargets(reply.Body);
                     reply.Body.gameObject.SetActive(false);
-                    usedOwner = false; // 表之后的正文须克隆新格，否则会排到表前
+                    ownerUnused = false; // 表之后的正文须克隆新格，否则会排到表前
                 }
                 var table = CreateTableText(reply, segment.Table);
                 if (table == null)
@@ -932,11 +932,11 @@ internal sealed partial class ChatWindow
                 continue;
             }
             Text textTarget;
-            if (usedOwner)
+            if (ownerUnused)
             {
                 textTarget = reply.Body;
                 reply.Body.gameObject.SetActive(true);
-                usedOwner = false;
+                ownerUnused = false;
             }
             else
             {
@@ -953,7 +953,7 @@ internal sealed partial class ChatWindow
             ApplyRichText(textTarget, segment.Text, RichOptions14, RichTextProfile.Body);
         }
 
-        if (usedOwner)
+        if (ownerUnused)
         {
             // owner 未被用到：清空并隐藏
             reply.Body.text = string.Empty;

@@ -124,8 +124,8 @@ internal sealed partial class ChatWindow
         // content width minus 24, and then to 700.
         if (viewWidth < 200f && _content != null)
         {
-            float maw = _content.rect.width;
-            if (maw > 200f) viewWidth = maw - 24f;
+            float contentWidth = _content.rect.width;
+            if (contentWidth > 200f) viewWidth = contentWidth - 24f;
         }
         if (viewWidth < 200f) viewWidth = 700f;
         Vector4 cellPad = new Vector4(6f, 6f, 3f, 3f);

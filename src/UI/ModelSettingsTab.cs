@@ -615,10 +615,10 @@ namespace DallaTor.UI
             {
                 return null;
             }
-            Transform namedRoll = contentRoot.Find("revert-button");
-            if (namedRoll != null)
+            Transform revertButton = contentRoot.Find("revert-button");
+            if (revertButton != null)
             {
-                return namedRoll;
+                return revertButton;
             }
             for (int i = 0; i < contentRoot.childCount; i++)
             {

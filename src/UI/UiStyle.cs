@@ -434,7 +434,7 @@ namespace DallaTor.UI
 
                 var sizeHistogram = new System.Collections.Generic.Dictionary<int, int>();
                 var colorHistogram = new System.Collections.Generic.Dictionary<int, int>();
-                var colorFirstSeen = new System.Collections.Generic.Dictionary<int, Color>();
+                var colorLastSeen = new System.Collections.Generic.Dictionary<int, Color>();
                 Font font = null;
 
                 foreach (Text text in texts)
@@ -464,7 +464,7 @@ namespace DallaTor.UI
                     colorHistogram[key] = colorHits + 1;
                     // Overwritten on every hit, so each key holds the most recent exact colour
                     // seen for it.
-                    colorFirstSeen[key] = c;
+                    colorLastSeen[key] = c;
                 }
 
                 // 众数字号 → BaseFontSize
@@ -492,7 +492,7 @@ namespace DallaTor.UI
                 {
                     BaseFontSize = bestSize;
                 }
-                if (colorHistogram.Count > 0 && colorFirstSeen.TryGetValue(bestColor, out Color textMain))
+                if (colorHistogram.Count > 0 && colorLastSeen.TryGetValue(bestColor, out Color textMain))
                 {
                     TextMain = textMain;
                     HasText = true;
@@ -508,7 +508,7 @@ namespace DallaTor.UI
                 }
                 // With a single distinct colour, dimKey stays -1 and the fallback applies.
                 // Example: TextMain (0.8, 0.8, 0.8) → (0.6, 0.6, 0.6, 1).
-                TextDim = dimKey >= 0 && colorFirstSeen.TryGetValue(dimKey, out Color dim)
+                TextDim = dimKey >= 0 && colorLastSeen.TryGetValue(dimKey, out Color dim)
                     ? dim
                     : new Color(TextMain.r * 0.75f, TextMain.g * 0.75f, TextMain.b * 0.75f, 1f);
 
