@@ -83,7 +83,7 @@ namespace DallaTor.UI
             {
                 return;
             }
-            if (++_indexTurnScanFrame % 5 != 0)
+            if (++_indexTurnScanFrame % IndexTurnScanIntervalFrames != 0)
             {
                 return;
             }
@@ -315,8 +315,7 @@ namespace DallaTor.UI
             view.Tools = tools != null ? tools : root.Find("tools") as RectTransform;
             if (view.Tools != null)
             {
-                RectTransform toolTemplate = view.Tools.Find("tool-template") as RectTransform;
-                view.ToolTemplate = toolTemplate;
+                view.ToolTemplate = view.Tools.Find("tool-template") as RectTransform;
                 if (view.ToolTemplate != null)
                 {
                     // The tool template is kept inactive so clones made from it start from a known
@@ -796,29 +795,27 @@ namespace DallaTor.UI
                 _iconMapReady = false;
                 return;
             }
-            TextIconMapping icons = mapping;
-
-            AssignTitleIconMapping(icons);
-            AssignInputIconMapping(icons);
+            AssignTitleIconMapping(mapping);
+            AssignInputIconMapping(mapping);
 
             HashSet<string> validTags = GetValidIconTags();
             // Without a tag set, text is not cleaned and _iconMapReady stays false. The cleanup
             // then runs on the first pass that has tags.
             if (validTags == null || validTags.Count == 0)
             {
-                AssignIconMapping(_transcript, icons);
+                AssignIconMapping(_transcript, mapping);
                 for (int i = 0; i < _items.Count; i++)
                 {
-                    AssignIconMapping(_items[i].Label, icons);
-                    EnsureReplyIconMappings(_items[i].Reply, icons, false);
+                    AssignIconMapping(_items[i].Label, mapping);
+                    EnsureReplyIconMappings(_items[i].Reply, mapping, false);
                 }
                 if (_thinking != null)
                 {
-                    AssignIconMapping(_thinking.Body, icons);
+                    AssignIconMapping(_thinking.Body, mapping);
                 }
                 foreach (Block extra in _toolBlocks.Values)
                 {
-                    AssignIconMapping(extra.Body, icons);
+                    AssignIconMapping(extra.Body, mapping);
                 }
                 return;
             }
@@ -827,7 +824,7 @@ namespace DallaTor.UI
             // passes only reassign mappings.
             bool firstReady = !_iconMapReady;
             _iconMapReady = true;
-            AssignIconMapping(_transcript, icons);
+            AssignIconMapping(_transcript, mapping);
             for (int i = 0; i < _items.Count; i++)
             {
                 Item item = _items[i];
@@ -835,8 +832,8 @@ namespace DallaTor.UI
                 {
                     ResanitizeLabel(item.Label);
                 }
-                AssignIconMapping(item.Label, icons);
-                EnsureReplyIconMappings(item.Reply, icons, firstReady);
+                AssignIconMapping(item.Label, mapping);
+                EnsureReplyIconMappings(item.Reply, mapping, firstReady);
             }
             if (_thinking != null)
             {
@@ -844,7 +841,7 @@ namespace DallaTor.UI
                 {
                     ResanitizeLabel(_thinking.Body);
                 }
-                AssignIconMapping(_thinking.Body, icons);
+                AssignIconMapping(_thinking.Body, mapping);
             }
             foreach (Block extra in _toolBlocks.Values)
             {
@@ -852,7 +849,7 @@ namespace DallaTor.UI
                 {
                     ResanitizeLabel(extra.Body);
                 }
-                AssignIconMapping(extra.Body, icons);
+                AssignIconMapping(extra.Body, mapping);
             }
         }
 

@@ -177,7 +177,7 @@ internal sealed partial class ChatWindow
             {
                 boost = pickerTrans.gameObject.AddComponent<PickerCanvasBoost>();
             }
-            boost.Apply(30001);
+            boost.Apply(NativeTipLayer.Order);
             var canvas = pickerTrans.parent != null ? pickerTrans.parent.GetComponentInParent<Canvas>() : null;
             Plugin.Log.LogInfo($"[{label}] 选择器画布 → 30001（聊天窗 30000；原画布 {(canvas != null ? canvas.sortingOrder.ToString() : "?")}）");
         }
@@ -556,8 +556,7 @@ internal sealed partial class ChatWindow
         // link clicks.
         ReleaseLinkTargets(label);
         var result = GameRichText.Format(s, RichTextProfile.Plain, RichOptions14);
-        var content = SanitizeIconTags(result.Rich);
-        label.text = content;
+        label.text = SanitizeIconTags(result.Rich);
         // Raycasts are turned off so clicks pass through the plain label.
         label.raycastTarget = false;
         if (label.useCheckBox)

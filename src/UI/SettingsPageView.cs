@@ -582,8 +582,7 @@ namespace DallaTor.UI
             // diagnostics can be copied even before the plugin is fully up.
             lines.AppendLine("权限：" + (Plugin.Instance?.CurrentPermissionLevel ?? "—"));
             // When no provider is set, the line still appears with an empty value.
-            string data = DataDirProvider != null ? DataDirProvider() : string.Empty;
-            lines.AppendLine("数据目录：" + data);
+            lines.AppendLine("数据目录：" + (DataDirProvider != null ? DataDirProvider() : string.Empty));
             lines.AppendLine("启动器：" + WindowPrefab.Status);
             // "hotkey" must match the Action given to the first key row in Bind.
             lines.AppendLine("热键：" + (Plugin.Instance?.CurrentKeyBinding("hotkey").Format() ?? "—"));
