@@ -13,7 +13,7 @@ namespace DallaTor.UI
 {
     /// <summary>
     /// 聊天窗的正文部分：流式回复与思考、工具卡片与截图、正文重建与清空、历史回放、
-    /// 思考档位与权限下拉框、游戏内时钟。数据模型见 ChatWindow.9.cs（TurnEntry / Block /
+    /// 思考档位与权限下拉框、游戏内时钟。数据模型见 ChatWindow.Model.cs（TurnEntry / Block /
     /// ReplyView / CardView / Line / Item）。
     /// </summary>
     internal sealed partial class ChatWindow
