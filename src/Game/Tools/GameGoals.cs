@@ -323,6 +323,8 @@ namespace DallaTor.Game.Tools
             // A group is matched by exact title, including groups whose goals are all dismissed. A
             // new group takes the next id and its goals follow. Example: on a fresh save, adding
             // two goals gives group 910000 and goals 910001 and 910002.
+            // Every template is checked before any goal is added, so a bad entry leaves the store
+            // as it was.
             for (var i = 0; i < goals.Count; i++)
             {
                 var tid = goals[i]["templateId"].AsInt(0);
@@ -337,9 +339,6 @@ namespace DallaTor.Game.Tools
                 var it = goals[i];
                 var tid = it["templateId"].AsInt(0);
                 var proto = LDB.goals.Select(tid);
-                if (proto == null) throw new InvalidOperationException("找不到目标模板 #" + tid.ToString(CultureInfo.InvariantCulture));
-                if (IsGroupDeterminator(proto.DeterminatorName))
-                    throw new InvalidOperationException("模板 #" + tid.ToString(CultureInfo.InvariantCulture) + " 是分组，不能直接添加");
 
                 // Fixed display text; no cross-language translation.
                 var title = it["title"].AsString(null);
