@@ -221,6 +221,14 @@ namespace DallaTor.Game.Tools
                         };
                     SafeDone(onDone, outcome);
                 }
+                else if (budgetMs - (int)sw.ElapsedMilliseconds <= 0)
+                {
+                    // This job spent the budget, so it moves to the front: the next Tick steps the
+                    // other jobs first, and an older job is not left waiting until its timeout.
+                    _active.RemoveAt(i);
+                    _active.Insert(0, a);
+                    break;
+                }
             }
         }
 

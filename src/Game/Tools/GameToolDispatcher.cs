@@ -243,6 +243,13 @@ internal sealed class GameToolDispatcher
                     _cache[call.CacheKey] = new CachedResult { Result = result, AtMs = NowMs(), SaveKey = call.SaveKey };
                 SafeDone(onDone, outcome);
             }
+            else if (budgetMs - (int)sw.ElapsedMilliseconds <= 0)
+            {
+                // 预算被它用尽：移到队首，下一帧先推进其余调用，免得较早的调用一直轮不到而超时。
+                _active.RemoveAt(i);
+                _active.Insert(0, call);
+                break;
+            }
         }
     }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Threading;
 using DallaTor.Common.Json;
 using DallaTor.Game;
@@ -56,6 +57,20 @@ namespace DallaTor.Tests.Game
             _tools.Tick(100, o => done.Add(o.CallId + ":" + o.Ok));
             Assert.Equal("c3:True,c2:True,c1:True,c0:True", string.Join(",", done));
             Assert.Null(Begin("game_get_overview"));
+        }
+
+        [Fact]
+        public void ACallThatSpendsTheWholeBudgetEveryFrameLetsAnOlderCallRun()
+        {
+            // A planet scan over many veins takes many frames at 1 ms each; the power call before it takes one.
+            PlanetData planet = GameMain.galaxy.PlanetById(102);
+            planet.runtimeVeinPool = Enumerable.Repeat(planet.runtimeVeinPool[1], 300000).ToArray();
+            planet.runtimeVeinCursor = planet.runtimeVeinPool.Length;
+            Assert.Null(_tools.Begin("power", "game_get_power", JsonValue.Parse("{}"), 0));
+            Assert.Null(_tools.Begin("planet", "game_get_planet", JsonValue.Parse("{\"planetId\":102}"), 0));
+            List<string> done = new List<string>();
+            while (_tools.PendingCount > 0) _tools.Tick(1, o => done.Add(o.CallId + ":" + o.Ok));
+            Assert.Equal("power:True,planet:True", string.Join(",", done));
         }
 
         [Fact]
