@@ -225,7 +225,6 @@ namespace DallaTor.UI
 
         private void Bind(Transform root, List<string> missing)
         {
-            RefreshVersions();
             // 模型页嵌套较深，统一从这一段开始找。
             const string pane = "content/pane-model";
             ProviderList = Bind<RectTransform>(root, pane + "/page-body/provider-pane/provider-list/viewport/content", missing);
@@ -277,6 +276,7 @@ namespace DallaTor.UI
             VersionProtocol = Bind<Text>(root, versions + "/kv-sidecar/protocol-value", missing);
             VersionGame = Bind<Text>(root, versions + "/kv-game/game-value", missing);
             VersionUnity = Bind<Text>(root, versions + "/kv-game/unity-value", missing);
+            RefreshVersions();
             QrImage = Bind<RawImage>(root, "content/pane-about/body/viewport/content/group-card/qr", missing);
 
             const string keys = "content/pane-keys/body/key-table/";
@@ -514,7 +514,7 @@ namespace DallaTor.UI
 
         /// <summary>
         /// This is public, so it can run again after ServerVersion changes. Each Text is
-        /// null-checked because it can be called before Bind has assigned the fields.
+        /// null-checked because Bind calls it while a missing node still leaves its field null.
         /// </summary>
         public void RefreshVersions()
         {

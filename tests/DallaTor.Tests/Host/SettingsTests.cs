@@ -90,6 +90,8 @@ namespace DallaTor.Tests.Host
                 h.Until(() => SidecarFile(h, "config.json")["permissionLevel"].AsString() == "takeover");
                 Assert.Contains("PermissionLevel = takeover", Cfg(h));
                 Assert.Equal("takeover", h.Plugin.CurrentPermissionLevel);
+                // A page that Create has just built already shows the versions, before any section switch.
+                Assert.Equal("DallaTor " + Plugin.PluginVersion, DallaTor.UI.SettingsPageView.Create(new GameObject("host").transform, null).VersionPlugin.text);
             }
         }
 
