@@ -46,12 +46,12 @@ internal sealed class RenderLayoutTool : IGameToolHandler {
         if (radius > 400) radius = 400;
         double cellSize = args["cellSize"].AsDouble(0.0);
         // With no cellSize given, cells are at least 2 m and wide enough to fit the diameter into
-        // 100 columns; for a radius of 40 that is max(2, 0.8) = 2 m, so 40 columns.
-        if (cellSize <= 0) cellSize = Math.Max(2.0, radius * 2 / MaxWidth);
+        // 40 rows (and so into 100 columns); for a radius of 40 that is max(2, 2) = 2 m, so 40 columns.
+        if (cellSize <= 0) cellSize = Math.Max(2.0, radius * 2 / MaxHeight);
         int width = Math.Max(8, Math.Min(MaxWidth, (int)Math.Ceiling(radius * 2 / cellSize)));
-        // Width and height both come from the same diameter, so for large areas the rows are
-        // capped at 40 while the columns reach 100, and part of the Z extent falls outside the
-        // grid.
+        // Width and height both come from the same diameter, so with a small explicit cellSize the
+        // rows are capped at 40 while the columns reach 100, and part of the Z extent falls outside
+        // the grid.
         int height = Math.Max(6, Math.Min(MaxHeight, (int)Math.Ceiling(radius * 2 / cellSize)));
 
         Vector3 center = ResolveCenter(factory, args, out string centerSource);

@@ -35,13 +35,13 @@ namespace DallaTor.Game.Tools
             if (radius < 4.0) radius = 4.0;
             if (radius > 400.0) radius = 400.0;
             var cell = args["cellSize"].AsDouble(0.0);
-            // With no positive cellSize, the cell is sized so the diameter spans MaxWidth columns,
-            // but never less than 2 m. For example, radius 40 gives 80 / 100 = 0.8, which becomes
-            // 2 m, and radius 400 gives 8 m.
-            if (cell <= 0.0) cell = Math.Max(2.0, (radius * 2.0) / MaxWidth);
+            // With no positive cellSize, the cell is sized so the diameter spans MaxHeight rows (and
+            // so fits the wider MaxWidth columns too), but never less than 2 m. For example, radius
+            // 40 gives 80 / 40 = 2 m, and radius 400 gives 20 m.
+            if (cell <= 0.0) cell = Math.Max(2.0, (radius * 2.0) / MaxHeight);
             var width = Math.Max(8, Math.Min(MaxWidth, (int)Math.Ceiling((radius * 2.0) / cell)));
-            // Height is capped at 40 rows while width allows 100. With radius 400 and 8 m cells,
-            // the grid covers the full 800 m in X but only 320 m in Z around the centre.
+            // Height is capped at 40 rows while width allows 100. With radius 400 and an explicit
+            // 8 m cellSize, the grid covers the full 800 m in X but only 320 m in Z around the centre.
             var height = Math.Max(6, Math.Min(MaxHeight, (int)Math.Ceiling((radius * 2.0) / cell)));
             string source;
             var center = ResolveCenter(planet, factory, args, out source);

@@ -218,6 +218,9 @@ namespace DallaTor.Tests.Game
             Assert.Equal("entity", d["origin"]["centerSource"].AsString());
             Assert.Contains("{\"char\":\"=\",\"kind\":\"传送带\",\"count\":", d["legend"].ToJson());
             Assert.Equal(40, Data("game_render_layout")["height"].AsInt());
+            // A large radius with the default cell fits the whole diameter in both directions.
+            JsonValue wide = Data("game_render_layout", "{\"radius\":200}");
+            Assert.Equal("40 40 10", wide["width"].AsInt() + " " + wide["height"].AsInt() + " " + wide["cellSize"].AsDouble());
         }
 
         [Fact]
